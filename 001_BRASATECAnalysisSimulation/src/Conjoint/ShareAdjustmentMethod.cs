@@ -1,0 +1,14 @@
+namespace BRASATEC.Analysis.Simulation.Conjoint
+{
+
+    /// <summary>
+    /// How a share adjustment is applied.
+    /// </summary>
+    public enum ShareAdjustmentMethod
+    {
+        Multiplier,
+
+        Utility
+    }
+
+}

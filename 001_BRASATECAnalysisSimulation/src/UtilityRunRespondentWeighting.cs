@@ -1,0 +1,6 @@
+namespace BRASATEC.Analysis.Simulation
+{
+    internal partial class UtilityRunRespondentWeighting : IRespondentWeightingProvider
+    {
+    }
+}
