@@ -401,7 +401,7 @@ namespace BRASATEC.Analysis.Simulation
                 {
                     ret[table.Label] = new double[] { value, 0.0 };
                 }
-                else if (table.Type == PricingTableType.ConeModel)
+                else if (table.Type == PricingTableType.Cost)
                 {
                     ret[table.Label] = new double[] { 0.0, value };
                 }
@@ -452,7 +452,7 @@ namespace BRASATEC.Analysis.Simulation
                             CalculateValue(variablecodes, table, exercise, referencevalues, locale, ref value);
                         }
 
-                        if (table.Type == PricingTableType.ConeModel)
+                        if (table.Type == PricingTableType.Cost)
                         {
                             mdlcost += value;
                         }

@@ -29,7 +29,7 @@ namespace BRASATEC.Analysis.Simulation
         TupleTable<int, int, string> _tuples = new TupleTable<int, int, string>();
 
         /// <summary>
-        /// A price attribute of -1 means no price attribute and selects ShareOfChoice; otherwise
+        /// A price attribute of -1 means no price attribute and selects a cost table; otherwise
         /// the price attribute is dropped from the participating list. Attributes are sorted so
         /// tuple positions follow ascending attribute order.
         /// </summary>
@@ -39,7 +39,7 @@ namespace BRASATEC.Analysis.Simulation
             var table = new PricingTable
                             {
                                 Label = label,
-                                Type = (priceattribute == -1 ? PricingTableType.ShareOfChoice : PricingTableType.ShareOfPreference)
+                                Type = (priceattribute == -1 ? PricingTableType.Cost : PricingTableType.IncrementalPrice)
                             };
             if (priceattribute != -1)
             {

@@ -60,7 +60,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 else
                 {
                     // The result of GetWeight is ignored; respwt keeps whatever the call sets.
-                    weighting.GetWeight(rec.ID, out respwt);
+                    weighting.GetWeight(rec.ID, ref respwt);
                 }
 
                 // Zero is allowed; only negative weights stop the whole build.

@@ -38,7 +38,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             {
                 if (method == SimulationMethod.ShareOfPreference)
                     instance.Simulate = instance.GranularSOP;
-                else if (method == SimulationMethod.FirstChoice || method == SimulationMethod.RandomFirstChoice)
+                else if (method == SimulationMethod.FirstChoice || method == SimulationMethod.RandomizedFirstChoice)
                     instance.Simulate = instance.GranularFC;
 
                 // Respondent-specific hit probabilities are used only in granular mode and only
@@ -51,7 +51,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             {
                 if (method == SimulationMethod.ShareOfPreference)
                     instance.Simulate = instance.MarginalSOP;
-                else if (method == SimulationMethod.FirstChoice || method == SimulationMethod.RandomFirstChoice)
+                else if (method == SimulationMethod.FirstChoice || method == SimulationMethod.RandomizedFirstChoice)
                     instance.Simulate = instance.MarginalFC;
             }
 

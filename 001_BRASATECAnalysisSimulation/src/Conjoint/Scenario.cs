@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Serialization;
 
 using BRASATEC.Data;
-using BRASATEC.Tools;
 
 namespace BRASATEC.Analysis.Simulation.Conjoint
 {

@@ -1,6 +1,4 @@
-using ValletecScript;
 using BRASATEC;
-using BRASATEC.Mathematics;
 using BRASATEC.Analysis.Simulation;
 using BRASATEC.Application;
 using BRASATEC.Data.Conjoint;
@@ -9,7 +7,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using BRASATEC.Analysis.Simulation.Conjoint.Settings;
 
 namespace BRASATEC.Analysis.Simulation.Conjoint
 {
@@ -79,7 +76,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 bool blActAnyProhibitions = false, blExcludAnyProhibitions = false;
-                if (scenario.Settings.SearchSettings.SensitivityMethod == SensitivityMethod.OneAtATime) {
+                if (scenario.Settings.SearchSettings.SensitivityMethod == SensitivityMethod.Sequential) {
                     //iterate all values
                     foreach (int[] field in dicDynamicFields.Keys) {
 

@@ -2,11 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using BRASATEC.Analysis.Export;
 using BRASATEC.Data.Conjoint;
 using BRASATEC.Application;
 using BRASATEC.Data;
-using SawtoothScript.ManagedInterface;
 namespace BRASATEC.Analysis.Simulation.Conjoint
 {
 	public static partial class ScenarioAnalysis

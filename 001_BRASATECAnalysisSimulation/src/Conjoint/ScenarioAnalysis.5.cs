@@ -6,8 +6,6 @@ using BRASATEC;
 using BRASATEC.Analysis.Simulation;
 using BRASATEC.Data;
 using BRASATEC.Data.Conjoint;
-using BRASATECAnalysis.ChoiceAnalysis;
-using BRASATECApplication.Threading;
 
 namespace BRASATEC.Analysis.Simulation.Conjoint
 {
@@ -32,10 +30,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 /// <summary>
-                /// Explicit conversion lets callers write (bool)result; a warning alone still
-                /// converts to false.
+                /// Converts to IsProhibited; a warning alone converts to false.
                 /// </summary>
-                public static explicit operator bool(ViolationResult result)
+                public static implicit operator bool(ViolationResult result)
                 {
                     return result.IsProhibited;
                 }

@@ -5,7 +5,6 @@ using BRASATEC.Analysis.Simulation;
 using BRASATEC.Application;
 using BRASATEC;
 using BRASATEC.Analysis.Simulation.Conjoint;
-using BRASATEC.Utilities.Math;
 using System.IO;
 using System.Threading.Tasks;
 using System.Diagnostics;

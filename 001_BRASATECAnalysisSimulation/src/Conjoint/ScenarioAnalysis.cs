@@ -65,9 +65,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // evaluate correct type of range analysis
                     switch (scenario.Settings.SearchSettings.SearchAlgorithm)
                     {
-                        case ScenarioSettings.SearchMethod.SensitivityAnalysis:
+                        case SearchAlgorithm.Sensitivity:
                             return SensitivityAnalysis(scenario, optionvalues, utilities, model, exponent, exercise, exercise.PricingInfo as IPricingEvaluator, segments, weighting, locale, progress);
-                        case ScenarioSettings.SearchMethod.Search:
                         default:
                             return SearchAnalysis(scenario, optionvalues, utilities, model, exponent, exercise, exercise.PricingInfo as IPricingEvaluator, segments, weighting, locale, progress, userinteraction);
                     }

@@ -1,10 +1,8 @@
-using BRASATEC.Analysis.Conjoint;
 using BRASATEC.Data.Conjoint;
 using BRASATEC.Data;
 using BRASATEC.Application;
 using System;
 using System.Collections.Concurrent;
-using BRASATEC.Analysis.Simulation.Conjoint.SimulationMethods;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -629,8 +627,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         public SimulatorOutput Simulate(double[][] options, IIndividualUtilities utilities,
             IAttributeInfo attinfo, bool includenone, double exponent, ISimulationMethod method,
-            ISegmentationProvider segments, IRespondentWeightingProvider weighting,
-            bool individualresults, INettedShareInfo netshareinfo, IProgressMeter progress)
+            ISegmentationProvider segments = null, IRespondentWeightingProvider weighting = null,
+            bool individualresults = false, INettedShareInfo netshareinfo = null, IProgressMeter progress = null)
         {
             int completed = 0;
             DateTime dtStart;
@@ -840,7 +838,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         public SimulatorOutput Simulate(double[][] options, IAggregateUtilities utilities,
             IAttributeInfo attinfo, bool includenone, double exponent, ISimulationMethod method,
-            INettedShareInfo netshareinfo)
+            INettedShareInfo netshareinfo = null)
         {
             try
             {
