@@ -7,6 +7,18 @@ namespace BRASATEC.Analysis.Simulation
 {
     static class Extensions
     {
+        /// <summary>
+        /// The smallest difference the search treats as real.
+        /// </summary>
+        public const double GRANULARITY = 0.0001;
+
+        /// <summary>
+        /// The range two values span, whichever is larger.
+        /// </summary>
+        public static double RangeDbl(double a, double b)
+        {
+            return Math.Abs(a - b);
+        }
 
         public static double[] Multiply(this double[] ad, double val)
         {

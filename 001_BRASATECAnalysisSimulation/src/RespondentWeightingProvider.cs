@@ -114,7 +114,7 @@ namespace BRASATEC.Analysis.Simulation
             weight = 1;
             var d = _demographics.GetRespondent(id);
 
-            if (d == null || !d.ContainsKey(_weightvariable))
+            if (d == null)
             {
                 return false;
             }

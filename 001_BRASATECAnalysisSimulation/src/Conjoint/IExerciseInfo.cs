@@ -12,7 +12,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
     /// <summary>
     /// One study exercise; many parts have a ReadOnly form beside a writable one.
     /// </summary>
-    public interface IConjointExerciseInfo
+    public interface IConjointExerciseInfo : System.ICloneable
     {
         string ExerciseLabel { get; }
 

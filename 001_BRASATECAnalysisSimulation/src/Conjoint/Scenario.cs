@@ -151,6 +151,16 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         }
         public bool IncludeNoneOption { get; set; }
         public ConjointScenarioSettings Settings { get; set; }
+
+        /// <summary>
+        /// Adds the scenario's randomized first choice attribute error (a Gumbel draw times the
+        /// multiplier, 1 when auto-calibrated), divided by uncertaintyadjustment, to each search utility.
+        /// </summary>
+        internal static void ProcessScenarioUncertainties(ConjointScenarioSettings settings, Simulator simulator, Random rand, double uncertaintyadjustment)
+        {
+            double multiplier = (settings.RFCSettings.AutoCalibrateAttributeError ? 1 : settings.RFCSettings.AttributeErrorMultiplier) / uncertaintyadjustment;
+            simulator.SearchUtilities = simulator.SearchUtilities.Select(u => u - multiplier * Math.Log(-Math.Log(1 - rand.NextDouble()))).ToArray();
+        }
     }
 
     /// <summary>

@@ -100,8 +100,6 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // zero, both parallel loops below run no iterations.
                         int maxtargeted = maxcount - organisms.Count();
 
-                        Simulator targetsim = Simulator.CreateSimulator(_exercise);
-
                         var selectedsimmethod = _scenario.Settings.SimulationMethod;
                         // Targeted seeding always scores with share of preference instead of the
                         // first-choice methods.
@@ -131,7 +129,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         //If there is just one dynamic product, we don't need to do iterate approach
                         if (_dynamicproducts.Count() == 1)
                         {
-                            var varcounts = GetVariableCounts();
+                            var varcounts = _dynamicfields.Keys.Zip(GetVariableCounts(), (key, count) => new KeyValuePair<int, int>(key[1], count));
 
                             // Respondents are visited in random order, at most maxtargeted of
                             // them, and each yields one organism. With fewer respondents than
@@ -143,12 +141,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 MultikeyDictionary<int, ScenarioOptionValue> fields = _dynamicfields;
                                 IIndividualUtilities utils = _utilities;
                                 IConjointExerciseInfo local_exercise = (IConjointExerciseInfo)_exercise.Clone();
+                                Simulator targetsim = Simulator.CreateSimulator(local_exercise);
 
                                 //Extract the utility values of the respondents in a form similar to options:
                                 //   .rows are options
                                 //   .columns are row values
                                 var rspinfo = utils.GetRespondent(rspindex);
-                                UtilitySet rsputils = UtilityConvert.Rescale(UtilityConversionType.UZeroBased, _model, ((IUtilityAttributeModelProvider)utils).ContainsNoneParameter, rspinfo.Utilities);
+                                UtilitySet rsputils = UtilitySet.Create(_model, UtilityConvert.Rescale(UtilityConversionType.UZeroBased, _model, ((IUtilityAttributeModelProvider)utils).ContainsNoneParameter, rspinfo.Utilities));
                                 double[][] rspoptionutils = ArrayPopulation.CreateArrayPopulation(utils.AttributeCount, ArrayPopulation.EmptyShare, 0.0);
                                 foreach (var attattval in varcounts)
                                 {
@@ -163,7 +162,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     int modelncount = _model.GetAttributeLinearLevelCount(attidx, withprice: true);
                                     double[] modelutils = rsputils.GetAttributeValues(attidx);
 
-                                    var modelrspoptionutils = LevelValues.PopulateAttributeValues(modelutils, modelncount, true, out _, arbitraries: 0, withNone: false, overprice: false, extrapolatedlevels: ncount - modelncount, fixExtrapolationFlip: false, useActualLevelCount: true);
+                                    var modelrspoptionutils = LevelValues.PopulateAttributeValues(modelutils, modelncount, true, out _, extrapolatedlevels: ncount - modelncount);
+                                    rspoptionutils[attidx] = new double[ncount];
 
                                     for (int optidx = 0; optidx < ncount; optidx++)
                                     {
@@ -187,7 +187,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     //Seeded option sets
                                     if (_settings.SearchSettings.UseTargetedInitialPopulationDeterministic == false)
                                     {
-                                        var pseudoserializedultilities = rspoptionutils;
+                                        var pseudoserializedultilities = rspoptionutils.Copy();
 
                                         var pseudoschema = GetPseudoVariableSchema();
 
@@ -198,22 +198,22 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 var productoptions = rspoptionutils[optionindex];
                                                 for (int attributeindex = 0; attributeindex < productoptions.Length; attributeindex++)
                                                 {
-                                                    var pseudo = pseudoschema[attributeindex];
+                                                    var pseudo = pseudoschema[optionindex];
                                                     if (pseudo.IsEnabled)
                                                     {
                                                         var utilities = productoptions[attributeindex];
 
-                                                        double noNoiseLevelCode = LevelValues.ToLevelCode(utilities, _model.GetAttributeLevelValues(attributeindex, withprice: false));
+                                                        double noNoiseLevelCode = LevelValues.ToLevelCode(utilities, _model.GetAttributeLevelValues(optionindex, withprice: false));
 
                                                         int levelIndex_LowerLevelCode = (int)Math.Floor(noNoiseLevelCode);
 
                                                         if (levelIndex_LowerLevelCode >= pseudo.MinThreshold 
                                                             && levelIndex_LowerLevelCode < pseudo.MaxThreshold)
                                                         {
-                                                            double levelwidth = LevelValues.ConvertToCodeWidth(lrand.NextDouble() * pseudo.NoiseScale, _model.GetAttributeLevelValues(attributeindex, withprice: false));
+                                                            double levelwidth = LevelValues.ConvertToCodeWidth(lrand.NextDouble() * pseudo.NoiseScale, _model.GetAttributeLevelValues(optionindex, withprice: false));
                                                             double levelcode = noNoiseLevelCode + (levelwidth * (lrand.NextBoolean() ? 1 : -1));
 
-                                                            double levelcodenormalized = LevelValues.ToAbsoluteValue(levelcode, _model.GetAttributeLevelValues(attributeindex, withprice: false));
+                                                            double levelcodenormalized = LevelValues.ToLevelValue(levelcode, _model.GetAttributeLevelValues(optionindex, withprice: false));
                                                             pseudoserializedultilities[optionindex][attributeindex] = levelcodenormalized;
                                                         }
                                                     }
@@ -232,36 +232,27 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                                         targetsim.SetOriginalUtilities(candu, ref baseoptionsclone, out var justpairs);
                                         double uncertaintyadjustment = 10;
-                                        ConjointScenario.ProcessScenarioUncertainties(utils, scenariosettings, ref targetsim, lrand, uncertaintyadjustment, forcereload: false);
-                                        var gtresult = targetsim.SearchShares(selectedsimmethod, justpairs, false);
+                                        ConjointScenario.ProcessScenarioUncertainties(scenariosettings, targetsim, lrand, uncertaintyadjustment);
+                                        var gtresult = targetsim.SearchShares(selectedsimmethod);
 
-                                        double[][] gtoptionsets = OrganismConverter.OrganismToOptionSet<T>(candu, baseoptionsclone, _model, fields, _priceattributes, ProductAdoptionType.PreferenceThreshold, originalprices: null, out _);
+                                        double[][] gtoptionsets = OrganismConverter.OrganismToOptionSet(candu, baseoptionsclone, fields);
                                         var dummy = targetsim.Evaluate(new[] { gtoptionsets }, new[] { justpairs });
 
-                                        double[][] origoptionsets = rspoptionutils;
-                                        origoptionsets = LevelValues.CollapseExtrapolatedOptions(origoptionsets, _model, exportpmlajava: true);
+                                        // The respondent's own best product, without the noise.
+                                        double[][] origoptionsets = OrganismConverter.OrganismToOptionSet(rspoptionutils.Flatten(), baseoptionsclone, fields);
+                                        origoptionsets = LevelValues.CollapseExtrapolatedOptions(origoptionsets, _model);
 
                                         //Convert from code values to ratio scale values
                                         //Convert for error to 3rd decimal, and collapse extrapolated
-                                        origoptionsets = UtilityConvert.Convert(origoptionsets, _model, ((IUtilityAttributeModelProvider)_utilities).ContainsNoneParameter, UtilityConversionType.UZeroBased, arbitraryoffset: double.NaN, arbitrarymultiplier: double.NaN, decimalround: 3);
+                                        origoptionsets = UtilityConvert.Convert(origoptionsets, _model, UtilityConversionType.UZeroBased, decimalround: 3);
 
-                                        origoptionsets = LevelValues.CollapseExtrapolatedOptions(origoptionsets, _model, exportpmlajava: true);
+                                        double[][] gtratio = UtilityConvert.Convert(LevelValues.CollapseExtrapolatedOptions(gtoptionsets, _model), _model, UtilityConversionType.UZeroBased, decimalround: 3);
 
-                                        double[][] gtdiff = rspoptionutils;
-                                        gtdiff = MatrixMath.MatrixSubtract(origoptionsets, gtoptionsets);
-                                        gtdiff = MatrixMath.MatrixHadamard(gtdiff, gtdiff);
-                                        gtdiff = MatrixMath.MatrixSqrt(gtdiff);
-                                        for (int pidx = 0; pidx < gtdiff.Length; pidx++)
+                                        double gtcandu = origoptionsets.Flatten().ManhattanDistance(gtratio.Flatten());
+                                        if (double.IsNaN(gtcandu.ToStableRound(4)))
                                         {
-                                            for (int aidx = 0; aidx < gtdiff[pidx].Length; aidx++)
-                                            {
-                                                if (double.IsNaN(gtdiff[pidx][aidx].ToStableRound(4)))
-                                                {
-                                                    throw new Exception("This is solvable: comparisons are being made between active product and opt-out product steps");
-                                                }
-                                            }
+                                            throw new Exception("This is solvable: comparisons are being made between active product and opt-out product steps");
                                         }
-                                        double gtcandu = gtdiff.Flatten().Sum();
 
                                         cand = new Solution();
                                         cand.OptionSet1 = gtoptionsets;
@@ -279,18 +270,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         //To Utilities
                                         targetsim.SetOriginalUtilities(candu, ref baseoptionsclone, out var justpairs);
                                         double uncertaintyadjustment = 20;
-                                        ConjointScenario.ProcessScenarioUncertainties(utils, scenariosettings, ref targetsim, lrand, uncertaintyadjustment, forcereload: false);
-                                        var gtresult = targetsim.SearchShares(selectedsimmethod, justpairs, false);
+                                        ConjointScenario.ProcessScenarioUncertainties(scenariosettings, targetsim, lrand, uncertaintyadjustment);
+                                        var gtresult = targetsim.SearchShares(selectedsimmethod);
 
-                                        double[][] gtoptionsets = OrganismConverter.OrganismToOptionSet<T>(candu, baseoptionsclone, _model, fields, _priceattributes, ProductAdoptionType.PreferenceThreshold, originalprices: null, out _);
+                                        double[][] gtoptionsets = OrganismConverter.OrganismToOptionSet(candu, baseoptionsclone, fields);
                                         var dummy = targetsim.Evaluate(new[] { gtoptionsets }, new[] { justpairs });
-                                        double[] gtu = new[] { gtresult.Zeta };
+                                        double[] gtu = new double[targetu.Length].Initialize(gtresult.Zeta);
 
                                         //Dis function
-                                        var travel = MatrixMath.MatrixSubtract(targetu, gtu).Flatten();
-                                        travel = MatrixMath.MatrixHadamard(travel, travel);
-                                        travel = MatrixMath.MatrixSqrt(travel);
-                                        double candu2 = travel.Sum();
+                                        double candu2 = targetu.ManhattanDistance(gtu);
                                         cand = new Solution();
                                         cand.OptionSet1 = gtoptionsets;
                                         cand.SimResult1 = gtresult;
@@ -304,7 +292,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 }
                                 // The best attempt's option set is converted back to a chromosome
                                 // in _dynamicfields order.
-                                targetedpopulation.Add(new T() { Chromosomes = OrganismConverter.OptionSetToOrganism(best.OptionSet1, _model, ((IUtilityAttributeModelProvider)utils).ContainsNoneParameter, _dynamicfields, replaceNoneValues: trimnoneparameter) });
+                                targetedpopulation.Add(new T() { Chromosomes = OrganismConverter.OptionSetToOrganism(best.OptionSet1, _dynamicfields, replaceNoneValues: trimnoneparameter) });
                             });
                         }
                         else
@@ -445,7 +433,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 membersineachgroup[g] = clusteralgo.GetMembersOfGroup(g);
                                 if (membersineachgroup[g].Count() > 0)
                                 {
-                                    distancesineachgroup[g] = membersineachgroup[g].Select(m => MatrixMath.Euclidean(clusters[g], rsputils[m])).ToArray();
+                                    distancesineachgroup[g] = membersineachgroup[g].Select(m => clusters[g].EuclideanDistance(rsputils[m])).ToArray();
                                     // Distances are divided by the group's largest one, so the
                                     // farthest member has proximity 1.
                                     double dmax = distancesineachgroup[g].Max();
@@ -576,19 +564,16 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                                         //Give a new random chromosome
                                         T convertinput = GetRandomOrganism<T>(lrand);
-                                        var thisinitialsolution = new OptionSetGenerator(baseoptionsclone.Copy(), _dynamicproducts) { OptionSet1 = OrganismConverter.OrganismToOptionSet<T>(convertinput.Chromosomes, baseoptionsclone, _model, fields, _priceattributes, ProductAdoptionType.PreferenceThreshold, originalprices: null, out _), SeedIndex1 = rspindex };
-                                        thisinitialsolution.OptionSet1 = ArrayPopulation.CreateArrayPopulation(_utilities.AttributeCount, ArrayPopulation.EmptyShare, 0.0);
+                                        var thisinitialsolution = new OptionSetGenerator(baseoptionsclone.Copy(), _dynamicproducts) { OptionSet1 = OrganismConverter.OrganismToOptionSet(convertinput.Chromosomes, baseoptionsclone, fields), SeedIndex1 = rspindex };
                                         Solution thisresult = new Solution { Utility = -1 };
                                         //Solve as if this was a single product
                                         if (_settings.SearchSettings.UseTargetedInitialPopulationDeterministic == true)
                                         {
                                             //Traditional
                                             //Give a deterministic solution so a minimum distance method can solve it
-                                            IIndividualUtilities utils1 = _utilities;
-                                            IConjointExerciseInfo local_exercise1 = (IConjointExerciseInfo)_exercise.Clone();
-                                            Solution tempresult = Solve(lrand, 0, thisinitialsolution.OptionSet1, deterministic: true, simulatewholepopulation: false, generateoptionsets: false, ref utils1, ref local_exercise1, thisinitialsolution.SeedIndex1, clustertoproduct[targetvclusterid]);
+                                            Solution tempresult = Solve(lrand, thisinitialsolution.OptionSet1, deterministic: true, simulatewholepopulation: false, seedindex: thisinitialsolution.SeedIndex1, product: clustertoproduct[targetvclusterid]);
                                             thisresult.Utility = tempresult.Utility;
-                                            thisresult.OptionSet1 = thisresult.OptionSet2 = ArrayPopulation.Clone(tempresult.OptionSet1);
+                                            thisresult.OptionSet1 = thisresult.OptionSet2 = tempresult.OptionSet1.Copy();
                                             thisresult.SimResult1 = thisresult.SimResult2 = tempresult.SimResult1;
                                         }
                                         else
@@ -611,8 +596,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             //Seed a simulated annealing to make the respondent's utilities best response
                                             ArrayPopulation.ChangedParameterIndex pidx = ArrayPopulation.ChangedParameterIndex.Null;
                                             //Set a good seed
-                                            double[][] option_set1 = ArrayPopulation.Clone(thisinitialsolution.OptionSet1);
-                                            double[][] option_set2 = ArrayPopulation.Clone(thisinitialsolution.OptionSet1);
+                                            double[][] option_set1 = thisinitialsolution.OptionSet1.Copy();
+                                            double[][] option_set2 = thisinitialsolution.OptionSet1.Copy();
                                             bool change = true;
                                             double curgrade = double.Epsilon;
                                             int accum = 3000;
@@ -625,14 +610,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 {
                                                     if (change || (new[] { 1 }).Contains(reps) || different > 0)
                                                     {
-                                                        SelectMutateChange(lrand, _model, true, ref option_set1, utils.AttributeCount, true, ref pidx);
+                                                        SelectMutateChange(lrand, ref option_set1, ref pidx);
                                                         // Mutations that land on an empty (double.Epsilon)
                                                         // cell of the seed product are undone and redrawn,
                                                         // except at attribute index AttributeCount - 2.
-                                                        while (option_set1[thisinitialsolution.SeedIndex1][pidx.AttributeIndex] == double.Epsilon && pidx.AttributeIndex != utils.AttributeCount - 2)
+                                                        while (option_set1[pidx.OptionIndex][pidx.AttributeIndex] == double.Epsilon && pidx.AttributeIndex != utils.AttributeCount - 2)
                                                         {
-                                                            ArrayPopulation.Copy(option_set2, ref option_set1);
-                                                            SelectMutateChange(lrand, _model, true, ref option_set1, utils.AttributeCount, true, ref pidx);
+                                                            option_set1 = option_set2.Copy();
+                                                            SelectMutateChange(lrand, ref option_set1, ref pidx);
                                                         }
                                                         change = true;
                                                     }
@@ -640,13 +625,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 if (change)
                                                 {
                                                     //calculate at a new location   
-                                                    double newgrade = OptionSetErrorCalculator(i, option_set1, method: 2, targeted: true, seedindex: thisinitialsolution.SeedIndex1);
+                                                    double newgrade = OptionSetErrorCalculator(option_set1, method: 2, targeted: true, seedindex: thisinitialsolution.SeedIndex1);
                                                     //ACCEPT/REJECT
                                                     if (newgrade < curgrade || observedprobability(curgrade, newgrade, localopt: 1, accum: accum * 1, k: i) > lrand.NextDouble())
                                                     {
-                                                        ArrayPopulation.Copy(thisinitialsolution.OptionSet1, ref option_set1);
+                                                        option_set2 = option_set1.Copy();
                                                         thisresult.Utility = curgrade = newgrade;
-                                                        thisresult.OptionSet1 = thisresult.OptionSet2 = ArrayPopulation.Clone(options1: option_set1);
+                                                        thisresult.OptionSet1 = thisresult.OptionSet2 = option_set1.Copy();
 
                                                         if (thisresult.Utility <= 0.0001d)
                                                         {
@@ -656,7 +641,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                     else
                                                     {
                                                         //revert location
-                                                        ArrayPopulation.Copy(option_set2, ref option_set1);
+                                                        option_set1 = option_set2.Copy();
                                                     }
                                                 }
                                             }
@@ -678,8 +663,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         {
                                             best = thisresult;
                                         }
-                                        if (iteration == 0)
-                                            break;
+                                        break;
                                     }
                                     if (iteration == 0)
                                     {
@@ -690,7 +674,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     }
                                 }
 
-                                targetedpopulation.Add(new T() { Chromosomes = OrganismConverter.OptionSetToOrganism(best.OptionSet1, _model, ((IUtilityAttributeModelProvider)utils).ContainsNoneParameter, _dynamicfields, replaceNoneValues: trimnoneparameter) });
+                                targetedpopulation.Add(new T() { Chromosomes = OrganismConverter.OptionSetToOrganism(best.OptionSet1, _dynamicfields, replaceNoneValues: trimnoneparameter) });
                             });
                         }
                         //Threadsafe enough, even though we don't know what thread we're on
@@ -842,12 +826,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     https://en.wikipedia.org/wiki/Crowding_distance
                     Individuals are selected based on rank and then on crowding distance. 
                     */
-                    double[][] groupscorest = MatrixMath.Transpose(groupscores);
+                    double[][] groupscorest = groupscores.Transpose();
                     double[] mins = groupscorest.Select(a => a.Min()).ToArray();
                     // Each objective is shifted so its minimum is 0 and then normalised, so
                     // objectives on different scales contribute comparably to the crowding
                     // distance.
-                    groupscores = MatrixMath.Transpose(groupscorest.Select((a, i) => a.Select(v => v - mins[i]).Normalize().ToArray()).ToArray()); 
+                    groupscores = groupscorest.Select((a, i) => a.Select(v => v - mins[i]).Normalize().ToArray()).ToArray().Transpose(); 
                     for (int i = 0; i < groupsorted.Count(); i++)
                     {
                         // The first and last organisms of a rank group get only one neighbour term
@@ -894,7 +878,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 double matingprobabilitysum = 0;
                 if (iscost)
                 {
-                    matingprobabilitysum = 1/evaluatedorganisms.Sum(o => MatingProbabilityFunction(minevaluation, o.Evaluation.Value, true));
+                    matingprobabilitysum = evaluatedorganisms.Sum(o => MatingProbabilityFunction(minevaluation, o.Evaluation.Value, true));
                 }
                 else
                 {

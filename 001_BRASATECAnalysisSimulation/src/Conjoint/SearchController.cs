@@ -5,6 +5,8 @@ using System.Data;
 using System.Linq;
 using BRASATEC.Data;
 using BRASATEC.Application;
+using BRASATEC.AnalysisInterface.ConjointSimulation;
+using BRASATEC.ArrayExtensions;
 
 namespace BRASATEC.Analysis.Simulation.Conjoint
 {
@@ -769,6 +771,120 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                 if (hca.HasEmptyGroup) throw new Exception("Hierarchical has an empty cluster. Inconceivable.");
                 return hca;
+            }
+
+            /// <summary>
+            /// How the targeted population adds noise to an attribute: a level code whose level lies in
+            /// MinThreshold..MaxThreshold - 1 moves by up to NoiseScale attribute units either way.
+            /// </summary>
+            private class PseudoVariable
+            {
+                public bool IsEnabled { get; set; }
+                public int MinThreshold { get; set; }
+                public int MaxThreshold { get; set; }
+                public double NoiseScale { get; set; }
+            }
+
+            /// <summary>
+            /// One entry per attribute, enabled for a continuous attribute searched over value groups
+            /// (no increment); the noise spans one level step.
+            /// </summary>
+            private PseudoVariable[] GetPseudoVariableSchema()
+            {
+                return Enumerable.Range(0, _model.AttributeCount).Select(attidx =>
+                {
+                    double[] levels = _model.GetAttributeLevelValues(attidx);
+                    return new PseudoVariable
+                    {
+                        IsEnabled = _continuousattributes.Contains(attidx) && _dynamicfields.Keys.Any(k => k[1] == attidx && _dynamicfields[k].Increment == null),
+                        MinThreshold = 1,
+                        MaxThreshold = levels.Length,
+                        NoiseScale = (levels.Max() - levels.Min()) / Math.Max(1, levels.Length - 1)
+                    };
+                }).ToArray();
+            }
+
+            /// <summary>
+            /// Minimum-distance search for one product: each of its dynamic fields in turn takes the value
+            /// with the lowest OptionSetErrorCalculator error, until no field improves. Fields are visited in
+            /// key order when deterministic, else in random order.
+            /// </summary>
+            private Solution Solve(Random rand, double[][] optionset, bool deterministic, bool simulatewholepopulation, int seedindex, int product)
+            {
+                var solution = new Solution { OptionSet1 = optionset.Copy() };
+                solution.Utility = OptionSetErrorCalculator(solution.OptionSet1, 2, !simulatewholepopulation, seedindex);
+                int[][] keys = _dynamicfields.Keys.Where(k => k[0] == product).ToArray();
+                for (var improved = true; improved;)
+                {
+                    improved = false;
+                    foreach (var key in deterministic ? keys : rand.GenerateRandomSequence(keys.Length).Select(i => keys[i]))
+                    {
+                        foreach (var value in _dynamicfields[key].Values)
+                        {
+                            var candidate = solution.OptionSet1.Copy();
+                            candidate[key[0]][key[1]] = value;
+                            var error = OptionSetErrorCalculator(candidate, 2, !simulatewholepopulation, seedindex);
+                            if (error < solution.Utility)
+                            {
+                                solution.OptionSet1 = candidate;
+                                solution.Utility = error;
+                                improved = true;
+                            }
+                        }
+                    }
+                }
+                return solution;
+            }
+
+            /// <summary>
+            /// Gives one random dynamic field of the option set a new value, drawn as GetRandomOrganism
+            /// draws it, and reports the cell changed.
+            /// </summary>
+            private void SelectMutateChange(Random rand, ref double[][] optionset, ref ArrayPopulation.ChangedParameterIndex changed)
+            {
+                var field = rand.Next(_dynamicfields.Count);
+                var key = _dynamicfields.Keys.ElementAt(field);
+                optionset[key[0]][key[1]] = GetRandomOrganism<SingleObjectiveOrganism>(rand).Chromosomes[field];
+                changed = new ArrayPopulation.ChangedParameterIndex(key[0], key[1]);
+            }
+
+            /// <summary>
+            /// How far the dynamic fields lie from the values the respondent at seedindex likes best
+            /// (IndividualUtilityTranslator): the sum of the level-code distances raised to the power
+            /// method; averaged over all respondents when not targeted. Blank cells count 0.
+            /// </summary>
+            private double OptionSetErrorCalculator(double[][] optionset, int method, bool targeted, int seedindex)
+            {
+                var respondents = targeted ? new[] { seedindex } : Enumerable.Range(0, _utilities.RespondentCount);
+                return respondents.Average(r =>
+                {
+                    var best = IndividualUtilityTranslator.UtilityToResponse(_model, _utilities.GetRespondent(r).Utilities);
+                    return _dynamicfields.Keys.Sum(k =>
+                    {
+                        var levels = _model.GetAttributeLevelValues(k[1]);
+                        var value = optionset[k[0]][k[1]];
+                        return value == double.Epsilon || best[k[1]] == double.Epsilon ? 0 : Math.Pow(Math.Abs(value.ToLevelCode(levels) - best[k[1]].ToLevelCode(levels)), method);
+                    });
+                });
+            }
+
+            /// <summary>
+            /// Annealing acceptance probability of moving from error current to error candidate at step k:
+            /// exp(-localopt * (candidate - current) / temperature), the temperature falling as accum / (k + 1).
+            /// </summary>
+            private double observedprobability(double current, double candidate, int localopt, int accum, int k)
+            {
+                return Math.Exp(-localopt * (candidate - current) * (k + 1) / accum);
+            }
+
+            /// <summary>
+            /// An organism's roulette weight against the population's lowest evaluation: 1 plus how far
+            /// above it the evaluation lies, or the inverse of that for cost, which is minimised.
+            /// </summary>
+            private double MatingProbabilityFunction(double min, double value, bool iscost)
+            {
+                var weight = 1 + value - min;
+                return iscost ? 1 / weight : weight;
             }
         }
     }

@@ -75,6 +75,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         public bool UseTargetedInitialPopulation = true;
 
         /// <summary>
+        /// Seeds the targeted population with minimum-distance solutions instead of randomized ones.
+        /// </summary>
+        [BooleanSetting(false)]
+        public bool UseTargetedInitialPopulationDeterministic = false;
+
+        /// <summary>
         /// Starts with share as the sole objective, with one unbounded share limit so limits and
         /// objectives line up.
         /// </summary>

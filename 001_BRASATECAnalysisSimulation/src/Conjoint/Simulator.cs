@@ -1000,6 +1000,60 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         }
         #endregion
 
-        
+        #region Search utilities
+
+        /// <summary>
+        /// The shares SearchShares gives the search utilities, and Zeta, their log-sum of exponentials
+        /// (the expected best utility).
+        /// </summary>
+        public class SearchShareResult
+        {
+            public double[] Shares { get; set; }
+
+            public double Zeta { get; set; }
+        }
+
+        /// <summary>
+        /// The utilities a search rates, one per alternative; ProcessScenarioUncertainties adds error to
+        /// them.
+        /// </summary>
+        internal double[] SearchUtilities { get; set; }
+
+        /// <summary>
+        /// Sets the search utilities, and lists as {option, attribute} pairs the cells of options still
+        /// unset (NaN), which the search fills.
+        /// </summary>
+        public void SetOriginalUtilities(double[] utilities, ref double[][] options, out int[][] pairs)
+        {
+            SearchUtilities = utilities.Copy();
+            double[][] opts = options;
+            pairs = Enumerable.Range(0, opts.Length).SelectMany(o => Enumerable.Range(0, opts[o].Length).Where(a => double.IsNaN(opts[o][a])).Select(a => new[] { o, a })).ToArray();
+        }
+
+        /// <summary>
+        /// Shares of the search utilities under the method's rule: the utilities themselves for total
+        /// utility, a logistic curve each for purchase likelihood, all to the highest for the first-choice
+        /// methods, and the logit for share of preference.
+        /// </summary>
+        public SearchShareResult SearchShares(SimulationMethod method)
+        {
+            double[] utilities = SearchUtilities;
+            double max = utilities.Max();
+            double zeta = max + Math.Log(utilities.Sum(u => Math.Exp(u - max)));
+            double[] shares = method == SimulationMethod.TotalUtility ? utilities.Copy()
+                : method == SimulationMethod.PurchaseLikelihood ? utilities.Select(u => 1 / (1 + Math.Exp(-u))).ToArray()
+                : method.IsOneOf(SimulationMethod.FirstChoice, SimulationMethod.RandomizedFirstChoice) ? utilities.Select(u => u == max ? 1.0 : 0.0).ToArray()
+                : utilities.Select(u => Math.Exp(u - zeta)).ToArray();
+            return new SearchShareResult { Shares = shares, Zeta = zeta };
+        }
+
+        /// <summary>
+        /// The values each option set gives the cells its pairs list.
+        /// </summary>
+        public double[][] Evaluate(double[][][] optionsets, int[][][] pairs)
+        {
+            return optionsets.Select((options, i) => pairs[i].Select(pair => options[pair[0]][pair[1]]).ToArray()).ToArray();
+        }
+        #endregion
     }
 }
