@@ -14,8 +14,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 		private partial class DesignConstraintsManager
 		{
 			private IAttributeInfo _attinfo;
-			private List<AlternativeSpecificRule> _altspecrules;
-			private List<ProhibitedCombination> _prohibitions;
+			private List<AlternativeSpecificRule> _altspecrules = new List<AlternativeSpecificRule>();
+			private List<ProhibitedCombination> _prohibitions = new List<ProhibitedCombination>();
 			private ConditionalPriceCoder _condPriceCoder;
 			private const int NA = 0;
 			private const int AllLevels = -1;
