@@ -52,12 +52,12 @@ namespace BRASATEC.Analysis.Simulation.Tests
         public string ExerciseLabel => "Exercise";
         public IAttributeInfo AttributeInfo { get; set; }
         public bool NoneParameter { get; set; } = true;
-        public IConditionalPriceInfo ReadOnlyConditionalPriceInfo => ConditionalPriceInfo;
+        public IConditionalPriceInfo ReadOnlyConditionalPriceInfo { get; set; } = new ConditionalPriceInfo();
         public IConditionalPriceInfo ConditionalPriceInfo { get; set; } = new ConditionalPriceInfo();
         public IPricingInfo PricingInfo { get; set; }
-        public IDesignConstraintInfo ReadOnlyDesignConstraintInfo => DesignConstraintInfo;
+        public IDesignConstraintInfo ReadOnlyDesignConstraintInfo { get; set; } = Conjoint.DesignConstraintInfo.Create();
         public IDesignConstraintInfo DesignConstraintInfo { get; set; } = Conjoint.DesignConstraintInfo.Create();
-        public IHoldoutTaskInfo ReadOnlyHoldoutTaskInfo => HoldoutTaskInfo;
+        public IHoldoutTaskInfo ReadOnlyHoldoutTaskInfo { get; set; } = Conjoint.HoldoutTaskInfo.Create();
         public IHoldoutTaskInfo HoldoutTaskInfo { get; set; } = Conjoint.HoldoutTaskInfo.Create();
         public IUtilityRunManager UtilityManager { get; set; }
         public IEnumerable<ConjointScenario> Scenarios { get; set; } = new List<ConjointScenario>();

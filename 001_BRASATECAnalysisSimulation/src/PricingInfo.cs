@@ -250,10 +250,11 @@ namespace BRASATEC.Analysis.Simulation
                 while (resolved.Count != 0);
 
                 // Leftovers are stored with their error result, so lookups return the error
-                // instead of a missing-key failure.
+                // instead of a missing-key failure. Only resolved symbols are known, so a leftover
+                // never reads an earlier leftover's error as 0.
                 foreach (var name in unresolved)
                 {
-                    var knownsymbols = _symbols.ToDictionary(k => k.Key, v => v.Value.Value);
+                    var knownsymbols = _symbols.Where(s => s.Value.HasValue).ToDictionary(k => k.Key, v => v.Value.Value);
                     _symbols.Add(name, ExcelScriptExpressionEvaluator.Evaluate(UserDefinedVariables[name], knownsymbols, locale));
                 }
             }

@@ -18,24 +18,15 @@ namespace BRASATEC.Data.Conjoint
         /// Under the zero-centred scalings, the attribute ranges of a respondent sum to this many points
         /// per attribute.
         /// </summary>
-        public const double PointsPerAttribute = 100;
+        private const double PointsPerAttribute = 100;
 
         private IAttributeModel _model;
         private bool _hasnone;
         private double[] _sums;
         private Dictionary<UtilityConversionType, double[]> _convertedsums = new Dictionary<UtilityConversionType, double[]>();
+        private double _totalweight;
 
         private UtilityConvert() { }
-
-        /// <summary>
-        /// Number of records added.
-        /// </summary>
-        public int Count { get; private set; }
-
-        /// <summary>
-        /// Sum of the weights of the records added.
-        /// </summary>
-        public double TotalWeight { get; private set; }
 
         /// <summary>
         /// Weighted average of each raw utility (empty before any record).
@@ -64,8 +55,7 @@ namespace BRASATEC.Data.Conjoint
                 _convertedsums.TryGetValue(type, out double[] sums);
                 _convertedsums[type] = Accumulate(sums, Rescale(type, _model, _hasnone, utilities), weight);
             }
-            Count++;
-            TotalWeight += weight;
+            _totalweight += weight;
         }
 
         /// <summary>
@@ -165,7 +155,7 @@ namespace BRASATEC.Data.Conjoint
 
         private double[] Average(double[] sums)
         {
-            return sums == null ? new double[0] : sums.Select(s => s / TotalWeight).ToArray();
+            return sums == null ? new double[0] : sums.Select(s => s / _totalweight).ToArray();
         }
     }
 }

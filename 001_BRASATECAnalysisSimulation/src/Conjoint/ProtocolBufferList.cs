@@ -10,7 +10,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
     /// Holds items on disk in a temp file as length-prefixed protobuf records. Only their offsets
     /// are kept in memory.
     /// </summary>
-    public class ProtocolBufferList<T> : IEnumerable<T>
+    public class ProtocolBufferList<T> : ICollection<T>
     {
         List<long> _offsets = new List<long>();
 
@@ -54,6 +54,35 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             this._fstream.Seek(0, SeekOrigin.End);
             Serializer.SerializeWithLengthPrefix<T>(this._fstream, item, PrefixStyle.Base128);
             this._offsets.Add(pos);
+        }
+
+        // protobuf-net 3 reads a repeated member back only into an ICollection<T> that is not
+        // read-only. Clear and Remove drop offsets; the records stay in the file.
+        public bool IsReadOnly => false;
+
+        public void Clear()
+        {
+            this._offsets.Clear();
+        }
+
+        public bool Contains(T item)
+        {
+            return System.Linq.Enumerable.Contains(this, item);
+        }
+
+        public bool Remove(T item)
+        {
+            int idx = System.Linq.Enumerable.Count(System.Linq.Enumerable.TakeWhile(this, x => !EqualityComparer<T>.Default.Equals(x, item)));
+            if (idx == this.Count)
+                return false;
+            this._offsets.RemoveAt(idx);
+            return true;
+        }
+
+        public void CopyTo(T[] array, int arrayIndex)
+        {
+            foreach (var item in this)
+                array[arrayIndex++] = item;
         }
 
         public T this[int idx]

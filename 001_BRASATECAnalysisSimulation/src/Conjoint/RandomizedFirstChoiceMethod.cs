@@ -100,6 +100,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 {
                     switch (_attributeModel.GetAttributeCodingMethod(j))
                     {
+                        // The model's level-coded attributes are coded one column per level, as
+                        // separate coding is.
+                        case AttributeCodingMethod.CategoricalWithLevelNumbers:
                         case AttributeCodingMethod.SeparateCoding:
                             for (int k = 0; k < _attributeModel.GetAttributeLevelCount(j); k++)
                             {
@@ -214,6 +217,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 {
                     switch (_attributeModel.GetAttributeCodingMethod(attrindx))
                     {
+                        case AttributeCodingMethod.CategoricalWithLevelNumbers:
                         case AttributeCodingMethod.SeparateCoding:
                             // A correlated attribute draws one value per level that is shared by
                             // all products; otherwise every product gets its own draw.

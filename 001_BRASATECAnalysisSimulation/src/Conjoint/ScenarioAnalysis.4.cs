@@ -23,8 +23,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			private List<Tuple<int, double, int[]>> _basicaltspectransforms;
 			private List<Tuple<int, double, int>> _advancedaltspectransforms;
 			private List<IGrouping<int, Tuple<int, double, int>>> _advancedaltspectransformgroups;
-			private HashSet<double[][]> _cachedoptionsets;
-			private readonly object _cachedoptionsetlock;
+			private HashSet<double[][]> _cachedoptionsets = new HashSet<double[][]>(new DoubleMatrixComparer());
+			private readonly object _cachedoptionsetlock = new object();
 
 			#region Handler Methods
 
@@ -36,7 +36,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 			public FindViolatorsHandler AnyProhibited = (options => new int[] { });
 
-			private ConditionalPriceHandler AdjustForConditionalPrice;
+			private ConditionalPriceHandler AdjustForConditionalPrice = ((ref double[] variablevalues) => { });
 
 			public ApplyModificationHandler ApplyAlternativeSpecificRules;
 

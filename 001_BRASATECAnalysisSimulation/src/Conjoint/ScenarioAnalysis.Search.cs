@@ -659,7 +659,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                                         // Keeps the lowest-error result found across respondents
                                         // and iterations.
-                                        if (best.Utility > thisresult.Utility)
+                                        if (best.Utility >= thisresult.Utility)
                                         {
                                             best = thisresult;
                                         }
@@ -904,7 +904,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 {
                     SingleObjectiveOrganism first = pick(), second = pick();
                     // The two partners of a pair are always different organisms.
-                    while (second.Equals(first))
+                    while (ReferenceEquals(second, first))
                         second = pick();
                     matches.Add(new Tuple<SingleObjectiveOrganism, SingleObjectiveOrganism>(first, second));
                 }
@@ -943,7 +943,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 for (int pi = 0; pi < pairs; pi++)
                 {
                     MultiObjectiveOrganism first = pick(), second = pick();
-                    while (second.Equals(first))
+                    while (ReferenceEquals(second, first))
                         second = pick();
                     matches.Add(new Tuple<MultiObjectiveOrganism, MultiObjectiveOrganism>(first, second));
                 }
