@@ -14,6 +14,9 @@ namespace BRASATEC.AnalysisInterface.ConjointSimulation
 
         private FullDummyParameterIndexHelper() { }
 
+        /// <summary>
+        /// Indexes utility vectors of the model.
+        /// </summary>
         public static FullDummyParameterIndexHelper Create(IAttributeModel model)
         {
             int[] widths = Enumerable.Range(0, model.AttributeCount).Select(attidx => model.GetAttributeLinearLevelCount(attidx, false)).ToArray();

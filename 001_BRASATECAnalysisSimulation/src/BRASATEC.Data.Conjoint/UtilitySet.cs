@@ -13,6 +13,9 @@ namespace BRASATEC.Data.Conjoint
 
         private UtilitySet() { }
 
+        /// <summary>
+        /// Reads the values in the layout of the model.
+        /// </summary>
         public static UtilitySet Create(IAttributeModel model, double[] values)
         {
             return new UtilitySet { _model = model, _values = values };

@@ -658,7 +658,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         }
 
                                         // Keeps the lowest-error result found across respondents
-                                        // and iterations.
+                                        // and iterations; a tie goes to the drawn cluster member.
                                         if (best.Utility >= thisresult.Utility)
                                         {
                                             best = thisresult;
@@ -930,6 +930,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 double matingprobabilitysum = evaluatedorganisms.Sum(x => x.Evaluation.MatingProbability);
                 MultiObjectiveOrganism pick()
                 {
+                    // With no crowding distance anywhere (alike scores), each organism is as likely.
+                    if (matingprobabilitysum == 0)
+                        return evaluatedorganisms[rand.Next(organismcount)];
                     double prob = rand.NextDouble() * matingprobabilitysum;
                     for (int i = 0; i < organismcount; i++)
                     {

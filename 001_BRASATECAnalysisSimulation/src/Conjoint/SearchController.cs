@@ -850,8 +850,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
             /// <summary>
             /// How far the dynamic fields lie from the values the respondent at seedindex likes best
-            /// (IndividualUtilityTranslator): the sum of the level-code distances raised to the power
-            /// method; averaged over all respondents when not targeted. Blank cells count 0.
+            /// (IndividualUtilityTranslator), brought within each field's range: the sum of the level-code
+            /// distances raised to the power method; averaged over all respondents when not targeted.
+            /// Blank cells count 0.
             /// </summary>
             private double OptionSetErrorCalculator(double[][] optionset, int method, bool targeted, int seedindex)
             {
@@ -862,8 +863,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     return _dynamicfields.Keys.Sum(k =>
                     {
                         var levels = _model.GetAttributeLevelValues(k[1]);
+                        var values = _dynamicfields[k].Values;
                         var value = optionset[k[0]][k[1]];
-                        return value == double.Epsilon || best[k[1]] == double.Epsilon ? 0 : Math.Pow(Math.Abs(value.ToLevelCode(levels) - best[k[1]].ToLevelCode(levels)), method);
+                        return value == double.Epsilon || best[k[1]] == double.Epsilon ? 0 : Math.Pow(Math.Abs(value.ToLevelCode(levels) - best[k[1]].Bound(values.Min(), values.Max()).ToLevelCode(levels)), method);
                     });
                 });
             }
