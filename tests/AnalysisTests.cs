@@ -173,6 +173,34 @@ namespace BRASATEC.Analysis.Simulation.Tests
         }
 
         [Theory]
+        [InlineData(1)]
+        [InlineData(2)]
+        public void TargetedPopulationStartsFromRespondentsFavourites(int varied)
+        {
+            var exercise = CreateExercise(out var utilities);
+            utilities.Add("r2", -1, 0, 1, 1, 0.5, 0, -0.02, 0).Add("r3", 0, 1, -1, 0.5, 0, 1, -0.005, 0);
+            string[] ranges = { "1-3", "10-30", "=range(100,300,100)" };
+            var scenario = Ranged(SearchAlgorithm.Genetic, ranges, varied == 2 ? ranges : Rival);
+            scenario.Settings.SearchSettings.UseTargetedInitialPopulation = true;
+            scenario.Settings.SearchSettings.PopulationSize = 3;
+            scenario.Settings.SearchSettings.MaxGenerations = 0;
+
+            var result = scenario.Run(utilities, 1.0, exercise, null, null, EnUs);
+
+            Assert.True(result.Success, result.ErrorMessage);
+            // The favourites (brand, size, price): r1 A, Large, $100; r2 C, Small, $100; r3 B, Large, $100.
+            var favourites = new[] { "1,30,100", "3,10,100", "2,30,100" };
+            var products = Enumerable.Range(0, result.SearchResultCount)
+                .SelectMany(i => result.GetSearchRunInfo(i).OptionVariableValues.GroupBy(t => t.Option))
+                .Select(p => string.Join(",", p.OrderBy(t => t.Variable).Select(t => t.Value))).ToArray();
+            Assert.Equal(3 * varied, products.Length);
+            Assert.All(products, p => Assert.Contains(p, favourites));
+            // With one product varied, each respondent seeds one member.
+            if (varied == 1)
+                Assert.Equal(favourites.OrderBy(f => f), products.OrderBy(p => p));
+        }
+
+        [Theory]
         [InlineData(SearchAlgorithm.Gradient)]
         [InlineData(SearchAlgorithm.Stochastic)]
         public void UnofferedAlgorithmFails(SearchAlgorithm algorithm)
