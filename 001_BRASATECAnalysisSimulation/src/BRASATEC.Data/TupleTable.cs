@@ -12,7 +12,7 @@ namespace BRASATEC.Data
     /// </summary>
     public class TupleTable<TKey, TSource, TValue> : IXmlSerializable
     {
-        private Dictionary<TKey[], TValue> _table = new Dictionary<TKey[], TValue>(new TupleComparer());
+        private Dictionary<TKey[], TValue> _table = new Dictionary<TKey[], TValue>(new ArrayEqualityComparer<TKey>());
 
         /// <summary>
         /// Creates an empty table without sources.
@@ -117,23 +117,5 @@ namespace BRASATEC.Data
         }
 
         #endregion
-
-        private class TupleComparer : IEqualityComparer<TKey[]>
-        {
-            public bool Equals(TKey[] x, TKey[] y)
-            {
-                return x.SequenceEqual(y);
-            }
-
-            public int GetHashCode(TKey[] obj)
-            {
-                int hash = 17;
-                foreach (TKey k in obj)
-                {
-                    hash = unchecked(hash * 31 + EqualityComparer<TKey>.Default.GetHashCode(k));
-                }
-                return hash;
-            }
-        }
     }
 }
