@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Threading;
 using BRASATEC.Analysis.Simulation.Conjoint;
 using BRASATEC.Application;
 using Xunit;
@@ -117,6 +118,32 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal(best.Score, top.ObjectiveScores[Total][0], 9);
             Assert.Equal(new[] { best.Size, best.Price }, top.OptionVariableValues.OrderBy(t => t.Variable).Select(t => t.Value));
             Assert.Equal(best.Share, result.Results[new[] { Total, top.ID, "P1" }][ObjectiveFunction.Share].Value, 9);
+        }
+
+        [Fact]
+        public void ExhaustiveSearchSummaryHoldsTheKeysOfASimulation()
+        {
+            var exercise = CreateExercise(out var utilities);
+            var expected = Study.Scenario(SimulationMethod.ShareOfPreference, Rival).Run(utilities, 1.0, exercise, null, null, EnUs).SummaryInfo.Keys.OrderBy(k => k);
+
+            // The test host keeps its few pool threads busy; with more, the 45 designs are added
+            // from parallel threads as in a caller's program. The first adds rarely meet, so the
+            // runs are repeated.
+            ThreadPool.GetMinThreads(out var workers, out var ports);
+            ThreadPool.SetMinThreads(8, ports);
+            try
+            {
+                for (int run = 0; run < 1000; run++)
+                {
+                    var result = Ranged(SearchAlgorithm.Exhaustive, new[] { "1-3", "10-30", "=range(100,300,50)" }, Rival).Run(utilities, 1.0, exercise, null, null, EnUs);
+                    Assert.True(result.Success, result.ErrorMessage);
+                    Assert.Equal(expected, result.SummaryInfo.Keys.OrderBy(k => k));
+                }
+            }
+            finally
+            {
+                ThreadPool.SetMinThreads(workers, ports);
+            }
         }
 
         [Fact]

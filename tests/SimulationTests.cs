@@ -181,6 +181,17 @@ namespace BRASATEC.Analysis.Simulation.Tests
             var logit = Logit(1.5, 0, 0, 0);
             Assert.Equal(new[] { "P3", "P1+P2", "None" }, result.MainReportLabels);
             Equal(new[] { logit[2], logit[0] + logit[1], logit[3] }, Shares(result));
+
+            // Nested nets: P1 and P2 are in both, and each option leaves the report once. P4 is A, Small, $200: 1.
+            scenario = Study.Scenario(SimulationMethod.ShareOfPreference, P1, P2, new[] { "C", "Small", "100" }, new[] { "A", "Small", "200" });
+            scenario.Settings.NettedShareVariables["N12"] = new[] { "P1", "P2" };
+            scenario.Settings.NettedShareVariables["N123"] = new[] { "P1", "P2", "P3" };
+
+            result = scenario.Run(utilities, 1.0, exercise, null, null, EnUs);
+
+            logit = Logit(1.5, 0, 0, 1, 0);
+            Assert.Equal(new[] { "P4", "N12", "N123", "None" }, result.MainReportLabels);
+            Equal(new[] { logit[3], logit[0] + logit[1], logit[0] + logit[1] + logit[2], logit[4] }, Shares(result));
         }
 
         [Fact]

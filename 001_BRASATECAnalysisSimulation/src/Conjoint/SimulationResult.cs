@@ -162,7 +162,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // MainReportLabels stays as the plain option list plus None.
                         if (NettedShareLabels != null && scenario.Settings.SimulationMethod != SimulationMethod.PurchaseLikelihood && scenario.Settings.SimulationMethod != SimulationMethod.TotalUtility)
                         {
-                                var idxs = new List<int>();
+                                var idxs = new HashSet<int>();
                                 foreach (var n in NettedShareLabels)
                                 {
                                         string[] opts = scenario.Settings.NettedShareVariables[n];
@@ -176,7 +176,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 if (indices != null && indices.Count() > 0 && indices.Count() == indices.Distinct().Count())
                                                 {
                                                         mainlbl.Add(n);
-                                                        idxs.AddRange(indices);
+                                                        idxs.UnionWith(indices);
                                                 }
                                         }
                                 }
@@ -896,8 +896,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 runinfo.ObjectiveScores[k] = objectivescores[k];
 
                         // capture any additional summary info
-                        foreach (var k in output.SummaryInfo.Keys)
-                                SummaryInfo[k] = output.SummaryInfo[k];
+                        lock (_lockobj)
+                        {
+                                foreach (var k in output.SummaryInfo.Keys)
+                                        SummaryInfo[k] = output.SummaryInfo[k];
+                        }
 
 
                         var optionlabels = OptionLabels.ToArray();	// save off so we don't re-calculate this in the loop
@@ -1065,9 +1068,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         foreach (var key in mainres.Keys)
                                 runinfo.OptionResults[key] = mainres[key];
 
-                        // Search runs can be added from several threads; only the list insertion
-                        // is locked. The segment dictionaries are concurrent, but SegmentLabels,
-                        // SummaryInfo and MarketSize are written here without the lock.
+                        // Search runs can be added from several threads; the list insertion and
+                        // the summary copy are locked. The segment dictionaries are concurrent, but
+                        // SegmentLabels and MarketSize are written here without the lock.
                         lock (_lockobj)
                         {
                                 _searchRuns.Add(runinfo);
