@@ -174,6 +174,26 @@ namespace BRASATEC.Analysis.Simulation.Tests
         }
 
         [Fact]
+        public void ExhaustiveCostSearchKeepsLegalDesignsAndListsTheCheapestFirst()
+        {
+            var exercise = CreateExercise(out var utilities);
+            // Large beside a brand C product is prohibited; P1 and P2 both Large, with no C, is legal.
+            ProhibitedCombination.AttributeLevelPair Pair(int attribute, int level) => new ProhibitedCombination.AttributeLevelPair { Attribute = attribute, Level = level };
+            var prohibition = new ProhibitedCombination { Concepts = new[] { new[] { Pair(2, 3) }, new[] { Pair(1, 3) } } };
+            exercise.DesignConstraintInfo = DesignConstraintInfo.Create(prohibinfo: new ProhibitedCombinationInfo { prohibition });
+            var scenario = Ranged(SearchAlgorithm.Exhaustive, new[] { "A", "10-30", "=range(100,300,100)" }, Rival);
+            scenario.Settings.SearchSettings.Objectives = new[] { ObjectiveFunction.Cost, ObjectiveFunction.Share };
+
+            var result = scenario.Run(utilities, 1.0, exercise, null, null, EnUs);
+
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(9, result.SearchResultCount);
+            // Small, $300 costs least (50 x 0.333) of the undominated designs, so it comes first.
+            var top = result.GetSortedSearchResults(Total, scenario.Settings.SearchSettings.Objectives).First();
+            Assert.Equal(new[] { 10.0, 300.0 }, top.OptionVariableValues.OrderBy(t => t.Variable).Select(t => t.Value));
+        }
+
+        [Fact]
         public void GeneticStartsFromTheCustomPopulation()
         {
             var exercise = CreateExercise(out var utilities);

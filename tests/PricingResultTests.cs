@@ -217,6 +217,12 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal(Shares(result, "First"), Shares(back, "First"));
             // r1 alone, P1 at price 100 / 200 / 300 / 350 (extrapolated) has utility 2.5 / 1.5 / 0.5 / 0.
             Assert.Equal(utilities.Select(Share).OrderBy(x => x), Shares(back, "First").Where((x, i) => i % 3 == 0).OrderBy(x => x), new Tolerance());
+            // A result with no summary info reads back with none.
+            result.SummaryInfo.Clear();
+            stream = new MemoryStream();
+            result.Serialize(stream);
+            stream.Position = 0;
+            Assert.Empty(SimulationResult.Deserialize(stream).SummaryInfo);
         }
 
         [Fact]

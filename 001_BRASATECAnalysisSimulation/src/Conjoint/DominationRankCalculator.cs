@@ -200,6 +200,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// </summary>
             private void BoundedSort()
             {
+                // An empty population has no rank nodes to build and leaves _ranks empty.
+                if (_populationcount == 0) return;
                 // List of booleans initialized to all false
                 bool[] examined = new bool[_populationcount];
                 // Store pointers to nodes for objectives
@@ -240,8 +242,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 SortPopulationByObjectives();
                 int organismnumber = 0;
                 // Walks the sorted positions row by row, across all objectives, until every
-                // organism has been reached once. organismnumber ends at the population count, or
-                // sooner if the population is empty.
+                // organism has been reached once, so organismnumber ends at the population count.
                 for (int ob = 0; ob < _populationcount; ++ob)
                 {
                     for (int obj = 0; obj < _objectivecount; ++obj)

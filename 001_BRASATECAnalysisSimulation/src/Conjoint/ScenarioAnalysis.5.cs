@@ -542,12 +542,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             if (hit)
                             {
                                 rowlookup[j] = i;
+                                break;
                             }
                         }
                     }
                     // The combination is prohibited once every concept has matched its own row.
-                    // Rows are claimed greedily in concept order, so an earlier concept taking a
-                    // row that a later concept needed can cause a miss.
+                    // Each concept claims its first free matching row, in concept order, so an
+                    // earlier concept taking a row that a later concept needed can cause a miss.
                     if (rowlookup.Count() >= prohib.ConceptCount)
                     {
                         return ViolationResult.Prohibited();

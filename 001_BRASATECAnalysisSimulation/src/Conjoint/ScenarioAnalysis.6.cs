@@ -115,8 +115,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 /// <summary>
-                /// Keeps each row unless some later row compares as smaller by IsLessThan; order of
-                /// the input matters, since only later rows are checked.
+                /// Keeps each row unless some later row is no larger in any coordinate (IsLessThan);
+                /// order of the input matters, since only later rows are checked.
                 /// </summary>
                 private static double[][] ExtractPareto(double[][] points)
                 {
@@ -167,20 +167,20 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 /// <summary>
-                /// True as soon as any coordinate of x is below the one in y, regardless of the
-                /// other coordinates.
+                /// True when no coordinate of x is above the one in y, so that x covers y's whole
+                /// box.
                 /// </summary>
                 private static bool IsLessThan(double[] x, double[] y)
                 {
                     for (int i = 0; i < x.Length; i++)
                     {
-                        if (x[i] < y[i])
+                        if (x[i] > y[i])
                         {
-                            return true;
+                            return false;
                         }
                     }
 
-                    return false;
+                    return true;
                 }
 
                 /// <summary>
@@ -447,7 +447,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 Clusters = newClusters.ToArray();
-                Membership = Membership.ToDictionary(k => k.Key, v => newgroups[v.Value]);
+                Membership = Membership.ToDictionary(k => k.Key, v => Array.IndexOf(newgroups, v.Value));
 
             }
         }
@@ -764,7 +764,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 Clusters = newClusters.ToArray();
-                Membership = Membership.ToDictionary(k => k.Key, v => newgroups[v.Value]);
+                Membership = Membership.ToDictionary(k => k.Key, v => Array.IndexOf(newgroups, v.Value));
 
             }
         }

@@ -164,14 +164,22 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                 // and the file becomes the only full copy.
                 if (this._offsets.Count() == 0 || preoffset < Threshold) {
                     this._results.Add(item);
+                } else {
+                    // Later reads must come from the file, so the read path is chosen again.
+                    this._getItem = null;
                 }
 
                 this._queue.Enqueue(() => {
 
-                    ProtoBuf.Serializer.SerializeWithLengthPrefix(this._fstream, item, ProtoBuf.PrefixStyle.Base128);
-                    // Count grows only here, after the queued write has run, so an item is not
-                    // counted or indexable until then.
-                    this._offsets.Add(preoffset);
+                    // A read may have left the position inside the file, so each record is
+                    // written at the end; the lock keeps reads off the stream meanwhile.
+                    lock (this._offsets) {
+                        this._fstream.Seek(0, System.IO.SeekOrigin.End);
+                        ProtoBuf.Serializer.SerializeWithLengthPrefix(this._fstream, item, ProtoBuf.PrefixStyle.Base128);
+                        // Count grows only here, after the queued write has run, so an item is not
+                        // counted or indexable until then.
+                        this._offsets.Add(preoffset);
+                    }
                     return System.Threading.Tasks.Task.FromResult(0);
                 });
             }
@@ -181,16 +189,18 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 
                     if (idx < 0 || idx > this._offsets.Count - 1) throw new System.IndexOutOfRangeException();
 
-                    // The read path is chosen once, from the file length at the first indexed
-                    // read, and kept for all later reads.
+                    // The read path is chosen from the file length at the first indexed read,
+                    // and kept until Add stops holding items in memory.
                     if (this._getItem == null) {
                         System.Diagnostics.Trace.WriteLine($"SearchResultList Length {this._fstream.Length} Bytes");
                         if (this._fstream.Length > Threshold) {
                             // Seeks to the stored offset and reads one length-prefixed record back
                             // from the file.
                             this._getItem = x => {
-                                this._fstream.Seek(this._offsets[x], System.IO.SeekOrigin.Begin);
-                                return ProtoBuf.Serializer.DeserializeWithLengthPrefix<SearchResultListItem>(this._fstream, ProtoBuf.PrefixStyle.Base128);
+                                lock (this._offsets) {
+                                    this._fstream.Seek(this._offsets[x], System.IO.SeekOrigin.Begin);
+                                    return ProtoBuf.Serializer.DeserializeWithLengthPrefix<SearchResultListItem>(this._fstream, ProtoBuf.PrefixStyle.Base128);
+                                }
                             };
                         } else {
                             this._getItem = x => this._results[x];

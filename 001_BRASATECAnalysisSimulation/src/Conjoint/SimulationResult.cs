@@ -383,7 +383,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 if (HasNoneOption && ReportObjectives.Contains(ObjectiveFunction.Volume))
                                 {
                                         var p = results[NoneLabel][ObjectiveFunction.Share];
-                                        results[NoneLabel].Add(ObjectiveFunction.Volume, p.Value * MarketSize, p.Error * MarketSize);
+                                        results[NoneLabel].Add(ObjectiveFunction.Volume, p.Value * MarketSize, p.Error != double.Epsilon ? p.Error * MarketSize : double.Epsilon);
                                 }
                         }
                 }
@@ -1108,7 +1108,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         if (_searchRuns == null || _searchRuns.Count() == 0)
                                 return null;
 
-                        if (!_dominationranksbysegment.ContainsKey(segment))
+                        // Ranks are kept by segment and objective list, since other objectives rank
+                        // differently.
+                        var cachekey = segment + "|" + string.Join(",", objectives);
+                        if (!_dominationranksbysegment.ContainsKey(cachekey))
                         {
                                 // Every run must hold scores for the requested segment, or the
                                 // lookup throws.
@@ -1117,12 +1120,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 // deciding between two optimal approaches - pareto style is much better below n=5k, but does n^2 comparisons. BBOS style then costs a second n^2 comparison.
                                 // over n=5k, it's better to switch to BBOS style. To adequately measure the difference, set limit = int.maxvalue (no early rejection) and measure on a gigantic search.
                                 if (sriems.Count() < 5e3)
-                                        _dominationranksbysegment[segment] = DominationRankCalculator.CalculateParetoStyle(sriems, objectives);
+                                        _dominationranksbysegment[cachekey] = DominationRankCalculator.CalculateParetoStyle(sriems, objectives);
                                 else
-                                        _dominationranksbysegment[segment] = DominationRankCalculator.CalculateBBOSStyle(sriems, objectives);
+                                        _dominationranksbysegment[cachekey] = DominationRankCalculator.CalculateBBOSStyle(sriems, objectives);
                         }
 
-                        return _dominationranksbysegment[segment];
+                        return _dominationranksbysegment[cachekey];
                 }
 
                 public IEnumerable<SearchResultList.SearchResultListItem> GetSortedSearchResults(string segment, ObjectiveFunction[] objectives)
@@ -1150,12 +1153,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         dominationranks = ranks;
 
                         var comp = new ObjectivesComparer(objectives);
-                        // Rank first, lower is better; ties are broken by the objective scores in
-                        // descending order.
+                        // Rank first, lower is better; ties are broken by the objective scores, best
+                        // first. The comparer itself ranks a lower cost higher, so the scores are
+                        // compared as stored.
                         return l
-                                .Select((x, i) => new { Object = x, Rank = ranks[x.ID], Score = x.ToObjectiveScoresInfo(segment, objectives) })
+                                .Select((x, i) => new { Object = x, Rank = ranks[x.ID], Score = x.ObjectiveScores[segment] })
                                 .OrderBy(x => x.Rank)
-                                .ThenByDescending(x => x.Score.ObjectiveScores, comp)
+                                .ThenByDescending(x => x.Score, comp)
                                 .Select(x => x.Object);
                 }
 
@@ -1406,9 +1410,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         if (serializedresult.Warnings != null)
                                 foreach (var w in serializedresult.Warnings)
                                         simulationresult._warnings.Add(w);
-                        // SummaryInfo is read without a null check, so a stream lacking it fails
-                        // here.
-                        foreach (var key in serializedresult.SummaryInfo.Keys)
+                        // An empty SummaryInfo is not written, so it reads back as null.
+                        foreach (var key in serializedresult.SummaryInfo?.Keys ?? Enumerable.Empty<string>())
                         {
                                 var sval = serializedresult.SummaryInfo[key];
                                 // The type is recognized by the exact XML header and root element
