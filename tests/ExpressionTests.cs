@@ -38,6 +38,7 @@ namespace BRASATEC.Analysis.Simulation.Tests
             ScenarioSpecExpressionResult Eval(string spec) => ScenarioSpecExpressionEvaluator.Evaluate(Localize(spec, culture), Labels, locale);
 
             Assert.Equal(new[] { 1.0, 2.0, 3.0 }, Eval("1,2,3").Values);
+            Assert.Equal(new[] { 1.0, 2.0, 3.0 }, ScenarioSpecExpressionEvaluator.Evaluate(Localize("1,2,3", culture), null, locale).Values);
             Assert.Equal(new[] { 10.0, 15.0, 20.0 }, Eval("20-10").Values);
             Assert.Equal(new[] { 10.0, 15.0, 20.0 }, Eval("Low-High").Values);
 

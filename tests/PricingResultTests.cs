@@ -93,6 +93,19 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal(1000.0, result.MarketSize);
             Assert.Equal(new[] { 200000 * s1, 300000 * s2, 50000 * s1, 40000 * s2, 150000 * s1, 260000 * s2 },
                 Money.SelectMany(f => result.GetSimulationObjectivesBySegment(Total, f)), new Tolerance());
+
+            // Evaluated directly on a fresh instance (A, Medium, 200), with the upcharge and then
+            // without; a price check's own market size does not outlast the check.
+            var exercise = Study.CreateExercise(out _);
+            var pricing = Pricing(exercise);
+            var values = new[] { 1.0, 20, 200 };
+            double cost = 0, price = 0;
+            pricing.EvaluateSingle(values, exercise, true, EnUs, ref cost, ref price);
+            Assert.Equal((50.0, 210.0), (cost, price));
+            pricing.EvaluateSingle(values, exercise, false, EnUs, ref cost, ref price);
+            Assert.Equal((50.0, 200.0), (cost, price));
+            pricing.EvaluatePriceCheck(values, null, 50, exercise, EnUs);
+            Assert.Equal(1000.0, pricing.EvaluateMarketSize(EnUs));
         }
 
         [Theory]

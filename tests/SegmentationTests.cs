@@ -70,6 +70,11 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal(new[] { true, false, true, false }, segments.GetRespSegments("r2"));
             Assert.Equal(new[] { true, false, false, true }, segments.GetRespSegments("r3"));
             Assert.Equal(new[] { true, false, false, true }, segments.GetRespSegments("unknown"));
+
+            // Categories chosen out of their defined order keep the chosen order.
+            segments = Segments(new[] { "Region", "South", "North" });
+            Assert.Equal(new[] { Total, "South", "North", Other }, segments.SegmentLabels);
+            Assert.Equal(new[] { true, false, true, false }, segments.GetRespSegments("r1"));
         }
 
         [Fact]
@@ -81,6 +86,11 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal(new[] { true, true, false, false, false, false }, segments.GetRespSegments("r1"));
             Assert.Equal(new[] { true, false, false, false, true, false }, segments.GetRespSegments("r2"));
             Assert.Equal(new[] { true, false, false, false, false, true }, segments.GetRespSegments("r3"));
+
+            // Variables and categories chosen out of their defined order keep the chosen order.
+            segments = Segments(new[] { "Region", "South", "North" }, new[] { "Gender", "Female", "Male" });
+            Assert.Equal(new[] { Total, "South & Female", "South & Male", "North & Female", "North & Male", Other }, segments.SegmentLabels);
+            Assert.Equal(new[] { true, true, false, false, false, false }, segments.GetRespSegments("r2"));
         }
 
         [Fact]

@@ -244,7 +244,7 @@ namespace BRASATEC.Analysis.Simulation
 
         public bool Equals(double[][] x, double[][] y)
         {
-            // Walks only x's rows, so y must have at least as many rows.
+            if (x.RowCount() != y.RowCount()) return false;
             for (int i = 0; i < x.RowCount(); i++)
             {
                 if(!x[i].SequenceEqual(y[i])) return false;

@@ -37,8 +37,9 @@ namespace BRASATEC.Analysis.Simulation
         private UserVariableDictionary _userdefinedvariables = new UserVariableDictionary();
         private readonly object _symbolevallock = new object();
         /// <summary>
-        /// Keys are level-code vectors, both full ones and ones with price attributes removed,
-        /// compared with a tolerance of 1e-10 per element.
+        /// Keys are level-code vectors, both full ones and ones with price attributes removed, each
+        /// ending in 1 or 0 for whether incremental prices were added, compared with a tolerance
+        /// of 1e-10 per element.
         /// </summary>
         private MultikeyConcurrentDictionary<double, double[]> _evaluatedcombos = new MultikeyConcurrentDictionary<double, double[]>(new KeyEqualityComparer());
         private readonly object _evallock = new object();
@@ -204,8 +205,8 @@ namespace BRASATEC.Analysis.Simulation
         }
 
         /// <summary>
-        /// Builds the symbol table once and keeps it until Reset sets it to null. A market size
-        /// passed in on a later call is ignored until then. For example, with A = "2", B = "A*3"
+        /// Builds the symbol table once and keeps it until Reset or the end of a price check sets
+        /// it to null. A market size passed in on a later call is ignored until then. For example, with A = "2", B = "A*3"
         /// and C = "B+1", the first pass resolves B = 6 and the second resolves C = 7.
         /// </summary>
         private void EvaluateSymbols(CultureInfo locale, double marketsize = double.NaN)
@@ -369,8 +370,9 @@ namespace BRASATEC.Analysis.Simulation
         }
 
         /// <summary>
-        /// Calls Reset itself, so every check uses fresh symbols built with the given market size.
-        /// Each entry holds {price part, cost part}.
+        /// Calls Reset itself, so every check uses fresh symbols built with the given market size,
+        /// and drops them afterwards, so later evaluations do not use that market size. Each entry
+        /// holds {price part, cost part}.
         /// </summary>
         public Dictionary<string, double[]> EvaluatePriceCheck(double[] variablevalues, Dictionary<string, double> referencevalues, double marketsize, IConjointExerciseInfo exercise, CultureInfo locale)
         {
@@ -408,20 +410,31 @@ namespace BRASATEC.Analysis.Simulation
                 }
             }
 
+            _symbols = null;
+
             return ret;
         }
 
         private void EvaluateSingle(double[] variablevalues, IConjointExerciseInfo exercise, Dictionary<string, double> referencevalues, bool addincrementalprices, CultureInfo locale, ref double cost, ref double price)
         {
+            // An instance never reset has no price attributes yet, so it is bound to the exercise
+            // first.
+            if (_priceattributes == null)
+            {
+                Reset(exercise);
+            }
+
             EvaluateSymbols(locale);
 
             double[] modvariablevalues = variablevalues.Copy();
             AdjustForConditionalPrice(ref modvariablevalues);
 
             var variablecodes = modvariablevalues.Select((v, a) => LevelValues.ToLevelCode(v, exercise.AttributeInfo.GetAttributeLevelValues(a))).ToArray();
+            // Totals with and without incremental prices differ, so the mode ends each key.
+            var cachekey = variablecodes.Append(addincrementalprices ? 1.0 : 0.0).ToArray();
 
             double[] values;
-            if (_evaluatedcombos.TryGetValue(variablecodes, out values))
+            if (_evaluatedcombos.TryGetValue(cachekey, out values))
             {
                 cost = values[0];
                 price = values[1];
@@ -433,7 +446,7 @@ namespace BRASATEC.Analysis.Simulation
             // The table totals are cached under a key without the price attributes, so
             // configurations that differ only in price share one lookup. The raw price values are
             // added afterwards.
-            double[] nopricevector = variablecodes.Where((x, i) => !_priceattributes.Contains(i)).ToArray();
+            double[] nopricevector = cachekey.Where((x, i) => !_priceattributes.Contains(i)).ToArray();
 
             double[] mdlvalues;
             if (_evaluatedcombos.TryGetValue(nopricevector, out mdlvalues))
@@ -482,7 +495,7 @@ namespace BRASATEC.Analysis.Simulation
 
             if (!HasShareReferenceInTables)
             {
-                _evaluatedcombos[variablecodes] = new double[] { mdlcost, mdlprice };
+                _evaluatedcombos[cachekey] = new double[] { mdlcost, mdlprice };
             }
 
             cost = mdlcost;

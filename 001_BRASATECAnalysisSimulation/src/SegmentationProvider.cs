@@ -188,8 +188,10 @@ namespace BRASATEC.Analysis.Simulation
                 var includedcategories = selecteddemographics.Single().Value;
 
                 _variablelabel = d.Label;
+                // Kept in the selection's order, which is the order of the labels.
                 _categoryvalues = d.Categories
                     .Where(c => includedcategories.Contains(c.Label))
+                    .OrderBy(c => Array.IndexOf(includedcategories, c.Label))
                     .Select(c => c.Value)
                     .ToArray();
                 _includedcategorycount = _categoryvalues.Count();
@@ -219,9 +221,9 @@ namespace BRASATEC.Analysis.Simulation
 
             public MultipleCategoricalBucketEvaluator(IDemographicProvider demographics, Dictionary<string, string[]> selecteddemographics, System.Globalization.CultureInfo locale)
             {
-                // Variable order follows the provider's DemographicVariables, not the dictionary's
-                // key order. It must agree with the combination order used for the labels.
-                var selecteddemographicvariables = demographics.DemographicVariables.Where(v => selecteddemographics.ContainsKey(v.Label)).ToArray();
+                // Variables follow the dictionary's key order and categories the order they were
+                // chosen in, not the provider's order, so the combinations agree with the labels.
+                var selecteddemographicvariables = demographics.DemographicVariables.Where(v => selecteddemographics.ContainsKey(v.Label)).OrderBy(v => selecteddemographics.Keys.IndexOf(k => k == v.Label)).ToArray();
                 _variablelabels = selecteddemographicvariables.Select(v => v.Label).ToArray();
                 // The bucket count is the product of the chosen category counts, for example 2 × 3
                 // = 6.
@@ -230,6 +232,7 @@ namespace BRASATEC.Analysis.Simulation
                 var enumerator = CombinationEnumerator<string>.Create(
                     selecteddemographicvariables.Select(v => v.Categories
                         .Where(c => selecteddemographics[v.Label].Contains(c.Label))
+                        .OrderBy(c => Array.IndexOf(selecteddemographics[v.Label], c.Label))
                         .Select(c => c.Value)
                         .ToArray())
                         .ToArray());

@@ -259,7 +259,7 @@ namespace BRASATEC.Analysis.Simulation.Expressions
         public override object VisitFunctionCallExpression(ExcelScriptParser.FunctionCallExpressionContext context)
         {
             // Lower-cased so the switch below matches regardless of how the user cased the name.
-            string func = ((ITerminalNode)context.GetChild(0)).Symbol.Text.ToLower();
+            string func = ((ITerminalNode)context.GetChild(0)).Symbol.Text.ToLowerInvariant();
 
             // Called only for its exception on an unknown function name.
             _symboltable.GetFunctionSymbols(func);
@@ -460,14 +460,14 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                 return (double)(d[0]);
             }
 
-            throw new ExcelScriptException($"{obj.ToString()} is not a number.", null);
+            throw new ExcelScriptException($"{obj ?? "()"} is not a number.", null);
         }
 
         private List<object> ObjectToList(object obj)
         {
             if (!(obj is List<object>))
             {
-                throw new ExcelScriptException($"{obj.ToString()} is not a list.", null);
+                throw new ExcelScriptException($"{obj ?? "()"} is not a list.", null);
             }
 
             return (List<object>)obj;

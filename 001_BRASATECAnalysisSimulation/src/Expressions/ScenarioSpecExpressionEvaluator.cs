@@ -120,11 +120,18 @@ namespace BRASATEC.Analysis.Simulation.Expressions
         {
             if(valuemappings != null)
             {
-                foreach(var key in valuemappings.Keys)
+                // Labels go through GUID tokens, longest first, as in Parse, so highlighting reads
+                // the same text that evaluation parses.
+                var tokens = valuemappings.Keys.ToDictionary(k => k, k => Guid.NewGuid().ToString());
+                foreach(var key in tokens.Keys.OrderByDescending(k => k.Length))
                 {
-                    spec = spec.ReplaceWord(key, valuemappings[key].ToString(locale), locale, new char[] { '=', '-', '(', ')' });
+                    spec = spec.ReplaceWord(key, tokens[key], locale, new char[] { '=', '-', '(', ')' });
                 }
                 spec = spec.Replace("\"", "");
+                foreach(var key in tokens.Keys)
+                {
+                    spec = spec.ReplaceWord(tokens[key], valuemappings[key].ToString(locale), locale, new char[] { '=', '-', '(', ')' });
+                }
             }
             var inputStream = new AntlrInputStream(spec);
             ScenarioSpecLexer lexer = new ScenarioSpecLexer(inputStream,locale);
@@ -245,7 +252,7 @@ namespace BRASATEC.Analysis.Simulation.Expressions
             _locale = locale;
             _listseparator = locale.TextInfo.ListSeparator[0];
             _decimalseparator = locale.NumberFormat.NumberDecimalSeparator[0];
-            _valuemappings = new Dictionary<string, double>(valuemappings);
+            _valuemappings = new Dictionary<string, double>(valuemappings ?? new Dictionary<string, double>());
 
             // Same separator rule as in ParseSyntaxHighlighting. The two must agree or
             // highlighting and evaluation will split arguments differently.
