@@ -45,6 +45,10 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal(2, byindex, 0.01);
             Assert.Equal(2, bylabel, 0.01);
             Assert.Equal(2, byscenario, 0.01);
+            // A list without a default is simulated at its lowest level: Medium of Medium-Large.
+            var t4 = targets();
+            double bylist = ExponentCalculator.ComputeExponentAdjustment(ref t4, false, new IConjointScenario[] { Study.Scenario(SimulationMethod.ShareOfPreference, new[] { "A", "Medium-Large", "200" }, new[] { "B", "Large", "300" }), scenario2 }, utilities, exercise, EnUs);
+            Assert.Equal(2, bylist, 0.01);
             Assert.Equal(1 / (Math.Exp(2) + 1), t3[1][1], 9);
         }
 
@@ -71,6 +75,9 @@ namespace BRASATEC.Analysis.Simulation.Tests
                 Assert.Equal(new[] { -0.5243, 0.4649, 0.0594 }, additive.Select(a => Math.Round(a, 4)));
                 // Shares e^1.5 : 1 : 1 = 0.69144, 0.15428, 0.15428; multipliers t / share.
                 Assert.Equal(new[] { 0.72313, 1.94451, 1.29634 }, multipliers.Select(a => Math.Round(a, 5)));
+                // First choice gives P2 and None no share; their multipliers are 0, not infinite.
+                var firstchoice = Study.Scenario(SimulationMethod.FirstChoice, new[] { "A", "Medium", "200" }, new[] { "B", "Large", "300" });
+                Assert.Equal(new[] { 0.5, 0, 0 }, ExternalEffectAdjustmentCalculator.ComputeMultiplierAdjustment(ref targets, false, firstchoice, utilities, 1, exercise, null, EnUs));
             }
             var effects = scenario.Settings.ExternalEffectsSettings;
             effects.UseMultistore = multistore;

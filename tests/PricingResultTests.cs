@@ -162,6 +162,10 @@ namespace BRASATEC.Analysis.Simulation.Tests
             Assert.Equal((true, 2), (back.Enabled, back.PriceAttribute));
             Assert.Equal(new[] { 0, 2 }, back.ParticipatingAttributes);
             Assert.Equal(table.ToList(), back.ToList());
+            // A reader that keeps the indentation still loads an empty table.
+            info.Add(ConditionalPriceTable.Create(1, new[] { 0, 1 }, new int[0][], new string[0], new double[0]));
+            var reader = System.Xml.XmlReader.Create(new StringReader(XmlSerializer<ConditionalPriceInfo>.WriteToString(info, "")));
+            Assert.Empty(((ConditionalPriceInfo)new System.Xml.Serialization.XmlSerializer(typeof(ConditionalPriceInfo), "").Deserialize(reader))[1]);
         }
 
         [Fact]

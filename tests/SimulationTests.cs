@@ -198,9 +198,10 @@ namespace BRASATEC.Analysis.Simulation.Tests
         public void ExternalEffectsAdjustTheShares()
         {
             var exercise = OneRespondent(out var utilities);
-            double[] Run(Action<ExternalEffectsSettings> set)
+            double[] Run(Action<ExternalEffectsSettings> set, bool none = true)
             {
                 var scenario = Study.Scenario(SimulationMethod.ShareOfPreference, P1, P2);
+                scenario.IncludeNoneOption = none;
                 set(scenario.Settings.ExternalEffectsSettings);
                 return Shares(scenario.Run(utilities, 1.0, exercise, null, null, EnUs));
             }
@@ -231,6 +232,17 @@ namespace BRASATEC.Analysis.Simulation.Tests
                 x.UseMultistore = true;
                 x.MultiStoreSettings.MarginalProductAvailability = new[] { 1f, 0f };
             }));
+            // Without None, r1 knows only P2, which no store has: every trip has nothing to buy and splits equally.
+            foreach (var type in new[] { MultiStoreSimulatorSettings.DataType.Marginal, MultiStoreSimulatorSettings.DataType.Granular })
+                Equal(new[] { 0.5, 0.5 }, Run(x =>
+                {
+                    x.UseMultistore = x.UseProductAwareness = true;
+                    x.RespondentProductAwareness["r1"] = new[] { false, true };
+                    x.MultiStoreSettings.Type = type;
+                    x.MultiStoreSettings.MarginalProductAvailability = new[] { 1f, 0f };
+                    x.MultiStoreSettings.StoreAvailability = new[] { new[] { true, false } };
+                    x.MultiStoreSettings.StoreHitProbability = new[] { 1f };
+                }, false));
         }
 
         [Fact]
@@ -271,6 +283,10 @@ namespace BRASATEC.Analysis.Simulation.Tests
                 (Info: DesignConstraintInfo.Create(prohibinfo: new ProhibitedCombinationInfo { prohibition }), Option: new[] { "A", "Large", "200" }, Words: "prohibited combinations"),
                 (Info: DesignConstraintInfo.Create(altspecinfo: new AlternativeSpecificRuleInfo { rule }), Option: new[] { "B", "Medium", "200" }, Words: "alternative-specific rules")
             };
+            // A separately built copy, its concept in another order, is the same prohibition in hashed sets.
+            var copy = new ProhibitedCombination { Concepts = new[] { prohibition[0].Reverse().ToArray() } };
+            Assert.Single(new HashSet<ProhibitedCombination> { prohibition, copy });
+            Assert.Single(new HashSet<ProhibitedCombination.AttributeLevelPair[]>(new[] { prohibition[0], copy[0] }, prohibition));
             foreach (var c in cases)
             {
                 exercise.DesignConstraintInfo = c.Info;

@@ -92,12 +92,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			var x1 = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
 			ParticipatingAttributes = (int[])x1.Deserialize(reader);
 			reader.ReadEndElement();
+			reader.MoveToContent();
 
 			var x2a = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
 			var x2b = new System.Xml.Serialization.XmlSerializer(typeof(( string, double )));
 			// Reads KeyValuePair elements until the table's own end tag; MoveToContent skips
-			// whitespace between pairs, and without it the loop would see a whitespace node
-			// instead of the end element.
+			// whitespace before and between pairs, and without it the loop would see a whitespace
+			// node instead of the end element.
 			while( reader.NodeType != XmlNodeType.EndElement )
 			{
 				reader.ReadStartElement("KeyValuePair");
@@ -298,9 +299,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 			if( info != null )
 			{
-				// The index comes from all price attributes, including disabled ones, so it lines
-				// up with the list position rather than with the enabled subset.
-				var index = info.PriceAttributes.IndexOf(x => x == attribute);
+				// The enabled table is taken, even when a disabled one for the attribute comes first.
+				var index = info.IndexOf(t => t.Enabled && t.PriceAttribute == attribute);
 				return info[index];
 			}
 			return null;

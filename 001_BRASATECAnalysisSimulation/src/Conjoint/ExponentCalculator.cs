@@ -156,9 +156,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 				double prevBest = eDistances;
 				bool found = false;
 
-				// The epsilon lets the loop reach ubound itself despite rounding as q accumulates
+				// Half a step lets the loop reach ubound itself despite rounding as q accumulates
 				// steps.
-				for (double q = lbound; q <= ubound+double.Epsilon; q += step )
+				for (double q = lbound; q <= ubound+step/2; q += step )
 				{
 					double exp = Math.Pow(10, q);
 					double d = Sim(exp);

@@ -168,8 +168,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 		// To avoid dividing by zero.
 		private static double SaveDivide(double x, double y)
 		{
-			// A zero share yields a ratio of 0 instead of a division by zero; the bound then
-			// raises it to 0.1.
+			// A zero share yields a ratio of 0 instead of a division by zero; in the utility
+			// adjustment the bound then raises it to 0.1.
 			if(y == 0)
 			{
 				return 0;
@@ -248,8 +248,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			// Shares will be normalized.
 			double[] shares = results.GetSimulationObjectivesBySegment("Total@INTERNAL", ObjectiveFunction.Share);
 
-			// Multiplier is inverse share
-			return targets.Select((t, x) => t / shares[x]).ToArray();
+			// Multiplier is inverse share; a zero share gets 0, as SaveDivide gives.
+			return targets.Select((t, x) => SaveDivide(t, shares[x])).ToArray();
 		}
 
 	}

@@ -133,9 +133,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 // Unavailable options get a utility of -2^31, so their exp underflows to zero
-                // share rather than being removed, and the indices stay aligned.
+                // share rather than being removed, and the indices stay aligned. The maximum is
+                // taken off first, so if nothing is available they tie and split the trip equally.
                 var util = optionutilities.Select((s, i) => storeavailability[i] ? s : -2147483648).ToArray();
-                var shares = util.Exp().Normalize();
+                double max = util.Max();
+                var shares = util.Select(s => s - max).ToArray().Exp().Normalize();
                 for (int i = 0; i < _optioncount; i++)
                     result[i] += shares[i];
                 Trace.WriteLine(string.Format("{0},[{1}],{2},[{3}],[{4}]", trip + 1, hitprobabilities.FormatString(), store+1, storeavailability.ToArray().FormatString(), shares.FormatString()));
@@ -224,8 +226,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             {
                 bool[] prodinstore = new bool[_optioncount];
                 // Redraws the trip until at least one option is present, so a trip never has an
-                // empty shelf. If every availability is 0, this loop never ends.
-                while (prodinstore.All(b=> !b ))
+                // empty shelf, unless every availability is 0.
+                while (prodinstore.All(b=> !b ) && availabilities.Any(a => a > 0))
                 {
                     for (int i = 0; i < _optioncount; i++)
                         prodinstore[i] = prng.NextDouble(1) < availabilities[i];
@@ -242,7 +244,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 
                 var util = optionutilities.Select((s, i) => prodinstore[i] ? s : -2147483648).ToArray();
-                var shares = util.Exp().Normalize();
+                double max = util.Max();
+                var shares = util.Select(s => s - max).ToArray().Exp().Normalize();
                 for (int i = 0; i < _optioncount; i++)
                     result[i] += shares[i];
             }
@@ -273,7 +276,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             for (int trip = 0; trip < _settings.TripCount; trip++)
             {
                 bool[] prodinstore = new bool[_optioncount];
-                while (prodinstore.All(b => !b))
+                while (prodinstore.All(b => !b) && availabilities.Any(a => a > 0))
                 {
                     for (int i = 0; i < _optioncount; i++)
                         prodinstore[i] = prng.NextDouble(1) < availabilities[i];

@@ -323,12 +323,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         }
                     }
                     double maxvalue = adjustedshares.Max();
-                    // The tie count uses a tolerance but the assignment uses exact equality, so
-                    // near ties count toward the divisor without receiving a share.
+                    // Near ties within the tolerance count toward the divisor and each receive a
+                    // share, so every draw awards exactly 1.
                     int countmax = adjustedshares.Count(s => s.AlmostEquals(maxvalue, 1e-05));
                     for (int i = 0; i < adjustedshares.Length; i++)
                     {
-                        adjustedshares[i] = adjustedshares[i] == maxvalue ? 1.0 / countmax : 0.0;
+                        adjustedshares[i] = adjustedshares[i].AlmostEquals(maxvalue, 1e-05) ? 1.0 / countmax : 0.0;
                     }
                 }
                 for (int i = 0; i < _optionCount; i++)

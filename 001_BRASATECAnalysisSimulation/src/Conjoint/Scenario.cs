@@ -307,9 +307,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         }
         public override int GetHashCode()
         {
-            // Reference hash while Equals compares content, so equal combinations can hash
-            // differently and hash-based collections may not match them.
-            return base.GetHashCode();
+            // Equals matches concepts by content in any order, so only the concept count is
+            // sure to be the same for equal combinations.
+            return ConceptCount;
         }
 
         public bool Equals(ProhibitedCombination other)
@@ -367,7 +367,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
         public int GetHashCode(ProhibitedCombination.AttributeLevelPair[] obj)
         {
-            return obj.GetHashCode();
+            // Equals accepts pairs in any order, and repeated pairs, so only the length is
+            // sure to be the same for equal arrays.
+            return obj.Length;
         }
     }
 

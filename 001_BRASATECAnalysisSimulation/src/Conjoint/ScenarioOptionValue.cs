@@ -21,7 +21,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         public double? Default { get; internal set; }
         /// <summary>
         /// True when Default was not written in the field but supplied by the evaluator or taken
-        /// from the lowest label value.
+        /// from the lowest value of the list.
         /// </summary>
         public bool IsInferredDefault { get; internal set; }
 
@@ -112,9 +112,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             {
                 // For list types, do not default to zero if there is no default specified and zero is 
                 // not a valid level, so default to the minimum level.  This is what the choice experiment previously did.
-                optionval.Default = labelvalues.Values.Min();
-                // Takes the smallest of all label values, not only those in this field's list; Min
-                // throws if labelvalues is empty.
+                optionval.Default = optionval.Values.Min();
                 optionval.IsInferredDefault = true;
             }
 
