@@ -96,22 +96,37 @@ namespace BRASATEC.Analysis.Simulation.Tests
         [InlineData(SearchAlgorithm.Exhaustive, ObjectiveFunction.Profit)]
         [InlineData(SearchAlgorithm.Grid, ObjectiveFunction.Profit)]
         [InlineData(SearchAlgorithm.Genetic, ObjectiveFunction.Profit)]
-        public void SearchFindsTheBestCombination(SearchAlgorithm algorithm, ObjectiveFunction objective)
+        [InlineData(SearchAlgorithm.Grid, ObjectiveFunction.Revenue, "0.6")]
+        [InlineData(SearchAlgorithm.Exhaustive, ObjectiveFunction.Revenue, null, "120")]
+        public void SearchFindsTheBestCombination(SearchAlgorithm algorithm, ObjectiveFunction objective, string minimumshare = null, string maximumunitcost = null)
         {
             var exercise = CreateExercise(out var utilities);
             var scenario = Ranged(algorithm, new[] { "A", "10-30", "=range(100,300,100)" }, Rival);
             scenario.Settings.SearchSettings.Objectives = new[] { objective };
+            if (minimumshare != null)
+                scenario.Settings.SearchSettings.ObjectiveLimits = new[] { new SearchEngineSettings.ObjectiveLimit { Objective = ObjectiveFunction.Share, Minimum = minimumshare } };
+            if (maximumunitcost != null)
+            {
+                // A with Large is prohibited but kept in the search; the unit cost limit still leaves Large out.
+                scenario.Settings.SearchSettings.ObjectiveLimits = new[] { new SearchEngineSettings.ObjectiveLimit { Objective = ObjectiveFunction.Cost, PerUnit = true, Maximum = maximumunitcost } };
+                var pair = new[] { new ProhibitedCombination.AttributeLevelPair { Attribute = 1, Level = 1 }, new ProhibitedCombination.AttributeLevelPair { Attribute = 2, Level = 3 } };
+                exercise.DesignConstraintInfo = DesignConstraintInfo.Create(prohibinfo: new ProhibitedCombinationInfo { new ProhibitedCombination { Concepts = new[] { pair } } });
+                exercise.AdditionalSettings["ExcludeProhibitionsFromSearch"] = "false";
+            }
 
             var result = scenario.Run(utilities, 1.0, exercise, null, null, EnUs);
 
             Assert.True(result.Success, result.ErrorMessage);
             // Brute force over the 9 sizes and prices: share, price x share, or (price - cost) x share.
             // Share peaks at Large, $100 (0.909); revenue at Large, $300 (0.576 x 300 = 172.8); profit at
-            // Medium, $300 (0.452 x 200 = 90.4).
+            // Medium, $300 (0.452 x 200 = 90.4). With shares of at least 0.6, revenue peaks at Large, $200
+            // (157.4); with unit costs of at most 120, at Medium, $200 (138.2).
             var best = (from size in new[] { 0, 1, 2 }
                         from price in new[] { 100.0, 200.0, 300.0 }
                         let share = Simulate(exercise, utilities, new[] { "A", Cell(10 * size + 10), Cell(price) }, Rival)[0]
                         let score = objective == ObjectiveFunction.Share ? share : objective == ObjectiveFunction.Revenue ? price * share : (price - Costs[size]) * share
+                        where minimumshare == null || share >= double.Parse(minimumshare, CultureInfo.InvariantCulture)
+                        where maximumunitcost == null || Costs[size] <= double.Parse(maximumunitcost, CultureInfo.InvariantCulture)
                         orderby score descending
                         select new { Size = 10 * size + 10.0, Price = price, Share = share, Score = score }).First();
             var top = result.GetSortedSearchResults(Total, scenario.Settings.SearchSettings.Objectives).First();
@@ -197,6 +212,17 @@ namespace BRASATEC.Analysis.Simulation.Tests
             // Medium at $250: utility 1 against 0 and 0, share e / (e + 2) = 0.576, profit 150 x 0.576.
             var custom = result.GetSortedSearchResults(Total, settings.Objectives).Single(r => r.OptionVariableValues.Any(t => t.Value == 250));
             Assert.Equal(150 * Math.E / (Math.E + 2), custom.ObjectiveScores[Total][0], 9);
+
+            // Cost is minimised: from dear designs (Large at each price, Medium at $250) the search
+            // goes on while the cost falls and reaches the cheapest, Small at $300 (50 x 1 / 3).
+            settings.Objectives = new[] { ObjectiveFunction.Cost };
+            settings.MinGenerations = settings.ConvergenceGenerations = 0;
+            settings.MaxGenerations = 20;
+            settings.RandomSeed = 2;
+            settings.CustomInitialPopulation = new[] { 100.0, 200, 300 }.Select(price => { var large = new MultikeyDictionary<int, double>(); large[0, 1] = 30; large[0, 2] = price; return large; }).Append(valid).ToArray();
+            result = scenario.Run(utilities, 1.0, exercise, null, null, EnUs);
+            Assert.True(result.Success, result.ErrorMessage);
+            Assert.Equal(50.0 / 3, result.GetSortedSearchResults(Total, settings.Objectives).First().ObjectiveScores[Total][0], 9);
         }
 
         [Theory]

@@ -413,7 +413,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             // product order.
                             double[] values = indices.Where((g, i) => optionstovary.Contains(i)).ToArray();
 
-                            List<int> intProhibitedProducts = designconstraints.AnyProhibited(candidate).ToList();
+                            List<int> intProhibitedProducts = new List<int>();
                             intProhibitedProducts.AddRange(designconstraints.AnyProhibited(candidate));
                             intProhibitedProducts.AddRange(designconstraints.FindAltSpecViolators(candidate));
 

@@ -356,8 +356,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         // generate a random number from 0 - variable count
                         var startids = GenerateRandomSeedCombo(rng);
 
-                        // evaluate the starting id
-                        var bestdata = _toScore(ToOptionSet(startids), Evaluate(ToOptionSet(startids)));
+                        // evaluate the starting id; a start that fails the checks has no data, so
+                        // any valid neighbour replaces it
+                        var startset = ToOptionSet(startids);
+                        var startsim = _validationPreSimCheck(startset) ? Evaluate(startset) : null;
+                        var bestdata = startsim != null && _validationPostSimCheck(startset, startsim) ? _toScore(startset, startsim) : null;
 
                         // keep track of best product found
                         var bestids = (int[])startids.Clone();
@@ -377,6 +380,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                                 // exit if we are asked to cancel on the progress bar
                                 if (_progress == null ? false : _progress.CheckForCancel()) {
                                     loopstate.Break();
+                                    break;
                                 }
 
                                 // make a copy of the current best solution
@@ -409,7 +413,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                                     var data = _toScore(optionset, sim);
 
                                     // keep track of the item that has the best potential
-                                    if (scorecomparetest(data["Total@INTERNAL"][0], bestdata["Total@INTERNAL"][0])) {
+                                    if (bestdata == null || scorecomparetest(data["Total@INTERNAL"][0], bestdata["Total@INTERNAL"][0])) {
                                         improved = true;
                                         bestdata = data;
                                         // The copy is taken so that later edits to newids in this
@@ -428,6 +432,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                             if (_progress != null) {
                                 if (_progress.CheckForCancel()) {
                                     loopstate.Break();
+                                    break;
                                 }
 
                                 var elapsed = System.DateTime.Now - dtStart;
@@ -447,8 +452,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         System.Threading.Interlocked.Increment(ref completed);
                         // TryAdd keys on the id array through Int32ArrayComparer, so replications
                         // that reach the same local optimum keep only the first data stored. A
-                        // later duplicate is ignored, not merged.
-                        solutions.TryAdd(bestids, bestdata);
+                        // later duplicate is ignored, not merged. A start that never became valid
+                        // adds nothing.
+                        if (bestdata != null) {
+                            solutions.TryAdd(bestids, bestdata);
+                        }
 
                     });
 
@@ -593,12 +601,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         var finalpopulationscore = getscoreMethod();
                         System.Diagnostics.Trace.WriteLine(string.Format("newpopulationscore {0}", finalpopulationscore));
 
-                        // The comparison is always "greater than", even when the objective is Cost
-                        // and getscoreMethod returns the minimum. For Cost, a falling minimum
-                        // never resets convergenceCount, so the run can stop after
-                        // ConvergenceGenerations + MinGenerations generations whether or not it is
-                        // still improving.
-                        if (finalpopulationscore > initialpopulationscore) {
+                        // For Cost, getscoreMethod returns the minimum, so a falling score is
+                        // the improvement; for every other objective a rising one is.
+                        if (_settings.SearchSettings.Objectives.Single() == ObjectiveFunction.Cost ? finalpopulationscore < initialpopulationscore : finalpopulationscore > initialpopulationscore) {
                             // improvement found - reset the counter
                             convergenceCount = 0;
                             initialpopulationscore = finalpopulationscore;
@@ -639,8 +644,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         }
                     }
                     if (_progress != null) {
-                        // The position 100 is passed as is, not scaled to MaxGenerations.
-                        _progress.SetPosition(100, "Finished, please wait...");
+                        // The range counts generations, so the end is MaxGenerations.
+                        _progress.SetPosition(_settings.SearchSettings.MaxGenerations, "Finished, please wait...");
                     }
 
 

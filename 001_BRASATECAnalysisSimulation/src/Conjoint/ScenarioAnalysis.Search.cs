@@ -548,7 +548,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                     }
                                                     if (cidx == -1)
                                                     {
-                                                        cidx = lrand.Next(members.Count());
+                                                        cidx = members[lrand.Next(members.Count())];
                                                     }
                                                 }
                                             }

@@ -43,9 +43,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     {
                         _progress.EnableVisualProgress(true);
                         _progress.EnableCancel(true);
-                        // The progress range is counted in generations, not percent. The final
-                        // SetPosition(100) only matches the end of the range when MaxGenerations
-                        // is 100.
+                        // The progress range is counted in generations, not percent, so the final
+                        // position is MaxGenerations.
                         _progress.SetParameters(0, _settings.SearchSettings.MaxGenerations, 1);
                         _progress.Begin();
                     }
@@ -167,7 +166,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             }
                         }
                     }
-                    _progress?.SetPosition(100, "Finished, please wait...");
+                    _progress?.SetPosition(_settings.SearchSettings.MaxGenerations, "Finished, please wait...");
 
                     var resultcount = 0;
                     // Every surviving organism is reported, even one that fails validation. In
@@ -186,9 +185,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 scores = _toScore(optionset, simout);
                             }
                         }
-                        // Alternative-specific rules run after scoring. The reported changes
-                        // reflect the adjusted option set, while the scores were taken before the
-                        // adjustment.
+                        // OrganismToOptionSet has already applied the alternative-specific rules,
+                        // so the design checked and scored above is the one reported.
                         _alternativeSpecificModifier(ref optionset);
                         var changes = OptionSetDifferences(optionset);
                         result.AddSearchResult(resultcount++, simout, _exercise, changes, scores, _locale, _pricingevaluator);
@@ -280,11 +278,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     }
                 }
 
-                // A prohibited design returns right away. It passes only when prohibitions are
-                // kept in the search, and then it also skips the per-unit and price-table checks.
-                if (_designconstraints.IsProhibited(optionset))
+                // A prohibited design fails only when prohibitions are excluded from the search;
+                // when they are kept, it still goes through the per-unit and price-table checks.
+                if (_designconstraints.IsProhibited(optionset) && _designconstraints.ExcludeProhibitionsFromSearch)
                 {
-                    return !_designconstraints.ExcludeProhibitionsFromSearch;
+                    return false;
                 }
 
                 //Validate per unit limits
