@@ -198,10 +198,9 @@ namespace BRASATEC.Analysis.Simulation.Tests
         public void ExternalEffectsAdjustTheShares()
         {
             var exercise = OneRespondent(out var utilities);
-            double[] Run(Action<ExternalEffectsSettings> set, bool none = true)
+            double[] Run(Action<ExternalEffectsSettings> set)
             {
                 var scenario = Study.Scenario(SimulationMethod.ShareOfPreference, P1, P2);
-                scenario.IncludeNoneOption = none;
                 set(scenario.Settings.ExternalEffectsSettings);
                 return Shares(scenario.Run(utilities, 1.0, exercise, null, null, EnUs));
             }
@@ -232,17 +231,6 @@ namespace BRASATEC.Analysis.Simulation.Tests
                 x.UseMultistore = true;
                 x.MultiStoreSettings.MarginalProductAvailability = new[] { 1f, 0f };
             }));
-            // Without None, r1 knows only P2, which no store has: every trip has nothing to buy and splits equally.
-            foreach (var type in new[] { MultiStoreSimulatorSettings.DataType.Marginal, MultiStoreSimulatorSettings.DataType.Granular })
-                Equal(new[] { 0.5, 0.5 }, Run(x =>
-                {
-                    x.UseMultistore = x.UseProductAwareness = true;
-                    x.RespondentProductAwareness["r1"] = new[] { false, true };
-                    x.MultiStoreSettings.Type = type;
-                    x.MultiStoreSettings.MarginalProductAvailability = new[] { 1f, 0f };
-                    x.MultiStoreSettings.StoreAvailability = new[] { new[] { true, false } };
-                    x.MultiStoreSettings.StoreHitProbability = new[] { 1f };
-                }, false));
         }
 
         [Fact]

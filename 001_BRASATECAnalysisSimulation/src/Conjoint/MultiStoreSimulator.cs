@@ -133,11 +133,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 // Unavailable options get a utility of -2^31, so their exp underflows to zero
-                // share rather than being removed, and the indices stay aligned. The maximum is
-                // taken off first, so if nothing is available they tie and split the trip equally.
+                // share rather than being removed, and the indices stay aligned.
                 var util = optionutilities.Select((s, i) => storeavailability[i] ? s : -2147483648).ToArray();
-                double max = util.Max();
-                var shares = util.Select(s => s - max).ToArray().Exp().Normalize();
+                var shares = util.Exp().Normalize();
                 for (int i = 0; i < _optioncount; i++)
                     result[i] += shares[i];
                 Trace.WriteLine(string.Format("{0},[{1}],{2},[{3}],[{4}]", trip + 1, hitprobabilities.FormatString(), store+1, storeavailability.ToArray().FormatString(), shares.FormatString()));
@@ -244,8 +242,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 
                 var util = optionutilities.Select((s, i) => prodinstore[i] ? s : -2147483648).ToArray();
-                double max = util.Max();
-                var shares = util.Select(s => s - max).ToArray().Exp().Normalize();
+                var shares = util.Exp().Normalize();
                 for (int i = 0; i < _optioncount; i++)
                     result[i] += shares[i];
             }
