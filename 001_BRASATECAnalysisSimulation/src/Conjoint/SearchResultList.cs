@@ -98,22 +98,6 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
             public SearchResultListItem() {
                 this.ID = System.Guid.NewGuid().ToString();
             }
-
-            internal SimpleObjectiveScoresInfo ToObjectiveScoresInfo(string segment, ObjectiveFunction[] objectives) {
-
-                var info = new SimpleObjectiveScoresInfo {
-                    ID = this.ID,
-                };
-
-                var scores = this.ObjectiveScores[segment].Copy();
-                // Only the first Cost objective has its score negated, e.g. a cost of 12.5 becomes
-                // -12.5. A segment missing from ObjectiveScores throws KeyNotFoundException.
-                var issign = objectives.IndexOf(o => o == ObjectiveFunction.Cost);
-                if (issign >= 0) { scores[issign] *= -1; }
-                info.ObjectiveScores = scores;
-
-                return info;
-            }
         }
 
         private class ProtoBufImpl : SearchResultList.ISearchResultListImpl {
