@@ -190,10 +190,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             // only one.
             var positionoption = optionvalues.IndexOf(o => o.Any(v => v.ExpressionType == "SOLVE"));
             if (positionoption == -1) throw new Exception("There is no solver function.  Somebody really screwed up.");
-            var productposition = optionvalues[positionoption].IndexOf(v => v.ExpressionType == "SOLVE");
+            var positionattribute = optionvalues[positionoption].IndexOf(v => v.ExpressionType == "SOLVE");
 
             // get the desired share.  we expect it is in the 0-100 range unless it's total utility simulation.
-            var desiredvalue = optionvalues[positionoption][productposition].Value.Value;
+            var desiredvalue = optionvalues[positionoption][positionattribute].Value.Value;
             // Shares are compared as fractions unless the method is total utility, so a target
             // entered as 25 becomes 0.25 here. Under total utility the entered value is used
             // unchanged.
@@ -206,7 +206,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
             // the scenario option for the total product is first, and the product we're solving for immediately after
             // We're solving for a level of the attribute after that (offset)
-            double[] levelvalues = optionvalues[positionoption].Select(v => v.Value.Value).ToArray().GetLevelValues(productposition, exercise).AsArray();
+            double[] levelvalues = optionvalues[positionoption].Select(v => v.Value.Value).ToArray().GetLevelValues(positionattribute, exercise).AsArray();
 
                 try
                 {
@@ -216,7 +216,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // cell differs from the user's scenario and earlier trials leave nothing
                     // behind.
                     var copyoptions = optionvalues.Copy();
-                    copyoptions[positionoption][productposition] = ScenarioOptionValue.Create(leftvalue);
+                    copyoptions[positionoption][positionattribute] = ScenarioOptionValue.Create(leftvalue);
                     // The nested simulation gets no progress meter, so it cannot reset or end the
                     // solver's own meter, which counts bisection iterations.
                     var leftresult = SimulationAnalysis(scenario, copyoptions, utilities, model, exponent, exercise, pricingeval, segments, weighting, locale, null);
@@ -229,7 +229,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // away, with the solved level recorded on the result.
                         if (leftshare.Value.AlmostEquals(desiredvalue))   // if we're close enough, just set it and return.
                         {
-                            leftresult.SetSolverResults(positionoption, productposition, leftvalue);
+                            leftresult.SetSolverResults(positionoption, positionattribute, leftvalue);
                             return leftresult;
                         }
                     }
@@ -237,7 +237,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // Now simulate at the maximum level
                     double rightvalue = levelvalues.Max();
                     copyoptions = optionvalues.Copy();
-                    copyoptions[positionoption][productposition] = ScenarioOptionValue.Create(rightvalue);
+                    copyoptions[positionoption][positionattribute] = ScenarioOptionValue.Create(rightvalue);
                     var rightresult = SimulationAnalysis(scenario, copyoptions, utilities, model, exponent, exercise, pricingeval, segments, weighting, locale, null);
                     double? rightshare = null;
                     if (rightresult.Success)
@@ -246,7 +246,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         rightshare = rightresult.Results[new[] { "Total@INTERNAL", totalproductname }][ObjectiveFunction.Share].Value;  
                         if (rightshare.Value.AlmostEquals(desiredvalue))
                         {
-                            rightresult.SetSolverResults(positionoption, productposition, rightvalue);
+                            rightresult.SetSolverResults(positionoption, positionattribute, rightvalue);
                             return rightresult;
                         }
                     }
@@ -263,7 +263,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // Iterate on the midpoint
                         double midvalue = (leftvalue + rightvalue) / 2;
                         copyoptions = optionvalues.Copy();
-                        copyoptions[positionoption][productposition] = ScenarioOptionValue.Create(midvalue);
+                        copyoptions[positionoption][positionattribute] = ScenarioOptionValue.Create(midvalue);
 
                         var midresult = SimulationAnalysis(scenario, copyoptions, utilities, model, exponent, exercise, pricingeval, segments, weighting, locale, null);
                         double? midshare = null;
@@ -273,7 +273,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             midshare=midresult.Results[new[] { "Total@INTERNAL", totalproductname }][ObjectiveFunction.Share].Value; 
                             if (midshare.Value.AlmostEquals(desiredvalue))
                             {
-                                midresult.SetSolverResults(positionoption, productposition, midvalue);
+                                midresult.SetSolverResults(positionoption, positionattribute, midvalue);
                                 return midresult;
                             }
                         }
