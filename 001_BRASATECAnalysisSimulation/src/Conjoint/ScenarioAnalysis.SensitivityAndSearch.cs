@@ -75,20 +75,20 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     }
                 }
 
-                bool blActAnyProhibitions = false, blExcludAnyProhibitions = false;
+                bool blIncludedAnyProhibitions = false, blExcludedAnyProhibitions = false;
                 if (scenario.Settings.SearchSettings.SensitivityMethod == SensitivityMethod.Sequential) {
                     //iterate all values
                     foreach (int[] field in dicDynamicFields.Keys) {
 
                         int ro = field[0];
                         int col = field[1];
-                        ScenarioOptionValue values = dicDynamicFields[field];
+                        ScenarioOptionValue rangevalue = dicDynamicFields[field];
 
                         // The copy is taken once per field, outside the value loop, so each value
                         // overwrites only this one cell. Every other cell keeps its default, so
                         // each result differs from the base design in exactly one place.
                         double[][] candidate = CollectionExtensions.Copy(staticvalues);
-                        foreach (double v in values.Values) {
+                        foreach (double v in rangevalue.Values) {
                             if (progress != null && progress.CheckForCancel() == true) {
                                 throw new System.OperationCanceledException("The simulation was canceled.");
                             }
@@ -106,11 +106,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             // product numbers are passed along with the result.
                             if (lsViolatedProductNumbers.Count() > 0) {
                                 if (designconstraints.ExcludeProhibitionsFromSearch == true) {
-                                    blExcludAnyProhibitions |= blAnyProhibitions;
+                                    blExcludedAnyProhibitions |= blAnyProhibitions;
                                     continue;
                                 }
                                 else {
-                                    blActAnyProhibitions |= blAnyProhibitions;
+                                    blIncludedAnyProhibitions |= blAnyProhibitions;
                                 }
                             }
 
@@ -118,19 +118,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             // product has an attribute value outside the range. A skipped
                             // candidate adds no result.
                             if (SimulationMethodFactory.AllowsExtrapolation(scenario.Settings.SimulationMethod) == false) {
-                                bool extraflag = false;
+                                bool extrapolated = false;
                                 // The outer condition stops scanning rows as soon as one
                                 // extrapolated value is found. The break only leaves the inner
                                 // loop.
-                                for (int i = 0; (i < candidate.RowCount() && extraflag == false); i++) {
+                                for (int i = 0; (i < candidate.RowCount() && extrapolated == false); i++) {
                                     for (int j = 0; j < exercise.AttributeInfo.AttributeCount; j++) {
                                         if (candidate[i].IsExtrapolated(j, exercise) == true) {
-                                            extraflag = true;
+                                            extrapolated = true;
                                             break;
                                         }
                                     }
                                 }
-                                if (extraflag == true) {
+                                if (extrapolated == true) {
                                     continue;
                                 }
                             }
@@ -191,13 +191,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         //create a set of tuples within this vector, one for each index in the vector
                         double[][] tuplevalues = CollectionExtensions.AllocateMatrix<double>(tuplecount, dynamicfields.Count());
                         for (int ro = 0; ro < dynamicfields.Count(); ro++) {
-                            ScenarioOptionValue options = vector[dynamicfields[ro]];
+                            ScenarioOptionValue rangevalue = vector[dynamicfields[ro]];
                             for (int u = 0; u < tuplecount; u++) {
-                                if (u < options.Values.Length) {
-                                    tuplevalues[u][ro] = options.Values[u];
+                                if (u < rangevalue.Values.Length) {
+                                    tuplevalues[u][ro] = rangevalue.Values[u];
                                 }
                                 else {
-                                    tuplevalues[u][ro] = options.Values[0];
+                                    tuplevalues[u][ro] = rangevalue.Values[0];
                                 }
                             }
                         }
@@ -220,24 +220,24 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                             if (lsViolatedProductNumbers.Count() > 0) {
                                 if (designconstraints.ExcludeProhibitionsFromSearch == true) {
-                                    blExcludAnyProhibitions |= blAnyProhibitions;
+                                    blExcludedAnyProhibitions |= blAnyProhibitions;
                                     continue;
                                 }
                                 else {
-                                    blActAnyProhibitions |= blAnyProhibitions;
+                                    blIncludedAnyProhibitions |= blAnyProhibitions;
                                 }
                             }
                             if (SimulationMethodFactory.AllowsExtrapolation(scenario.Settings.SimulationMethod) == false) {
-                                bool extraflag = false;
-                                for (int i = 0; (i < candidate.RowCount() && extraflag == false); i++) {
+                                bool extrapolated = false;
+                                for (int i = 0; (i < candidate.RowCount() && extrapolated == false); i++) {
                                     for (int j = 0; j < exercise.AttributeInfo.AttributeCount; j++) {
                                         if (candidate[i].IsExtrapolated(j, exercise) == true) {
-                                            extraflag = true;
+                                            extrapolated = true;
                                             break;
                                         }
                                     }
                                 }
-                                if (extraflag == true) {
+                                if (extrapolated == true) {
                                     continue;
                                 }
                             }
@@ -287,7 +287,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     //single product, many attributes
                     if (numberdynamicproducts == 1) {
 
-                        int[] optionstovary = dicDynamicFields.Keys.Select(k => k[1]).Distinct().OrderBy(k => k).ToArray();
+                        int[] attributestovary = dicDynamicFields.Keys.Select(k => k[1]).Distinct().OrderBy(k => k).ToArray();
                         // Single() cannot throw here, because the count of distinct products was
                         // checked to be exactly one.
                         int product = dicDynamicFields.Keys.Select(k => k[0]).Distinct().Single();
@@ -297,15 +297,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // columns. Example: two ranges of 3 and 4 values give 12 candidates.
                         double[][] levelvalues = new double[staticvalues.ColumnCount()][];
                         for (int col = 0; col < staticvalues.ColumnCount(); col++) {
-                            if (optionstovary.Contains(col) == true) {
+                            if (attributestovary.Contains(col) == true) {
                                 levelvalues[col] = dicDynamicFields[new int[] { product, col }].Values.ToArray();
                             }
                             else {
                                 levelvalues[col] = new double[] { staticvalues[product][col] };
                             }
                         }
-                        //get the combinations of the indices for use in creating value lists.
-                        foreach (double[] indices in CombinationEnumerator<double>.Create(levelvalues).GetCombinations()) {
+                        //get the combinations of the level values for use in creating value lists.
+                        foreach (double[] combination in CombinationEnumerator<double>.Create(levelvalues).GetCombinations()) {
                             if (progress != null && progress.CheckForCancel() == true) {
                                 throw new System.OperationCanceledException("The simulation was canceled.");
                             }
@@ -313,11 +313,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             double[][] candidate = CollectionExtensions.Copy(staticvalues);
                             // The whole product row is replaced by the combination. This is valid
                             // because the fixed columns in the combination hold the base values.
-                            candidate[product] = indices;
+                            candidate[product] = combination;
 
                             // This keeps only the entries at the varied column positions, in
-                            // ascending column order, so values[i] pairs with optionstovary[i].
-                            double[] values = indices.Where((g, i) => optionstovary.Contains(i)).ToArray();
+                            // ascending column order, so values[i] pairs with attributestovary[i].
+                            double[] values = combination.Where((g, i) => attributestovary.Contains(i)).ToArray();
 
                             List<int> lsViolatedProductNumbers = new List<int>();
 
@@ -326,25 +326,25 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                             if (lsViolatedProductNumbers.Count() > 0) {
                                 if (designconstraints.ExcludeProhibitionsFromSearch == true) {
-                                    blExcludAnyProhibitions |= blAnyProhibitions;
+                                    blExcludedAnyProhibitions |= blAnyProhibitions;
                                     continue;
                                 }
                                 else {
-                                    blActAnyProhibitions |= blAnyProhibitions;
+                                    blIncludedAnyProhibitions |= blAnyProhibitions;
                                 }
                             }
 
                             if (SimulationMethodFactory.AllowsExtrapolation(scenario.Settings.SimulationMethod) == false) {
-                                bool extraflag = false;
-                                for (int i = 0; (i < candidate.RowCount() && extraflag == false); i++) {
+                                bool extrapolated = false;
+                                for (int i = 0; (i < candidate.RowCount() && extrapolated == false); i++) {
                                     for (int j = 0; j < exercise.AttributeInfo.AttributeCount; j++) {
                                         if (candidate[i].IsExtrapolated(j, exercise) == true) {
-                                            extraflag = true;
+                                            extrapolated = true;
                                             break;
                                         }
                                     }
                                 }
-                                if (extraflag == true) {
+                                if (extrapolated == true) {
                                     continue;
                                 }
                             }
@@ -355,8 +355,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             throw new System.Exception(output.ErrorMessage);
                                         }
                                         OptionVariableValueTupleList tuplelist = new OptionVariableValueTupleList();
-                                        for (int i = 0; i < optionstovary.Length; i++) {
-                                            tuplelist.AddOrReplace(product, optionstovary[i], values[i]);
+                                        for (int i = 0; i < attributestovary.Length; i++) {
+                                            tuplelist.AddOrReplace(product, attributestovary[i], values[i]);
                                         }
                                         results.AddSensitivityResult(output, exercise, tuplelist, lsViolatedProductNumbers, locale, pricingeval);
                                     }
@@ -367,8 +367,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             throw new System.Exception(output.ErrorMessage);
                                         }
                                         OptionVariableValueTupleList tuplelist = new OptionVariableValueTupleList();
-                                        for (int i = 0; i < optionstovary.Length; i++) {
-                                            tuplelist.AddOrReplace(product, optionstovary[i], values[i]);
+                                        for (int i = 0; i < attributestovary.Length; i++) {
+                                            tuplelist.AddOrReplace(product, attributestovary[i], values[i]);
                                         }
                                         results.AddSensitivityResult(output, exercise, tuplelist, lsViolatedProductNumbers, locale, pricingeval);
                                     }
@@ -396,8 +396,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 levelvalues[row] = new double[] { staticvalues[row][attribute] };
                             }
                         }
-                        //get the combinations of the indices for use in creating value lists.
-                        foreach (double[] indices in CombinationEnumerator<double>.Create(levelvalues).GetCombinations()) {
+                        //get the combinations of the level values for use in creating value lists.
+                        foreach (double[] combination in CombinationEnumerator<double>.Create(levelvalues).GetCombinations()) {
                             if (progress != null && progress.CheckForCancel() == true) {
                                 throw new System.OperationCanceledException("The simulation was canceled.");
                             }
@@ -406,38 +406,38 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             for (int row = 0; row < staticvalues.RowCount(); row++) {
                                 // Every row is written, but unvaried rows get their base value
                                 // back from their one-element list.
-                                candidate[row][attribute] = indices[row];
+                                candidate[row][attribute] = combination[row];
                             }
 
                             // values[i] matches optionstovary[i] because both are in ascending
                             // product order.
-                            double[] values = indices.Where((g, i) => optionstovary.Contains(i)).ToArray();
+                            double[] values = combination.Where((g, i) => optionstovary.Contains(i)).ToArray();
 
-                            List<int> intProhibitedProducts = new List<int>();
-                            intProhibitedProducts.AddRange(designconstraints.AnyProhibited(candidate));
-                            intProhibitedProducts.AddRange(designconstraints.FindAltSpecViolators(candidate));
+                            List<int> lsViolatedProductNumbers = new List<int>();
+                            lsViolatedProductNumbers.AddRange(designconstraints.AnyProhibited(candidate));
+                            lsViolatedProductNumbers.AddRange(designconstraints.FindAltSpecViolators(candidate));
 
-                            if (intProhibitedProducts.Count() > 0) {
+                            if (lsViolatedProductNumbers.Count() > 0) {
                                 if (designconstraints.ExcludeProhibitionsFromSearch == true) {
-                                    blExcludAnyProhibitions |= blAnyProhibitions;
+                                    blExcludedAnyProhibitions |= blAnyProhibitions;
                                     continue;
                                 }
                                 else {
-                                    blActAnyProhibitions |= blAnyProhibitions;
+                                    blIncludedAnyProhibitions |= blAnyProhibitions;
                                 }
                             }
 
                             if (SimulationMethodFactory.AllowsExtrapolation(scenario.Settings.SimulationMethod) == false) {
-                                bool extraflag = false;
-                                for (int i = 0; (i < candidate.RowCount() && extraflag == false); i++) {
+                                bool extrapolated = false;
+                                for (int i = 0; (i < candidate.RowCount() && extrapolated == false); i++) {
                                     for (int j = 0; j < exercise.AttributeInfo.AttributeCount; j++) {
                                         if (candidate[i].IsExtrapolated(j, exercise) == true) {
-                                            extraflag = true;
+                                            extrapolated = true;
                                             break;
                                         }
                                     }
                                 }
-                                if (extraflag == true) {
+                                if (extrapolated == true) {
                                     continue;
                                 }
                             }
@@ -451,7 +451,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         for (int i = 0; i < optionstovary.Length; i++) {
                                             tuplelist.AddOrReplace(optionstovary[i], attribute, values[i]);
                                         }
-                                        results.AddSensitivityResult(output, exercise, tuplelist, intProhibitedProducts, locale, pricingeval);
+                                        results.AddSensitivityResult(output, exercise, tuplelist, lsViolatedProductNumbers, locale, pricingeval);
                                     }
                                     break;
                                 case UtilityType.Aggregate:
@@ -463,7 +463,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         for (int i = 0; i < optionstovary.Length; i++) {
                                             tuplelist.AddOrReplace(optionstovary[i], attribute, values[i]);
                                         }
-                                        results.AddSensitivityResult(output, exercise, tuplelist, intProhibitedProducts, locale, pricingeval);
+                                        results.AddSensitivityResult(output, exercise, tuplelist, lsViolatedProductNumbers, locale, pricingeval);
                                     }
                                     break;
                                 default:
@@ -477,10 +477,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
                 // Each warning is added at most once, however many candidates triggered it.
-                if (blActAnyProhibitions == true) {
+                if (blIncludedAnyProhibitions == true) {
                     results.AddWarnings(new string[] {"Warning: The results contain combinations with one or more prohibitions."});
                 }
-                if (blExcludAnyProhibitions == true) {
+                if (blExcludedAnyProhibitions == true) {
                     results.AddWarnings(new string[] {"Warning: Some results contained prohibited combinations and have been automatically filtered out."});
                 }
 
