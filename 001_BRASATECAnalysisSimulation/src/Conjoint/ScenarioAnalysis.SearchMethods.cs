@@ -180,15 +180,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                     _pricingevaluator.Reset(_exercise);
                 }
                 try {
-                    var numvariables = GetVariableCounts();
+                    var varcounts = GetVariableCounts();
 
-                    var maxcombos = BRASATEC.Application.CombinationEnumerator<int>.GetTotalCombinations(numvariables);
-                    // The limit here is a literal 1e9, while the message reports
-                    // MaxExhaustiveSearchCombinations, so changing one does not change the other.
+                    var maxcombos = BRASATEC.Application.CombinationEnumerator<int>.GetTotalCombinations(varcounts);
                     // Infinity is tested separately because the product of level counts can
                     // overflow a double, and the later Convert.ToInt32 would throw on any value
                     // above int.MaxValue.
-                    if (double.IsPositiveInfinity(maxcombos) || maxcombos > 1e9) {
+                    if (double.IsPositiveInfinity(maxcombos) || maxcombos > MaxExhaustiveSearchCombinations) {
                         throw new Exception(string.Format("The number of possible combinations exceeds {0:N0}.  Another search method is suggested.", MaxExhaustiveSearchCombinations));
                     }
 
@@ -196,7 +194,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                     result.InitializeSearchResults(System.Convert.ToInt32(maxcombos), this._segments.SegmentLabels);
 
                     // Combination enumerator
-                    var enumerator = BRASATEC.Application.CombinationEnumerator<int>.Create(numvariables);
+                    var enumerator = BRASATEC.Application.CombinationEnumerator<int>.Create(varcounts);
 
                     // convert our count list to a sequence
                     var combinations = enumerator.GetCombinations().ToList();
@@ -518,9 +516,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                 }
 
                 try {
-                    var numvariables = GetVariableCounts();
+                    var varcounts = GetVariableCounts();
 
-                    var maxcombos = BRASATEC.Application.CombinationEnumerator<int>.GetTotalCombinations(numvariables);
+                    var maxcombos = BRASATEC.Application.CombinationEnumerator<int>.GetTotalCombinations(varcounts);
                     // A population larger than the solution space could not be filled with
                     // distinct members.
                     if (maxcombos < _settings.SearchSettings.PopulationSize) {
@@ -565,10 +563,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         getscoreMethod = new Func<double>(() => population.Select(o => o.Evaluation.GetValueOrDefault()).Min());
                     }
 
-                    var initialpopulationscore = getscoreMethod();
+                    var bestpopulationscore = getscoreMethod();
                     var convergenceCount = 0;
 
-                    System.Diagnostics.Trace.WriteLine(string.Format("initialpopulationscore {0}", initialpopulationscore));
+                    System.Diagnostics.Trace.WriteLine(string.Format("initialpopulationscore {0}", bestpopulationscore));
 
                     for (var generation = 0; generation < _settings.SearchSettings.MaxGenerations; generation++) {
                         // perform selection
@@ -598,15 +596,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         // cull the population filling the remaining positions with new random members
                         CullPopulationSingleObjective(ref population, _settings.SearchSettings.PopulationSize);
 
-                        var finalpopulationscore = getscoreMethod();
-                        System.Diagnostics.Trace.WriteLine(string.Format("newpopulationscore {0}", finalpopulationscore));
+                        var newpopulationscore = getscoreMethod();
+                        System.Diagnostics.Trace.WriteLine(string.Format("newpopulationscore {0}", newpopulationscore));
 
                         // For Cost, getscoreMethod returns the minimum, so a falling score is
                         // the improvement; for every other objective a rising one is.
-                        if (_settings.SearchSettings.Objectives.Single() == ObjectiveFunction.Cost ? finalpopulationscore < initialpopulationscore : finalpopulationscore > initialpopulationscore) {
+                        if (_settings.SearchSettings.Objectives.Single() == ObjectiveFunction.Cost ? newpopulationscore < bestpopulationscore : newpopulationscore > bestpopulationscore) {
                             // improvement found - reset the counter
                             convergenceCount = 0;
-                            initialpopulationscore = finalpopulationscore;
+                            bestpopulationscore = newpopulationscore;
                         } else if (generation >= _settings.SearchSettings.MinGenerations) {
                             // no improvement found, start counting towards convergence
                             convergenceCount += 1;
