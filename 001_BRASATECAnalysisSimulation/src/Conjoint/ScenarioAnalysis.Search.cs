@@ -43,32 +43,32 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // enumerate the keys identically.
                         T cand = new T() { Chromosomes = new double[_dynamicfields.Count] };
                         int cidx = 0;
-                        foreach (int[] keysofar in _dynamicfields.Keys)
+                        foreach (int[] key in _dynamicfields.Keys)
                         {
-                            if (!prodattrval.ContainsKey(keysofar))
+                            if (!prodattrval.ContainsKey(key))
                             {
                                 //validation problem - dimensions don't match
                                 cand = null;
                                 break;
                             }
-                            int pidx = keysofar[0];
-                            int fidx = keysofar[1];
-                            double[] vals = _dynamicfields[keysofar].Values.AsArray();
+                            int pidx = key[0];
+                            int fidx = key[1];
+                            double[] vals = _dynamicfields[key].Values.AsArray();
                             // A custom value only has to lie within the min..max span of the
                             // field's allowed values. It does not have to equal one of them.
-                            if (prodattrval[keysofar] < vals.Min())
+                            if (prodattrval[key] < vals.Min())
                             {
                                 //validation problem - value too low
                                 cand = null;
                                 break;
                             }
-                            else if (prodattrval[keysofar] > vals.Max())
+                            else if (prodattrval[key] > vals.Max())
                             {
                                 //validation problem - value too high
                                 cand = null;
                                 break;
                             }
-                            cand.Chromosomes[cidx] = prodattrval[keysofar];
+                            cand.Chromosomes[cidx] = prodattrval[key];
                             cidx++;
                         }
                         if (cand == null)
@@ -116,7 +116,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // When the utilities carry a none parameter that the search excludes, a
                         // 0.0 is appended to candidate utilities further down, and none values are
                         // replaced when converting back to organisms.
-                        bool trimnoneparameter = ((IUtilityAttributeModelProvider)_utilities).ContainsNoneParameter && !_includenone;
+                        bool trimnoneparameter = _utilities.ContainsNoneParameter && !_includenone;
 
                         // One seed is drawn from rand before the parallel loops. Inside them each
                         // iteration builds its own Random from (index + 1) * seed, so rand is
@@ -147,14 +147,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 //   .rows are options
                                 //   .columns are row values
                                 var rspinfo = utils.GetRespondent(rspindex);
-                                UtilitySet rsputils = UtilitySet.Create(_model, UtilityConvert.Rescale(UtilityConversionType.UZeroBased, _model, ((IUtilityAttributeModelProvider)utils).ContainsNoneParameter, rspinfo.Utilities));
+                                UtilitySet rsputils = UtilitySet.Create(_model, UtilityConvert.Rescale(UtilityConversionType.UZeroBased, _model, utils.ContainsNoneParameter, rspinfo.Utilities));
                                 double[][] rspoptionutils = ArrayPopulation.CreateArrayPopulation(utils.AttributeCount, ArrayPopulation.EmptyShare, 0.0);
-                                foreach (var attattval in varcounts)
+                                foreach (var varcount in varcounts)
                                 {
-                                    int attidx = attattval.Key;
+                                    int attidx = varcount.Key;
 
                                     //Adjust the nonlinear structure
-                                    int ncount = attattval.Value;
+                                    int ncount = varcount.Value;
                                     double[] levelcodes = _model.GetAttributeLevelValues(attidx, withprice: true);
                                     double[] extrapolatedcodes = LevelValues.PopulateLevelCodes(ncount, levelcodes.Length);
 
@@ -187,7 +187,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     //Seeded option sets
                                     if (_settings.SearchSettings.UseTargetedInitialPopulationDeterministic == false)
                                     {
-                                        var pseudoserializedultilities = rspoptionutils.Copy();
+                                        var pseudoserializedutilities = rspoptionutils.Copy();
 
                                         var pseudoschema = GetPseudoVariableSchema();
 
@@ -201,9 +201,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                     var pseudo = pseudoschema[optionindex];
                                                     if (pseudo.IsEnabled)
                                                     {
-                                                        var utilities = productoptions[attributeindex];
+                                                        var utility = productoptions[attributeindex];
 
-                                                        double noNoiseLevelCode = LevelValues.ToLevelCode(utilities, _model.GetAttributeLevelValues(optionindex, withprice: false));
+                                                        double noNoiseLevelCode = LevelValues.ToLevelCode(utility, _model.GetAttributeLevelValues(optionindex, withprice: false));
 
                                                         int levelIndex_LowerLevelCode = (int)Math.Floor(noNoiseLevelCode);
 
@@ -214,7 +214,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                             double levelcode = noNoiseLevelCode + (levelwidth * (lrand.NextBoolean() ? 1 : -1));
 
                                                             double levelcodenormalized = LevelValues.ToLevelValue(levelcode, _model.GetAttributeLevelValues(optionindex, withprice: false));
-                                                            pseudoserializedultilities[optionindex][attributeindex] = levelcodenormalized;
+                                                            pseudoserializedutilities[optionindex][attributeindex] = levelcodenormalized;
                                                         }
                                                     }
                                                 }
@@ -223,12 +223,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                                         // Each utility is reduced modulo 300, then up to 50 of
                                         // random noise is added, so repeated attempts differ.
-                                        var flat = pseudoserializedultilities.Flatten().Select(o => o % 300d);
-                                        var flat2 = flat.Select(o => o + lrand.NextDouble() * 50);
+                                        var flat = pseudoserializedutilities.Flatten().Select(o => o % 300d);
+                                        var noisyflat = flat.Select(o => o + lrand.NextDouble() * 50);
 
                                         if (trimnoneparameter)
-                                            flat2 = flat2.Concat(new[] { 0.0 });
-                                        double[] candu = flat2.ToArray();
+                                            noisyflat = noisyflat.Concat(new[] { 0.0 });
+                                        double[] candu = noisyflat.ToArray();
 
                                         targetsim.SetOriginalUtilities(candu, ref baseoptionsclone, out var justpairs);
                                         double uncertaintyadjustment = 10;
@@ -248,8 +248,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                                         double[][] gtratio = UtilityConvert.Convert(LevelValues.CollapseExtrapolatedOptions(gtoptionsets, _model), _model, UtilityConversionType.UZeroBased, decimalround: 3);
 
-                                        double gtcandu = origoptionsets.Flatten().ManhattanDistance(gtratio.Flatten());
-                                        if (double.IsNaN(gtcandu.ToStableRound(4)))
+                                        double distance = origoptionsets.Flatten().ManhattanDistance(gtratio.Flatten());
+                                        if (double.IsNaN(distance.ToStableRound(4)))
                                         {
                                             throw new Exception("This is solvable: comparisons are being made between active product and opt-out product steps");
                                         }
@@ -257,7 +257,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         cand = new Solution();
                                         cand.OptionSet1 = gtoptionsets;
                                         cand.SimResult1 = gtresult;
-                                        cand.Utility = gtcandu;
+                                        cand.Utility = distance;
                                     }
                                     else
                                     {
@@ -278,11 +278,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         double[] gtu = new double[targetu.Length].Initialize(gtresult.Zeta);
 
                                         //Dis function
-                                        double candu2 = targetu.ManhattanDistance(gtu);
+                                        double distance = targetu.ManhattanDistance(gtu);
                                         cand = new Solution();
                                         cand.OptionSet1 = gtoptionsets;
                                         cand.SimResult1 = gtresult;
-                                        cand.Utility = candu2;
+                                        cand.Utility = distance;
                                     }
 
                                     // Lower is better here because Utility holds a distance, not a
@@ -302,7 +302,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             // each seed concerns a single product.
                             double[][] rsputils = new double[_utilities.RespondentCount][];
                             for (int rspindex = 0; rspindex < _utilities.RespondentCount; rspindex++)
-                                rsputils[rspindex] = UtilityConvert.Rescale(type: UtilityConversionType.UZeroBased, _model, ((IUtilityAttributeModelProvider)_utilities).ContainsNoneParameter, _utilities.GetRespondent(rspindex).Utilities);
+                                rsputils[rspindex] = UtilityConvert.Rescale(type: UtilityConversionType.UZeroBased, _model, _utilities.ContainsNoneParameter, _utilities.GetRespondent(rspindex).Utilities);
 
                             var clusteralgo = ComputeClusters(rsputils, _dynamicproducts.Count(), rand);
                             var clusters = clusteralgo.Clusters;
@@ -337,10 +337,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             {
                                                 var key = netkeys.First(k => k[1] == attidx);
                                                 var dynamicfield = _dynamicfields[key];
-                                                var lconversion = dynamicfield.Values;
+                                                var fieldvalues = dynamicfield.Values;
 
                                                 List<double> candutils = new List<double>();
-                                                foreach (var dynamicfieldvalue in lconversion)
+                                                foreach (var dynamicfieldvalue in fieldvalues)
                                                 {
                                                     double code = LevelValues.ToLevelCode(dynamicfieldvalue, _model.GetAttributeLevelValues(attIdx: attidx, withprice: false));
                                                     if (!LevelValues.IsExtrapolatedValue(dynamicfieldvalue, _model.GetAttributeLevelValues(attIdx: attidx, withprice: false)))
@@ -378,13 +378,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             }
                                             else
                                             {
-                                                double linutil = productvector[attidx];
+                                                double levelvalue = productvector[attidx];
                                                 // double.Epsilon marks an attribute with no value,
                                                 // which then adds nothing to the product's utility.
-                                                if (linutil != double.Epsilon)
+                                                if (levelvalue != double.Epsilon)
                                                 {
-                                                    double code = LevelValues.ToLevelCode(linutil, _model.GetAttributeLevelValues(attIdx: attidx, withprice: false));
-                                                    if (!LevelValues.IsExtrapolatedValue(linutil, _model.GetAttributeLevelValues(attIdx: attidx, withprice: false)))
+                                                    double code = LevelValues.ToLevelCode(levelvalue, _model.GetAttributeLevelValues(attIdx: attidx, withprice: false));
+                                                    if (!LevelValues.IsExtrapolatedValue(levelvalue, _model.GetAttributeLevelValues(attIdx: attidx, withprice: false)))
                                                     {
                                                         int cidx = indexHelper.GetIndex(attIdx: attidx, levelIdx0Based: Convert.ToInt32(code) - 1);
                                                         if (cidx != -1)
@@ -563,18 +563,18 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         }
 
                                         //Give a new random chromosome
-                                        T convertinput = GetRandomOrganism<T>(lrand);
-                                        var thisinitialsolution = new OptionSetGenerator(baseoptionsclone.Copy(), _dynamicproducts) { OptionSet1 = OrganismConverter.OrganismToOptionSet(convertinput.Chromosomes, baseoptionsclone, fields), SeedIndex1 = rspindex };
+                                        T randomorganism = GetRandomOrganism<T>(lrand);
+                                        var thisinitialsolution = new OptionSetGenerator(baseoptionsclone.Copy(), _dynamicproducts) { OptionSet1 = OrganismConverter.OrganismToOptionSet(randomorganism.Chromosomes, baseoptionsclone, fields), SeedIndex1 = rspindex };
                                         Solution thisresult = new Solution { Utility = -1 };
                                         //Solve as if this was a single product
                                         if (_settings.SearchSettings.UseTargetedInitialPopulationDeterministic == true)
                                         {
                                             //Traditional
                                             //Give a deterministic solution so a minimum distance method can solve it
-                                            Solution tempresult = Solve(lrand, thisinitialsolution.OptionSet1, deterministic: true, simulatewholepopulation: false, seedindex: thisinitialsolution.SeedIndex1, product: clustertoproduct[targetvclusterid]);
-                                            thisresult.Utility = tempresult.Utility;
-                                            thisresult.OptionSet1 = thisresult.OptionSet2 = tempresult.OptionSet1.Copy();
-                                            thisresult.SimResult1 = thisresult.SimResult2 = tempresult.SimResult1;
+                                            Solution solveresult = Solve(lrand, thisinitialsolution.OptionSet1, deterministic: true, simulatewholepopulation: false, seedindex: thisinitialsolution.SeedIndex1, product: clustertoproduct[targetvclusterid]);
+                                            thisresult.Utility = solveresult.Utility;
+                                            thisresult.OptionSet1 = thisresult.OptionSet2 = solveresult.OptionSet1.Copy();
+                                            thisresult.SimResult1 = thisresult.SimResult2 = solveresult.SimResult1;
                                         }
                                         else
                                         {
@@ -778,8 +778,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         SimulatorOutput simout = Evaluate(options);
                         if (_validationPostSimCheck(options, simout))
                         {
-                            Dictionary<string, double[]> dict = _toScore(options, simout);
-                            organism.Evaluation = dict["Total@INTERNAL"].Single();
+                            Dictionary<string, double[]> scores = _toScore(options, simout);
+                            organism.Evaluation = scores["Total@INTERNAL"].Single();
                         }
                     }
                 }
@@ -795,9 +795,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         SimulatorOutput simout = Evaluate(options);
                         if (_validationPostSimCheck(options, simout))
                         {
-                            Dictionary<string, double[]> dict = _toScore(options, simout);
+                            Dictionary<string, double[]> scores = _toScore(options, simout);
                             organism.Evaluation = new MultiObjectiveEvaluation {
-                                Scores = dict["Total@INTERNAL"]
+                                Scores = scores["Total@INTERNAL"]
                             }; 
                         }
                     }
@@ -968,12 +968,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     T parent1 = pair.Item1, parent2 = pair.Item2;
                     // Uniform crossover: each gene comes from parent2 with probability 0.5,
                     // otherwise from parent1. Each pair yields exactly one child.
-                    double[] child1 = parent1.Chromosomes.Copy();
-                    for (int c = 0; c < child1.Length; c++)
+                    double[] child = parent1.Chromosomes.Copy();
+                    for (int c = 0; c < child.Length; c++)
                     {
-                        if (rand.NextDouble() > .5) child1[c] = parent2.Chromosomes[c];
+                        if (rand.NextDouble() > .5) child[c] = parent2.Chromosomes[c];
                     }
-                    offsprings.Add(new T() { Chromosomes = child1 });
+                    offsprings.Add(new T() { Chromosomes = child });
                 }
                 return offsprings;
             }
