@@ -627,7 +627,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                     //calculate at a new location   
                                                     double newgrade = OptionSetErrorCalculator(option_set1, method: 2, targeted: true, seedindex: thisinitialsolution.SeedIndex1);
                                                     //ACCEPT/REJECT
-                                                    if (newgrade < curgrade || observedprobability(curgrade, newgrade, localopt: 1, accum: accum * 1, k: i) > lrand.NextDouble())
+                                                    if (newgrade < curgrade || AcceptanceProbability(curgrade, newgrade, localopt: 1, accum: accum * 1, k: i) > lrand.NextDouble())
                                                     {
                                                         option_set2 = option_set1.Copy();
                                                         thisresult.Utility = curgrade = newgrade;

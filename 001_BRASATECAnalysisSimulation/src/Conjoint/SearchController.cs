@@ -148,7 +148,6 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                             //update pct
                             var i = generation + 1;
-                            var pctcomplete = i;
                             var elapsed = (DateTime.Now - start);
                             // An estimate is shown only after 10 seconds, so the early rate does
                             // not swing wildly. For example, 20 generations in 40 s gives 0.5 per
@@ -158,11 +157,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 var rate = i / elapsed.TotalSeconds;
                                 var remainingcount = _settings.SearchSettings.MaxGenerations - i;
                                 var remainingtime = remainingcount / rate;
-                                _progress.SetPosition(pctcomplete, $"Generation {i}/{_settings.SearchSettings.MaxGenerations}, {BRASATEC.TimeExtensions.ToFriendlyTimeString(TimeSpan.FromSeconds(remainingtime))} remaining");
+                                _progress.SetPosition(i, $"Generation {i}/{_settings.SearchSettings.MaxGenerations}, {BRASATEC.TimeExtensions.ToFriendlyTimeString(TimeSpan.FromSeconds(remainingtime))} remaining");
                             }
                             else
                             {
-                                _progress.SetPosition(pctcomplete, $"Generation {i}/{_settings.SearchSettings.MaxGenerations}");
+                                _progress.SetPosition(i, $"Generation {i}/{_settings.SearchSettings.MaxGenerations}");
                             }
                         }
                     }
@@ -467,14 +466,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             }
             private Dictionary<string, double[]> SimpleShareScore(double[][] optionset, SimulatorOutput result, params int[] productstoscore)
             {
-                var dict = new Dictionary<string, double[]>();
+                var segmentscores = new Dictionary<string, double[]>();
                 foreach (var key in result.SharesBySegment.Keys)
                 {
                     // The score is the summed share of the scored products, as a single-element
                     // array for each segment.
-                    dict[key] = new[] { result.SharesBySegment[key].Shares.Where((y, i) => productstoscore.Contains(i)).Sum() };
+                    segmentscores[key] = new[] { result.SharesBySegment[key].Shares.Where((y, i) => productstoscore.Contains(i)).Sum() };
                 }
-                return dict;
+                return segmentscores;
             }
 
             private Dictionary<string, double[]> PricingScore(double[][] optionset, SimulatorOutput result)
@@ -484,7 +483,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             private Dictionary<string, double[]> PricingScore(double[][] optionset, SimulatorOutput result, params int[] productstoscore)
             {
                 var objectives = _settings.SearchSettings.Objectives;
-                var dict = new Dictionary<string, double[]>();
+                var segmentscores = new Dictionary<string, double[]>();
 
                 var marketsize = _pricingevaluator.EvaluateMarketSize(_locale);
                 foreach (var key in result.SharesBySegment.Keys)
@@ -540,21 +539,21 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             }
                         }
                     }
-                    dict[key] = scores;
+                    segmentscores[key] = scores;
                 }
-                return dict;
+                return segmentscores;
             }
             private int[] GenerateRandomSeedCombo(Random rand)
             {
                 var optionset = _baseoptions.Copy();
 
-                var num = 0;
+                var attempts = 0;
                 while (true)
                 {
                     // Gives up after 100 random draws that fail the pre-simulation check, so a
                     // nearly infeasible design space cannot loop forever.
-                    if (num == 100) throw new Exception("Could not find a valid starting solution.");
-                    num++;
+                    if (attempts == 100) throw new Exception("Could not find a valid starting solution.");
+                    attempts++;
                     foreach (var key in _dynamicfields.Keys)
                     {
                         var pfl = key[0];
@@ -568,7 +567,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                 var seedcombo = new int[_dynamicfields.Count];
 
-                var x = 0;
+                var i = 0;
                 foreach (var key in _dynamicfields.Keys)
                 {
                     var pfl = key[0];
@@ -578,15 +577,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // decodes -1 back to double.Epsilon, so the two must stay in step.
                     if (optionset[pfl][attribute] == double.Epsilon)
                     {
-                        seedcombo[x] = -1;
+                        seedcombo[i] = -1;
                     }
                     else
                     {
                         // A value changed by the alternative-specific rules to one outside the
                         // field's list would give the IndexOf result for a missing match.
-                        seedcombo[x] = values.IndexOf(v => v == optionset[pfl][attribute]);
+                        seedcombo[i] = values.IndexOf(v => v == optionset[pfl][attribute]);
                     }
-                    x++;
+                    i++;
                 }
                 return seedcombo;
             }
@@ -605,14 +604,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 {
                     // The combo holds indices into each field's value list, read in the
                     // dictionary's key order. It must be built in that same order.
-                    var specialvalues = _dynamicfields[key].Values.ToArray();
+                    var values = _dynamicfields[key].Values.ToArray();
                     if (combo[i] == -1)
                     {
                         optionset[key[0]][key[1]] = double.Epsilon;
                     }
                     else
                     {
-                        optionset[key[0]][key[1]] = specialvalues[combo[i]];
+                        optionset[key[0]][key[1]] = values[combo[i]];
                     }
                     i++;
                 }
@@ -689,12 +688,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 {
                     var pfl = key[0];
                     var attr = key[1];
-                    var obj = _dynamicfields[key];
+                    var field = _dynamicfields[key];
                     if (_continuousattributes.Contains(attr))
                     {
-                        if (obj.Increment != null)
+                        if (field.Increment != null)
                         {
-                            var values = obj.Values;
+                            var values = field.Values;
                             optionset[pfl][attr] = values[rand.Next(values.Count())];
                         }
                         else //Continuous user defined groups.
@@ -702,8 +701,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             var rn = rand.NextDouble();
                             // Each user-defined value group is equally likely to be chosen,
                             // whatever its width.
-                            var groupnum = rand.Next(obj.ValueGroups.Count());
-                            var group = obj.ValueGroups[groupnum];
+                            var groupnum = rand.Next(field.ValueGroups.Count());
+                            var group = field.ValueGroups[groupnum];
                             // About 5% of draws take the group minimum and 5% the group maximum,
                             // so the ends of the range are sampled directly. The middle maps rn
                             // linearly onto the range. For example, rn 0.5 over [10, 30] gives 20.
@@ -725,7 +724,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     }
                     else
                     {
-                        var values = obj.Values;
+                        var values = field.Values;
                         optionset[pfl][attr] = values[rand.Next(values.Length)];
                     }
                 }
@@ -750,17 +749,17 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             private ISimpleClusterAlgorithm ComputeClusters(double[][] zcdiffs, int groupcount, Random rand)
             {
                 //create an initial kmeans
-                var kmeans2 = SimpleKMeans.Create(zcdiffs, groupcount, rand);
-                kmeans2.Cluster();
+                var kmeans = SimpleKMeans.Create(zcdiffs, groupcount, rand);
+                kmeans.Cluster();
                 
                 // k-means is retried up to 10 more times to avoid empty clusters. Hierarchical
                 // clustering is used only after that.
-                if (!kmeans2.HasEmptyGroup) return kmeans2;
+                if (!kmeans.HasEmptyGroup) return kmeans;
 
                 for (var i = 0; i < 10; i++)
                 {
-                    kmeans2.Cluster();
-                    if (!kmeans2.HasEmptyGroup) return kmeans2;
+                    kmeans.Cluster();
+                    if (!kmeans.HasEmptyGroup) return kmeans;
                 }
 
                 //If that fails, try a hierarchical cluster
@@ -872,7 +871,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// Annealing acceptance probability of moving from error current to error candidate at step k:
             /// exp(-localopt * (candidate - current) / temperature), the temperature falling as accum / (k + 1).
             /// </summary>
-            private double observedprobability(double current, double candidate, int localopt, int accum, int k)
+            private double AcceptanceProbability(double current, double candidate, int localopt, int accum, int k)
             {
                 return Math.Exp(-localopt * (candidate - current) * (k + 1) / accum);
             }
