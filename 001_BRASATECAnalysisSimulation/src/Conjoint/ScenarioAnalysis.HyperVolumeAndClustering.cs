@@ -22,7 +22,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             {
                 // Only rank-1 organisms (the first front) with an evaluation contribute to the
                 // volume.
-                var matrix = population.Where(o => o.Evaluation != null && o.Evaluation.Rank == 1).Select(x => (double[])x.Evaluation.Scores).ToArray();
+                var matrix = population.Where(o => o.Evaluation != null && o.Evaluation.Rank == 1).Select(x => x.Evaluation.Scores).ToArray();
 
                 // negate all of the cost scores
                 if (_costidx > -1)
@@ -57,9 +57,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                 // Scales each objective by its stored min and range, e.g. min 2, range 8, value 6
                 // gives (6 - 2) / 8 = 0.5.
-                var normlized = frontiermatrix.Select((a, i) => a.Select(v => (v - _mins[i]) / _maxes[i]).ToArray()).ToArray();
+                var normalized = frontiermatrix.Select((a, i) => a.Select(v => (v - _mins[i]) / _maxes[i]).ToArray()).ToArray();
 
-                return HSOAlgorithm.Compute(normlized.Transpose());
+                return HSOAlgorithm.Compute(normalized.Transpose());
             }
 
             public static class HSOAlgorithm
@@ -89,7 +89,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     if (columns > 1)
                     {
                         result = 0;
-                        var s = SortPoints(points);
+                        var sorted = SortPoints(points);
 
                         var p = refpoint;
 
@@ -97,15 +97,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // previous point (or the reference) to the current one.
                         for (var i = points.RowCount() - 1; i >= 0; i--)
                         {
-                            var point = s[i];
+                            var point = sorted[i];
                             var h = p[0] - point[0];
                             // Rows 0..i are the points whose first coordinate is no greater than
                             // the current one; their remaining objectives form the next level's
                             // set.
-                            var l = ExtractPareto(ExtractTopRight(s, i + 1, columns - 1));
+                            var front = ExtractPareto(ExtractTopRight(sorted, i + 1, columns - 1));
                             // The reference point is trimmed to its last columns - 1 values to
                             // match the reduced points.
-                            result += h * InternalLoop(l, TakeLast(refpoint, columns - 1));
+                            result += h * InternalLoop(front, TakeLast(refpoint, columns - 1));
                             // The next slab's upper bound is the current point's first coordinate.
                             p = point;
                         }
@@ -323,7 +323,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         }
                     }
 
-                    double[] Allocatecentroid()
+                    double[] RandomCentroid()
                     {
                         var centroid = new double[VariableCount];
                         for (var v = 0; v < VariableCount; v++)
@@ -338,7 +338,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     var centroids = new double[GroupCount][];
                     for (var g = 0; g < GroupCount; g++)
                     {
-                        centroids[g] = Allocatecentroid();
+                        centroids[g] = RandomCentroid();
                     }
 
                     // build membership by closest centroid
@@ -385,7 +385,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             // divided by zero; this can move records on the next pass.
                             if (counts[g] == 0)
                             {
-                                centroids[g] = Allocatecentroid();
+                                centroids[g] = RandomCentroid();
                             }
                             else
                             {
@@ -598,7 +598,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 /// Reading the minimum resets it, so every live pair must be set again before the
                 /// next pop.
                 /// </summary>
-                public (int first, int second, double distance) PopMininumDistance()
+                public (int first, int second, double distance) PopMinimumDistance()
                 {
                     var result = _mindistance;
                     _mindistance = double.MaxValue;
@@ -690,7 +690,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // Merges until exactly GroupCount clusters remain.
                     while (clusters.Count() > GroupCount)
                     {
-                        var (first, second, distance) = distances.PopMininumDistance();
+                        var (first, second, distance) = distances.PopMinimumDistance();
                         Trace.Write($"Merging {clusters.Count()}  {first}[{clusters[first].Members.ToArray().FormatString()}]+{second}[{clusters[second].Members.ToArray().FormatString()}]  {distance}");
                         var (merged, deadID) = HCluster.Merge(clusters[first], clusters[second]);
 
