@@ -145,13 +145,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         //      Item3: Index of an attribute that will be set to N/A when the rule is triggered (0-based)
                         foreach (AlternativeSpecificRule rule in mgr._altspecrules)
                         {
-                            int primarykvp = rule.PrimaryAttribute - 1;
+                            int primaryidx = rule.PrimaryAttribute - 1;
                             foreach (int lvl in rule.ConditionalAttsByLevel.Keys)
                             {
-                                double primval = mgr._attinfo.GetAttributeLevelValue(primarykvp, lvl - 1, false);
+                                double primval = mgr._attinfo.GetAttributeLevelValue(primaryidx, lvl - 1, false);
                                 foreach (int condatt in rule.ConditionalAttsByLevel[lvl])
                                 {
-                                    advrules.Add(new Tuple<int, double, int>(primarykvp, primval, condatt - 1));
+                                    advrules.Add(new Tuple<int, double, int>(primaryidx, primval, condatt - 1));
                                 }
                             }
                         }
@@ -164,10 +164,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         while (advrules.Count() > 0)
                         {
                             int prevcnt = advrules.Count();
-                            int[] unchangedatts = advrules.Select(t => t.Item1).Distinct().OrderBy(x => x).ToArray();
-                            for (int j = 0; j < unchangedatts.Length; j++)
+                            int[] remainingprimaries = advrules.Select(t => t.Item1).Distinct().OrderBy(x => x).ToArray();
+                            for (int j = 0; j < remainingprimaries.Length; j++)
                             {
-                                int primaryatt = unchangedatts[j];
+                                int primaryatt = remainingprimaries[j];
                                 if (!advrules.Any(t => t.Item3 == primaryatt))
                                 {
                                     adjusted.AddRange(advrules.Where(t => t.Item1 == primaryatt));
@@ -238,7 +238,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         {
                             // This condition should be set to N/A because a question
                             // level somewhere else was hit. Validate for this.
-                            bool foundviolationtoapply = false;
+                            bool foundsupportingrule = false;
                             foreach (AlternativeSpecificRule r in _altspecrules)
                             {
                                 int primaryidx = r.PrimaryAttribute - 1;
@@ -249,11 +249,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     // rule.
                                     if (lvl.Value.Contains(condatt + 1) && opts[primaryidx] == lvl.Key)
                                     {
-                                        foundviolationtoapply = true;
+                                        foundsupportingrule = true;
                                     }
                                 }
                             }
-                            if (foundviolationtoapply)
+                            if (foundsupportingrule)
                             {
                                 // A populated conditional attribute is legal if at least one rule
                                 // keeps it alive; only when none does is the whole option set
@@ -327,7 +327,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         if (opts[condatt] != double.Epsilon)
                         {
                             // This condition should be set to N/A because of a question somewhere else was hit.
-                            bool foundviolation = false;
+                            bool foundsupportingrule = false;
                             foreach (AlternativeSpecificRule r in _altspecrules)
                             {
                                 int primaryidx = r.PrimaryAttribute - 1;
@@ -335,11 +335,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 {
                                     if (lvl.Value.Contains(condatt + 1) && opts[primaryidx] == lvl.Key)
                                     {
-                                        foundviolation = true;
+                                        foundsupportingrule = true;
                                     }
                                 }
                             }
-                            if (!foundviolation)
+                            if (!foundsupportingrule)
                             {
                                 violatingrows.Add(i);
                             }
@@ -459,9 +459,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 IEnumerable<int> primaryatts = _altspecrules.Select(r => r.PrimaryAttribute);
                 foreach (AlternativeSpecificRule rule in _altspecrules)
                 {
-                    foreach (SortedSet<int> lvl in rule.ConditionalAttsByLevel.Values)
+                    foreach (SortedSet<int> condatts in rule.ConditionalAttsByLevel.Values)
                     {
-                        if (lvl.ContainsAny(primaryatts))
+                        if (condatts.ContainsAny(primaryatts))
                         {
                             // This is a neat trick! A primary attribute is also set to N/A under a certain condition.
                             return true;
@@ -481,13 +481,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 List<int> processedatts = new List<int>();
                 foreach  (AlternativeSpecificRule rule in _altspecrules)
                 {
-                    foreach (SortedSet<int> lvl in rule.ConditionalAttsByLevel.Values)
+                    foreach (SortedSet<int> condatts in rule.ConditionalAttsByLevel.Values)
                     {
-                        if (lvl.ContainsAny(processedatts))
+                        if (condatts.ContainsAny(processedatts))
                         {
                             return true;
                         }
-                        processedatts.AddRange(lvl);
+                        processedatts.AddRange(condatts);
                     }
                 }
                 return false;
@@ -521,19 +521,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 // A pattern level of 0 requires the attribute to be N/A, -1
                                 // requires it to be any real level, and any other level must equal
                                 // the level code exactly.
-                                if (pair.Level == 0 && value != double.Epsilon)
+                                if (pair.Level == NA && value != double.Epsilon)
                                 {
                                     hit = false;
                                     break;
                                 }
 
-                                if (pair.Level == -1 && value == double.Epsilon)
+                                if (pair.Level == AllLevels && value == double.Epsilon)
                                 {
                                     hit = false;
                                     break;
                                 }
 
-                                if (pair.Level != 0 && pair.Level != -1 && pair.Level != value)
+                                if (pair.Level != NA && pair.Level != AllLevels && pair.Level != value)
                                 {
                                     hit = false;
                                     break;
@@ -579,19 +579,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             {
                                 double value = optioncodes[j][pair.Attribute - 1];
 
-                                if (pair.Level == 0 && value != double.Epsilon)
+                                if (pair.Level == NA && value != double.Epsilon)
                                 {
                                     hit = false;
                                     break;
                                 }
 
-                                if (pair.Level == -1 && value == double.Epsilon)
+                                if (pair.Level == AllLevels && value == double.Epsilon)
                                 {
                                     hit = false;
                                     break;
                                 }
 
-                                if (pair.Level != 0 && pair.Level != -1 && pair.Level != value)
+                                if (pair.Level != NA && pair.Level != AllLevels && pair.Level != value)
                                 {
                                     hit = false;
                                     break;
