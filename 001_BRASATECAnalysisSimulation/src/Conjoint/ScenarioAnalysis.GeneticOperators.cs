@@ -188,15 +188,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			/// <summary>
 			/// Counts the indices below the given value that are not dynamic products.
 			/// </summary>
-			/// <param name="notmaskedfields">the index up to which to count</param>
+			/// <param name="endindex">the index up to which to count</param>
 			/// <returns></returns>
-			private int CountOfNotMaskedFields<T>(int notmaskedfields) where T : OrganismBase, new()
+			private int CountOfNotMaskedFields<T>(int endindex) where T : OrganismBase, new()
 			{
 				var count = 0;
-				for (int i=0; i<notmaskedfields; i++)
+				for (int i=0; i<endindex; i++)
 				{
 					
-					// Counts indices in [0, notmaskedfields) that are not dynamic products; zero
+					// Counts indices in [0, endindex) that are not dynamic products; zero
 					// or a negative bound gives 0.
 					if (!_dynamicproducts.Contains(i))
 					{
