@@ -46,7 +46,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         private CPDesignConstraintsManager()
         {
             // With no alternative-specific rules, any row holding a level 0 is hidden.
-            HideRow = (levelindices) => levelindices.Any(x => x == 0);
+            HideRow = (levelindices) => levelindices.Any(x => x == NA);
         }
 
         /// <summary>
