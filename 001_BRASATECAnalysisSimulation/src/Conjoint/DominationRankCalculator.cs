@@ -28,10 +28,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             var lockobj = new object();
             List<IDominationRankObjectivesProvider> internalcollection = collection.ToList();
             int rank = 1;
-            IsDominatedHandler innerloop = IsDominated;
+            IsDominatedHandler isdominated = IsDominated;
             // Cost is the only lower-is-better goal, so any objective list containing it needs the
             // comparer that flips that one comparison.
-            if (objectives.Contains(ObjectiveFunction.Cost)) innerloop = IsDominatedWithCost;
+            if (objectives.Contains(ObjectiveFunction.Cost)) isdominated = IsDominatedWithCost;
             while(internalcollection.Count() > 0)
             {
                 Trace.WriteLine(String.Format("Beginning search for rank {0} with {1} organisms", rank, internalcollection.Count()));
@@ -48,7 +48,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // too.
                         if (x.ID != y.ID)
                         {
-                            dominanceByOthers += innerloop(x, y, objectives);
+                            dominanceByOthers += isdominated(x, y, objectives);
                         }
                     }
                     // Only the zero count matters, not the size of the count. An organism that
@@ -91,8 +91,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         }
         public static Dictionary<string,int> CalculateBBOSStyle(IEnumerable<IDominationRankObjectivesProvider> collection, ObjectiveFunction[] objectives)
         {
-            BBOS _bbos = new BBOS();
-            return _bbos.Compute(collection, objectives);
+            return new BBOS().Compute(collection, objectives);
         }
         /// <summary>
         /// Returns 1 when y dominates x, and 0 otherwise. y must be no worse on every objective,
@@ -237,7 +236,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     }
                     bestoverallrank[obj] = obj;
                 }
-                int[] goalsrank = new int[_objectivecount];
+                int[] maxrank = new int[_objectivecount];
                 _mergesort.Ranks = ranks;
                 SortPopulationByObjectives();
                 int organismnumber = 0;
@@ -288,8 +287,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 // increment each ancestor.
                                 objectiveNodes[obj, _ranks[_population[organismindex].ID]].Size++;
                                 // Update max rank if the new one is higher
-                                if (_ranks[_population[organismindex].ID] > goalsrank[obj])
-                                    goalsrank[obj] = _ranks[_population[organismindex].ID];
+                                if (_ranks[_population[organismindex].ID] > maxrank[obj])
+                                    maxrank[obj] = _ranks[_population[organismindex].ID];
                                 // Adjust the rank of all dominant parent nodes
                                 for (var ptr = objectiveNodes[obj, _ranks[_population[organismindex].ID]].Parent; ptr != null; ptr = ptr.Parent)
                                 {
@@ -309,19 +308,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         while (true)
                         {
                             // Check if the organism dominates anything on current node rank
-                            bool add = false;
+                            bool dominated = false;
                             for (var currentdata = node.Data.Start; currentdata != null; currentdata = currentdata.Link)
                             {
                                 // One dominating member is enough to exclude the organism from
                                 // this rank, so the scan stops at the first hit.
                                 if (Dominates(currentdata.Data, organismindex))
                                 {
-                                    add = true;
+                                    dominated = true;
                                     break;
                                 }
                             }
                             // If not, this organism belongs to the current rank
-                            if (!add) // New organism
+                            if (!dominated) // New organism
                             {
                                 if (node.LeftNode == null)
                                 {
@@ -336,7 +335,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     }
                                     // Rebalancing only starts once more than three ranks exist.
                                     // Smaller trees are left as they were built.
-                                    if (goalsrank[obj] > 2)
+                                    if (maxrank[obj] > 2)
                                     {
                                         if(node.Parent != null)
                                         if(node.Parent.Parent != null)
@@ -351,7 +350,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             }
                             else
                             {
-                                if (node.Rank < goalsrank[obj])
+                                if (node.Rank < maxrank[obj])
                                 {
                                     // Move on
                                     if (node.RightNode == null)
@@ -363,7 +362,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         {
                                             ptr.Size++;
                                         }
-                                        if (goalsrank[obj] > 2)
+                                        if (maxrank[obj] > 2)
                                         if (node.Parent != null)
                                             Rebalance(node.Parent, obj);
                                         break;
@@ -375,15 +374,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     // The organism is dominated at the worst rank in use, so it
                                     // opens the next rank. That rank's node already exists as a
                                     // dummy in the initial chain.
-                                    goalsrank[obj]++;
-                                    _ranks[_population[organismindex].ID] = goalsrank[obj];
+                                    maxrank[obj]++;
+                                    _ranks[_population[organismindex].ID] = maxrank[obj];
                                     objectiveNodes[obj, _ranks[_population[organismindex].ID]].Data.AddStart(organismindex);
                                     objectiveNodes[obj, _ranks[_population[organismindex].ID]].Size++;
                                     for (var ptr = node; ptr != null; ptr = ptr.Parent)
                                     {
                                         ptr.Size++;
                                     }
-                                    if (goalsrank[obj] > 2)
+                                    if (maxrank[obj] > 2)
                                     if (node.Parent != null)
                                         Rebalance(node.Parent, obj);
                                     break;
@@ -622,7 +621,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// </summary>
             private bool Dominates(int x, int y)
             {
-                bool compared = true;
+                bool allequal = true;
                 for (int obj = 0; obj < _objectivecount; ++obj)
                 {
                     if (_population[x].ObjectiveScores[obj] < _population[y].ObjectiveScores[obj])
@@ -630,13 +629,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         _comparison_rank++;
                         return false;
                     }
-                    else if(compared) if (_population[x].ObjectiveScores[obj] != _population[y].ObjectiveScores[obj])
+                    else if(allequal) if (_population[x].ObjectiveScores[obj] != _population[y].ObjectiveScores[obj])
                     {
                         _comparison_rank += 2; // Counts the worst case number of comparisons
-                        compared = false;
+                        allequal = false;
                     }
                 }
-                return !compared;
+                return !allequal;
             }
             /* 
              * Merge sort the population by each objective.
@@ -673,8 +672,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 public Node Start { get; set; }
                 public void AddStart(int val)
                 {
-                    Node node = new Node(val, Start);
-                    Start = node;
+                    Start = new Node(val, Start);
                 }
             }
             private class Node
