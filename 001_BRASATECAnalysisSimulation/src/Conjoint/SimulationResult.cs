@@ -191,9 +191,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         // options with 3 netted away leaves None at index 2, ahead
                                         // of the netted labels that were added after it; it is
                                         // moved to the end so None always reports last.
-                                        int nonealreadymoved = OptionLabels.Count() - idxs.Count();
-                                        var none = mainlbl[nonealreadymoved];
-                                        mainlbl.RemoveAt(nonealreadymoved);
+                                        int noneindex = OptionLabels.Count() - idxs.Count();
+                                        var none = mainlbl[noneindex];
+                                        mainlbl.RemoveAt(noneindex);
                                         mainlbl.Add(none);
                                 }
                         }
@@ -346,22 +346,22 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 {"Reserved_Respcount_Value", RespondentCount}
                                         };
 
-                                        var outofstockprob = 0.0;
-                                        var usageprob = 0.0;
-                                        pricingeval.EvaluateSingle(test, res, exercise, _useIncrementalPricingInSimulation, locale, ref outofstockprob, ref usageprob);
+                                        var cost = 0.0;
+                                        var price = 0.0;
+                                        pricingeval.EvaluateSingle(test, res, exercise, _useIncrementalPricingInSimulation, locale, ref cost, ref price);
 
                                         foreach (var f in ReportObjectives)
                                         {
                                                 switch (f)
                                                 {
                                                         case ObjectiveFunction.Cost:
-                                                                results[opt].Add(f, MarketSize * outofstockprob * s.Value, double.Epsilon);
+                                                                results[opt].Add(f, MarketSize * cost * s.Value, double.Epsilon);
                                                                 break;
                                                         case ObjectiveFunction.Revenue:
-                                                                results[opt].Add(f, MarketSize * usageprob * s.Value, double.Epsilon);
+                                                                results[opt].Add(f, MarketSize * price * s.Value, double.Epsilon);
                                                                 break;
                                                         case ObjectiveFunction.Profit:
-                                                                results[opt].Add(f, MarketSize * (usageprob - outofstockprob) * s.Value, double.Epsilon);
+                                                                results[opt].Add(f, MarketSize * (price - cost) * s.Value, double.Epsilon);
                                                                 break;
                                                         case ObjectiveFunction.Volume:
                                                                 results[opt].Add(f, MarketSize * s.Value, double.Epsilon);
@@ -472,7 +472,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 // Methods without pricing substitute a unit share
                                                 // and unit error, so cost, revenue and profit become
                                                 // per-unit values scaled only by market size and the
-                                                // pricing probabilities.
+                                                // unit cost and price.
                                                 if (!SimulationMethodFactory.AllowsPricing(_simmethod))
                                                         sr = new ValueErrorPair() { Value = 1, Error = 1 };
 
@@ -493,9 +493,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {"Reserved_Respcount_Value", RespondentCount}
                                                 };
 
-                                                var outofstockprob = 0.0;
-                                                var usageprob = 0.0;
-                                                pricingeval.EvaluateSingle(test, res, exercise, _useIncrementalPricingInSimulation, locale, ref outofstockprob, ref usageprob);
+                                                var cost = 0.0;
+                                                var price = 0.0;
+                                                pricingeval.EvaluateSingle(test, res, exercise, _useIncrementalPricingInSimulation, locale, ref cost, ref price);
 
                                                 // cost, revenue and profit each have shares / se attached so these need two extrapolation steps with the standard error
                                                 foreach (var f in ReportObjectives)
@@ -504,15 +504,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {
                                                                 case ObjectiveFunction.Cost:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        Results[new[] { s, opt }].Add(f, MarketSize * outofstockprob * sr.Value, sr.Error != double.Epsilon ? MarketSize * outofstockprob * sr.Error : double.Epsilon);
+                                                                        Results[new[] { s, opt }].Add(f, MarketSize * cost * sr.Value, sr.Error != double.Epsilon ? MarketSize * cost * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Revenue:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        Results[new[] { s, opt }].Add(f, MarketSize * usageprob * sr.Value, sr.Error != double.Epsilon ? MarketSize * usageprob * sr.Error : double.Epsilon);
+                                                                        Results[new[] { s, opt }].Add(f, MarketSize * price * sr.Value, sr.Error != double.Epsilon ? MarketSize * price * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Profit:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        Results[new[] { s, opt }].Add(f, MarketSize * (usageprob - outofstockprob) * sr.Value, sr.Error != double.Epsilon ? MarketSize * (usageprob - outofstockprob) * sr.Error : double.Epsilon);
+                                                                        Results[new[] { s, opt }].Add(f, MarketSize * (price - cost) * sr.Value, sr.Error != double.Epsilon ? MarketSize * (price - cost) * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Volume:
                                                                         // this data is available in two parts, uses the marketsize
@@ -546,7 +546,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                                 res += val;
                                                                 var optshare = Results[new[] { s, opt }][ObjectiveFunction.Share].Value;
                                                                 // Dividing each summed value by its option share
-                                                                // recovers the per-unit factor (MarketSize × prob),
+                                                                // recovers the per-unit factor (MarketSize × cost or price),
                                                                 // and the netted error is that factor sum times the
                                                                 // netted share's error. Zero-share options are
                                                                 // skipped to avoid division by zero.
@@ -764,12 +764,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {"Reserved_Respcount_Value", RespondentCount}
                                                 };
 
-                                                var outofstockprob = 0.0;
-                                                var usageprob = 0.0;
+                                                var cost = 0.0;
+                                                var price = 0.0;
                                                 // Sensitivity uses its own incremental-pricing flag,
                                                 // captured at construction, separate from the
                                                 // simulation flag.
-                                                pricingeval.EvaluateSingle(test, res, exercise, _useIncrementalPricingInSensitivity, locale, ref outofstockprob, ref usageprob);
+                                                pricingeval.EvaluateSingle(test, res, exercise, _useIncrementalPricingInSensitivity, locale, ref cost, ref price);
 
                                                 foreach (var f in ReportObjectives)
                                                 {
@@ -777,15 +777,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {
                                                                 case ObjectiveFunction.Cost:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        Results[new[] { s, runinfo.ID, opt }].Add(f, MarketSize * outofstockprob * sr.Value, sr.Error != double.Epsilon ? MarketSize * outofstockprob * sr.Error : double.Epsilon);
+                                                                        Results[new[] { s, runinfo.ID, opt }].Add(f, MarketSize * cost * sr.Value, sr.Error != double.Epsilon ? MarketSize * cost * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Revenue:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        Results[new[] { s, runinfo.ID, opt }].Add(f, MarketSize * usageprob * sr.Value, sr.Error != double.Epsilon ? MarketSize * usageprob * sr.Error : double.Epsilon);
+                                                                        Results[new[] { s, runinfo.ID, opt }].Add(f, MarketSize * price * sr.Value, sr.Error != double.Epsilon ? MarketSize * price * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Profit:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        Results[new[] { s, runinfo.ID, opt }].Add(f, MarketSize * (usageprob - outofstockprob) * sr.Value, sr.Error != double.Epsilon ? MarketSize * (usageprob - outofstockprob) * sr.Error : double.Epsilon);
+                                                                        Results[new[] { s, runinfo.ID, opt }].Add(f, MarketSize * (price - cost) * sr.Value, sr.Error != double.Epsilon ? MarketSize * (price - cost) * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Volume:
                                                                         // this data is available in two parts, uses the marketsize
@@ -943,12 +943,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         }
 
                         // costs and revenues also need a second round as they use market size which requires the uncalculated share results above
-                        bool c1 = ReportObjectives.ContainsAny(new ObjectiveFunction[] { ObjectiveFunction.Cost, ObjectiveFunction.Revenue, ObjectiveFunction.Profit, ObjectiveFunction.Volume });
-                        bool c2 = SearchObjectives.ContainsAny(new ObjectiveFunction[] { ObjectiveFunction.Cost, ObjectiveFunction.Revenue, ObjectiveFunction.Profit });
+                        bool reportneedspricing = ReportObjectives.ContainsAny(new ObjectiveFunction[] { ObjectiveFunction.Cost, ObjectiveFunction.Revenue, ObjectiveFunction.Profit, ObjectiveFunction.Volume });
+                        bool searchneedspricing = SearchObjectives.ContainsAny(new ObjectiveFunction[] { ObjectiveFunction.Cost, ObjectiveFunction.Revenue, ObjectiveFunction.Profit });
                         // Pricing also runs when only the search objectives need it, because
                         // ranking needs Cost, Revenue or Profit scores even if they aren't
                         // reported.
-                        if (pricingeval != null && (c1 || c2))
+                        if (pricingeval != null && (reportneedspricing || searchneedspricing))
                         {
                                 // fns is the union of report and search objectives, so search runs
                                 // may hold objectives that are not reported.
@@ -992,12 +992,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {"Reserved_Respcount_Value", RespondentCount}
                                                 };
 
-                                                var outofstockprob = 0.0;
-                                                var usageprob = 0.0;
+                                                var cost = 0.0;
+                                                var price = 0.0;
                                                 // Search pricing always evaluates without
                                                 // incremental pricing, whatever the experimental
                                                 // options say.
-                                                pricingeval.EvaluateSingle(test, res, exercise, false, locale, ref outofstockprob, ref usageprob);
+                                                pricingeval.EvaluateSingle(test, res, exercise, false, locale, ref cost, ref price);
 
                                                 foreach (var f in fns)
                                                 {
@@ -1005,15 +1005,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {
                                                                 case ObjectiveFunction.Cost:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * outofstockprob * s1.Value, s1.Error != double.Epsilon ? MarketSize * outofstockprob * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * cost * s1.Value, s1.Error != double.Epsilon ? MarketSize * cost * s1.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Revenue:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * usageprob * s1.Value, s1.Error != double.Epsilon ? MarketSize * usageprob * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * price * s1.Value, s1.Error != double.Epsilon ? MarketSize * price * s1.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Profit:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * (usageprob - outofstockprob) * s1.Value, s1.Error != double.Epsilon ? MarketSize * (usageprob - outofstockprob) * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * (price - cost) * s1.Value, s1.Error != double.Epsilon ? MarketSize * (price - cost) * s1.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Volume:
                                                                         // this data is available in two parts, uses the marketsize
@@ -1115,14 +1115,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         {
                                 // Every run must hold scores for the requested segment, or the
                                 // lookup throws.
-                                var sriems = _searchRuns.Select(r => new SimpleObjectiveScoresInfo() { ID = r.ID, ObjectiveScores = r.ObjectiveScores[segment] });
+                                var scoreinfos = _searchRuns.Select(r => new SimpleObjectiveScoresInfo() { ID = r.ID, ObjectiveScores = r.ObjectiveScores[segment] });
 
                                 // deciding between two optimal approaches - pareto style is much better below n=5k, but does n^2 comparisons. BBOS style then costs a second n^2 comparison.
                                 // over n=5k, it's better to switch to BBOS style. To adequately measure the difference, set limit = int.maxvalue (no early rejection) and measure on a gigantic search.
-                                if (sriems.Count() < 5e3)
-                                        _dominationranksbysegment[cachekey] = DominationRankCalculator.CalculateParetoStyle(sriems, objectives);
+                                if (scoreinfos.Count() < 5e3)
+                                        _dominationranksbysegment[cachekey] = DominationRankCalculator.CalculateParetoStyle(scoreinfos, objectives);
                                 else
-                                        _dominationranksbysegment[cachekey] = DominationRankCalculator.CalculateBBOSStyle(sriems, objectives);
+                                        _dominationranksbysegment[cachekey] = DominationRankCalculator.CalculateBBOSStyle(scoreinfos, objectives);
                         }
 
                         return _dominationranksbysegment[cachekey];
@@ -1137,15 +1137,15 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 public IEnumerable<SearchResultList.SearchResultListItem> GetSortedSearchResults(string segment, ObjectiveFunction[] objectives, ref Dictionary<string, int> dominationranks)
                 {
                         // quickfix for speed, handle single objectives differently
-                        var l = _searchRuns.ToList();
+                        var runs = _searchRuns.ToList();
                         // A single objective is sorted directly by its score with no domination
                         // ranks: ascending for Cost and descending for everything else. The ref
                         // ranks argument is left unchanged on this path.
                         if (objectives.Count() == 1)
                         {
                                 if (objectives[0] == ObjectiveFunction.Cost)
-                                        return l.OrderBy(x => x.ObjectiveScores[segment][0]);
-                                return l.OrderByDescending(x => x.ObjectiveScores[segment][0]);
+                                        return runs.OrderBy(x => x.ObjectiveScores[segment][0]);
+                                return runs.OrderByDescending(x => x.ObjectiveScores[segment][0]);
                         }
 
                         // slow portion is calculating the domination ranks but leave that.
@@ -1156,7 +1156,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // Rank first, lower is better; ties are broken by the objective scores, best
                         // first. The comparer itself ranks a lower cost higher, so the scores are
                         // compared as stored.
-                        return l
+                        return runs
                                 .Select((x, i) => new { Object = x, Rank = ranks[x.ID], Score = x.ObjectiveScores[segment] })
                                 .OrderBy(x => x.Rank)
                                 .ThenByDescending(x => x.Score, comp)
