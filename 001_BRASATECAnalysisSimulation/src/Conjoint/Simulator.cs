@@ -58,7 +58,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 for (int r = 0; r < options.Length; r++)
                 {
                     double[] adProduct = options[r];
-                    List<double> thisresp = new List<double>();
+                    List<double> codedrow = new List<double>();
 
                     // Deal with the regular attributes
                     #region Attributes
@@ -82,12 +82,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     // The level value is mapped to a level code first. The dummy
                                     // coding is then built from that code, not from the raw value.
                                     double levcode = LevelValues.ToLevelCode(adProduct[i], model.GetAttributeLevelValues(i));
-                                    thisresp.AddRange(VariableCoder.DummyFull(model.GetAttributeLevelCount(i), levcode));
+                                    codedrow.AddRange(VariableCoder.DummyFull(model.GetAttributeLevelCount(i), levcode));
                                 }
                                 // No value, add missing data
                                 else
                                 {
-                                    thisresp.AddRange(new double[model.GetAttributeLevelCount(i)]);
+                                    codedrow.AddRange(new double[model.GetAttributeLevelCount(i)]);
                                 }
                                 break;
                             case AttributeCodingMethod.PiecewiseLinear:
@@ -96,12 +96,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 {
                                     // Piecewise coding is called with false here and with true in
                                     // ConfigureExtrapolation.
-                                    thisresp.AddRange(PiecewiseCoding.Code(model.GetAttributeLevelValues(i), adProduct[i], false));
+                                    codedrow.AddRange(PiecewiseCoding.Code(model.GetAttributeLevelValues(i), adProduct[i], false));
                                 }
                                 // No value, add missing data
                                 else
                                 {
-                                    thisresp.AddRange(new double[model.GetAttributeLevelCount(i)]);
+                                    codedrow.AddRange(new double[model.GetAttributeLevelCount(i)]);
                                 }
                                 break;
                             case AttributeCodingMethod.Linear_MeanDiff:
@@ -111,12 +111,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     // Centres the value on the mean of the defined level values.
                                     // For levels 10, 20 and 30 with a value of 25, this gives 25 -
                                     // 20 = 5.
-                                    thisresp.Add(adProduct[i] - model.GetAttributeLevelValues(i).Average());
+                                    codedrow.Add(adProduct[i] - model.GetAttributeLevelValues(i).Average());
                                 }
                                 // No value, add missing data
                                 else
                                 {
-                                    thisresp.Add(0);
+                                    codedrow.Add(0);
                                 }
                                 break;
                             case AttributeCodingMethod.Log_MeanDiff:
@@ -126,24 +126,24 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     // The log version of the mean difference. For levels 1 and 100
                                     // with a value of 10, this gives ln 10 - (ln 1 + ln 100)/2 =
                                     // 0. Non-positive values or levels give NaN or -infinity.
-                                    thisresp.Add(Math.Log(adProduct[i]) - model.GetAttributeLevelValues(i).Select(d => Math.Log(d)).Average());
+                                    codedrow.Add(Math.Log(adProduct[i]) - model.GetAttributeLevelValues(i).Select(d => Math.Log(d)).Average());
                                 }
                                 // No value, add missing data
                                 else
                                 {
-                                    thisresp.Add(0);
+                                    codedrow.Add(0);
                                 }
                                 break;
                             case AttributeCodingMethod.Linear_Raw:
                                 // Does it have a value?
                                 if (adProduct[i] != double.Epsilon)
                                 {
-                                    thisresp.Add(adProduct[i]);
+                                    codedrow.Add(adProduct[i]);
                                 }
                                 // No value, add missing data
                                 else
                                 {
-                                    thisresp.Add(0);
+                                    codedrow.Add(0);
                                 }
                                 break;
                             default:
@@ -274,7 +274,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             {
                                 for (int s = 0; s < a2p.Count; s++)
                                 {
-                                    thisresp.Add(a1p[t] * a2p[s]);
+                                    codedrow.Add(a1p[t] * a2p[s]);
                                 }
                             }
                         }
@@ -287,12 +287,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     {
                         // Real products always get 0 in the none column. Only the none row added
                         // below gets a 1 there.
-                        thisresp.Add(0);
+                        codedrow.Add(0);
                     }
                     #endregion
 
                     // If all missing, throw an exception
-                    if (thisresp.All(x => x == 0))
+                    if (codedrow.All(x => x == 0))
                     {
                         // All zeros would also catch a real value whose coding happens to be zero,
                         // such as a mean-diff value exactly at the mean when it is the only coded
@@ -300,7 +300,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         throw new Exception("A product has all missing values.");
                     }
 
-                    lstCoded.Add(thisresp.ToArray());
+                    lstCoded.Add(codedrow.ToArray());
                 }
 
                 // If there is a none parameter and the none option is selected for this product type, then add a dummy coded _NONE product column
@@ -513,11 +513,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         private int FindUtilityIndex(IAttributeModel model, int att, int lev)
         {
             // See if cached
-            int[] bal = new int[]{att,lev};
-            int outp = -1;
-            if (dicAttLevIndices.TryGetValue(bal, out outp))
+            int[] key = new int[]{att,lev};
+            int cachedindex = -1;
+            if (dicAttLevIndices.TryGetValue(key, out cachedindex))
             {
-                return outp;
+                return cachedindex;
             }
 
             // Count variables
@@ -547,7 +547,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             }
             // TryAdd quietly does nothing if another thread already cached the same key; both
             // computed the same value.
-            dicAttLevIndices.TryAdd(bal, index + lev);
+            dicAttLevIndices.TryAdd(key, index + lev);
             return index + lev;
         }
         
