@@ -174,17 +174,17 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 // at most one group.
                 if (_duplicateoptions.Any(x => x.Contains(i)) == false)
                 {
-                    List<int> l = new List<int>() { i };
+                    List<int> duplicates = new List<int>() { i };
                     for (int n = i + 1; n < codedoptions.RowCount(); n++)
                     {
                         if (codedoptions[i].CompareTo(codedoptions[n]))
                         {
-                            l.Add(n);
+                            duplicates.Add(n);
                         }
                     }
-                    if (l.Count() >= 2)
+                    if (duplicates.Count() >= 2)
                     {
-                        _duplicateoptions.Add(l.ToArray());
+                        _duplicateoptions.Add(duplicates.ToArray());
                     }
                 }
             }
@@ -197,14 +197,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             IRandomNumberGenerator rand = new XorShiftRandomGenerator();
             // The seed comes from the respondent id, so repeated runs give the same draws per
             // respondent; it reduces to 1..10000, so different ids can share a seed.
-            ulong seed = (ulong)Encoding.UTF8.GetBytes(id).Aggregate(1UL, (acc, val) => (acc * 10 + val) % 1000000);
+            ulong seed = Encoding.UTF8.GetBytes(id).Aggregate(1UL, (acc, val) => (acc * 10 + val) % 1000000);
             rand.Seed(Convert.ToInt32(seed % 10000) + 1);
             INormalDistributionSampler sampler = new ZigguratGaussianSampler(rand);
             // The exponent scales utilities before noise is added, so it changes the ratio of
             // signal to error.
             shares = shares.Multiply(_exponent);
-            double[] outputmtrx = new double[_optionCount];
-            double[] noisedshares = null;
+            double[] sharetotals = new double[_optionCount];
+            double[] optionerrors = null;
             double[] adjustedshares = shares.Copy();
             double[][] errmtrx = CollectionExtensions.AllocateMatrix<double>(_parameterCount, _optionCount);
             for (int iteration = 0; iteration < _iterationsPerResp; iteration++)
@@ -290,17 +290,17 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
                 // Each product's attribute error is the dot product of its mask row with its
                 // column of errmtrx.
-                DiagonalProduct(_interpolatedErrorMask, errmtrx, ref noisedshares);
+                DiagonalProduct(_interpolatedErrorMask, errmtrx, ref optionerrors);
                 if (_settings.ApplyProductError && _settings.ProductErrorMultiplier != 0.0)
                 {
                     for (int i = 0; i < _optionCount; i++)
                     {
-                        noisedshares[i] += GumbelError(rand) * _settings.ProductErrorMultiplier;
+                        optionerrors[i] += GumbelError(rand) * _settings.ProductErrorMultiplier;
                     }
                 }
                 for (int i = 0; i < _optionCount; i++)
                 {
-                    adjustedshares[i] += noisedshares[i];
+                    adjustedshares[i] += optionerrors[i];
                 }
                 this._externaleffects.ApplyIndividualAdjustment(id, ref adjustedshares);
                 // In multi-store mode the adjusted utilities are averaged directly, without
@@ -333,14 +333,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
                 for (int i = 0; i < _optionCount; i++)
                 {
-                    outputmtrx[i] += adjustedshares[i];
+                    sharetotals[i] += adjustedshares[i];
                 }
             }
             for (int i = 0; i < _optionCount; i++)
             {
                 // The average over draws gives each product's share for this respondent; the
                 // shares sum to 1 when every draw awards exactly 1.
-                shares[i] = outputmtrx[i] / _iterationsPerResp;
+                shares[i] = sharetotals[i] / _iterationsPerResp;
             }
             Trace.WriteLine("RFC end share prediction for " + id + "=>" + shares.FormatString());
         }
@@ -460,17 +460,17 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         private double[] CountActiveAttributes()
         {
             double[] activeattributes = new double[this._optionCount];
-            int _optionCountnoNone = this._optionCount - (_noneOption ? 1 : 0);
+            int optioncountwithoutnone = this._optionCount - (_noneOption ? 1 : 0);
             double[] weightlist = new double[this._attributeModel.AttributeCount];
             weightlist.Initialize(1.0);
-            if (_optionCountnoNone > 1)
+            if (optioncountwithoutnone > 1)
             {
                 double[] minlist = new double[this._attributeModel.AttributeCount];
                 // Seeded with the int extremes so the first product sets both min and max.
                 minlist.Initialize(Int32.MaxValue);
                 double[] maxlist = new double[this._attributeModel.AttributeCount];
                 maxlist.Initialize(Int32.MinValue);
-                for (int i = 0; i < _optionCountnoNone; i++)
+                for (int i = 0; i < optioncountwithoutnone; i++)
                 {
                     double[] o = _options[i];
                     for (int j = 0; j < this._attributeModel.AttributeCount; j++)
@@ -536,12 +536,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         private double CountActiveProducts()
         {
-            int _optionCountnoNone = this._optionCount - (_noneOption ? 1 : 0);
-            double[] options_cosinesimilarity = new double[_optionCountnoNone];
-            for (int i = 0; i < _optionCountnoNone; i++)
+            int optioncountwithoutnone = this._optionCount - (_noneOption ? 1 : 0);
+            double[] totaldifferences = new double[optioncountwithoutnone];
+            for (int i = 0; i < optioncountwithoutnone; i++)
             {
                 double diff = 0.0;
-                for (int j = 0; j < _optionCountnoNone; j++)
+                for (int j = 0; j < optioncountwithoutnone; j++)
                 {
                     if (j != i)
                     {
@@ -551,14 +551,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         }
                     }
                 }
-                options_cosinesimilarity[i] = diff;
+                totaldifferences[i] = diff;
             }
-            ProductSimilarity[] orderedsimilarity = options_cosinesimilarity.Select(
+            ProductSimilarity[] orderedsimilarity = totaldifferences.Select(
                 (d, i) => new ProductSimilarity { Index = i, Similarity = d }).OrderByDescending(p => p.Similarity).ToArray();
             double productcount = 0.0;
             if (_noneOption) productcount++;
             productcount++;
-            for (int i = 1; i < _optionCountnoNone; i++)
+            for (int i = 1; i < optioncountwithoutnone; i++)
             {
                 double[] opti = _options[orderedsimilarity[i].Index];
                 double mindiff = 1.0;
