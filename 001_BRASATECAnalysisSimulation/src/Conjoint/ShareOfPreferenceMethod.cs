@@ -71,28 +71,27 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             // Equal utilities within 1e-05 are treated as one level: the top ProductLimit entries
             // are reduced to distinct values, a logit is taken over those values, and each value's
             // share is split among all products tied at it.
-            var ordreshare = shares.Select((shar, indx) => new { Share = shar, Index = indx }).OrderByDescending(x => x.Share).ToList();
-            int[] orderedindex = ordreshare.Select(p => p.Index).ToArray();
-            double[] orderedshares = ordreshare.Select(p => p.Share).ToArray();
+            var rankedshares = shares.Select((shar, indx) => new { Share = shar, Index = indx }).OrderByDescending(x => x.Share).ToList();
+            int[] orderedindex = rankedshares.Select(p => p.Index).ToArray();
+            double[] orderedshares = rankedshares.Select(p => p.Share).ToArray();
 
             List<double> distinctshare = new List<double>();
-            // A share is added only if no earlier distinct value matches it; the flag name is
-            // inverted from its meaning.
+            // A share is added only if no earlier distinct value matches it.
             for (int i = 0; i < _settings.SoPSettings.ProductLimit; i++)
             {
-                bool isequal = true;
+                bool isdistinct = true;
                 for (int j = 0; j < distinctshare.Count; j++)
-                    if (orderedshares[i].AlmostEquals(distinctshare[j], 1e-05)) { isequal = false; }
-                if (isequal) distinctshare.Add(orderedshares[i]);
+                    if (orderedshares[i].AlmostEquals(distinctshare[j], 1e-05)) { isdistinct = false; }
+                if (isdistinct) distinctshare.Add(orderedshares[i]);
             }
-            double[] tmpshares = distinctshare.ToArray();
-            double[] expshares = tmpshares.Exp().Normalize();
+            double[] distinctvalues = distinctshare.ToArray();
+            double[] expshares = distinctvalues.Exp().Normalize();
             for (int i = 0; i < orderedshares.Length; i++)
             {
-                int myIndex = tmpshares.IndexOf(x => (x.AlmostEquals(orderedshares[i], 1e-05)));
-                if (myIndex > -1)
+                int distinctindex = distinctvalues.IndexOf(x => (x.AlmostEquals(orderedshares[i], 1e-05)));
+                if (distinctindex > -1)
                 {
-                    shares[orderedindex[i]] = expshares[myIndex] / orderedshares.Where(x => x.AlmostEquals(orderedshares[i], 1e-05)).Count();
+                    shares[orderedindex[i]] = expshares[distinctindex] / orderedshares.Where(x => x.AlmostEquals(orderedshares[i], 1e-05)).Count();
                 }
                 else
                 {
