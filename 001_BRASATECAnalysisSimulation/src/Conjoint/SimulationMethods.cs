@@ -108,7 +108,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         sumsumsq[i] = _individuals.Select(x => x.Share[i] * x.Share[i] * x.Weight).OrderBy(x => x).Sum();
                     }
 
-                    var sumweightsq = _individuals.Select(x => x.Weight).OrderBy(x => x).Average();
+                    var meanweight = _individuals.Select(x => x.Weight).OrderBy(x => x).Average();
                     var stds = new double[_optioncount];
                     for (var i = 0; i < _optioncount; i++)
                     {
@@ -116,7 +116,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         var swr = (sumsum[i] * sumsum[i]) / SumWeights;
                         // Weighted variance with the mean weight as the bias correction. For unit
                         // weights this reduces to (Σx² − (Σx)²/n) / (n − 1).
-                        stds[i] = (sumsumsq[i] - swr) / (SumWeights - sumweightsq);
+                        stds[i] = (sumsumsq[i] - swr) / (SumWeights - meanweight);
                         if (stds[i] > 0)
                         {
                             stds[i] = Math.Sqrt(stds[i]);
@@ -134,17 +134,17 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                     if (_externaleffectsmultipliers != null)
                     {
-                        var sumsums = new double[_optioncount];
+                        var unadjustedshares = new double[_optioncount];
                         for (var i = 0; i < _optioncount; i++)
                         {
                             // These are the shares before multipliers, which are needed to rescale
                             // the error by the binomial ratio √(p′(1−p′) / (p(1−p))).
-                            sumsums[i] = _individuals.Select(x => x.Share[i] * x.Weight).OrderBy(x => x).Sum() / SumWeights;
+                            unadjustedshares[i] = _individuals.Select(x => x.Share[i] * x.Weight).OrderBy(x => x).Sum() / SumWeights;
                         }
                         var shares = Shares;
                         for (var i = 0; i < _calculatedstandarderrors.Length; i++)
                         {
-                            _calculatedstandarderrors[i] *= Math.Sqrt(shares[i] * (1 - shares[i]) / (sumsums[i] * (1 - sumsums[i])));
+                            _calculatedstandarderrors[i] *= Math.Sqrt(shares[i] * (1 - shares[i]) / (unadjustedshares[i] * (1 - unadjustedshares[i])));
                         }
                     }
                 }
@@ -161,7 +161,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         public static SimulationShareInfo Create(int optioncount, INettedShareInfo netshares, bool computestandarderrors = true)
         {
-            var brasatec = new SimulationShareInfo
+            var shareinfo = new SimulationShareInfo
             {
                 _optioncount = optioncount,
                 _computestandarderrors = computestandarderrors,
@@ -170,14 +170,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
             if (netshares != null && netshares.Count() > 0)
             {
-                brasatec._netshareinfo = netshares;
-                brasatec.NettedShareLabels = netshares.Keys;
+                shareinfo._netshareinfo = netshares;
+                shareinfo.NettedShareLabels = netshares.Keys;
             }
             else
             {
-                brasatec.NettedShareLabels = new string[0];
+                shareinfo.NettedShareLabels = new string[0];
             }
-            return brasatec;
+            return shareinfo;
         }
 
         /// <summary>
@@ -186,9 +186,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         public static SimulationShareInfo CreateAggregate(double[] shares, INettedShareInfo netshares)
         {
-            var brasatec = Create(shares.Length, netshares, false);
-            brasatec.Add(shares);
-            return brasatec;
+            var shareinfo = Create(shares.Length, netshares, false);
+            shareinfo.Add(shares);
+            return shareinfo;
         }
 
         public void Add(double[] shares, double weight = 1)
@@ -237,8 +237,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
                 var s = sum.OrderBy(x => x).Sum();
                 var sq = sumsq.OrderBy(x => x).Sum();
-                var sumweightsq = _individuals.Select(x => x.Weight).OrderBy(x => x).Average();
-                var std = (sq - (s * s) / SumWeights) / (SumWeights - sumweightsq);
+                var meanweight = _individuals.Select(x => x.Weight).OrderBy(x => x).Average();
+                var std = (sq - (s * s) / SumWeights) / (SumWeights - meanweight);
                 if (std > 0)
                 {
                     std = Math.Sqrt(std);
