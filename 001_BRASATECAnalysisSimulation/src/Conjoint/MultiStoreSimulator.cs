@@ -20,7 +20,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
         private bool _noneoption = false;
         private int _optioncount = 0;
-        private ConcurrentDictionary<string, int> _iterationhelper = new ConcurrentDictionary<string, int>();
+        private ConcurrentDictionary<string, int> _nextiteration = new ConcurrentDictionary<string, int>();
         SerializableDictionary<string, bool[]> _productawareness = new SerializableDictionary<string, bool[]>();
         SerializableDictionary<string, float[]> _resphitprobabilities = new SerializableDictionary<string, float[]>();
         private MultiStoreSimulator() { }
@@ -95,14 +95,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             ulong seed = System.Text.Encoding.UTF8.GetBytes(id).Aggregate((ulong)1, (acc, val) => (acc * 10 + val) % 1000000);
 
             int iteration = 1;
-            if (_iterationhelper.ContainsKey(id))
-                iteration = _iterationhelper[id];
+            if (_nextiteration.ContainsKey(id))
+                iteration = _nextiteration[id];
 
             // Adding the per-id call counter gives a repeated call for the same respondent a
             // different seed, while runs stay reproducible from a fresh instance. The seed wraps
             // into 0..9999.
             prng.Seed((Convert.ToInt32(seed % 10000) + iteration) % 10000);
-            _iterationhelper[id] = iteration + 1;
+            _nextiteration[id] = iteration + 1;
 
             Trace.WriteLine(string.Format("Granular Multistore SOP Simulation for respondent {0} (Iteration {1}, Seed {2})", id, iteration, (Convert.ToInt32(seed % 10000) + iteration) % 10000));
             Trace.WriteLine("Base sop: " + optionutilities.Exp().Normalize().FormatString());
@@ -155,11 +155,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             ulong seed = System.Text.Encoding.UTF8.GetBytes(id).Aggregate((ulong)1, (acc, val) => (acc * 10 + val) % 1000000);
 
             int iteration = 1;
-            if (_iterationhelper.ContainsKey(id))
-                iteration = _iterationhelper[id];
+            if (_nextiteration.ContainsKey(id))
+                iteration = _nextiteration[id];
 
             prng.Seed((Convert.ToInt32(seed % 10000) + iteration) % 10000);
-            _iterationhelper[id] = iteration + 1;
+            _nextiteration[id] = iteration + 1;
             Trace.WriteLine(string.Format("Granular Multistore FC Simulation for respondent {0} (Iteration {1}, Seed {2})", id, iteration, (Convert.ToInt32(seed % 10000) + iteration) % 10000));
 
             Trace.WriteLine("Base xbeta: " + optionutilities.FormatString());
@@ -209,11 +209,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             ulong seed = System.Text.Encoding.UTF8.GetBytes(id).Aggregate((ulong)1, (acc, val) => (acc * 10 + val) % 1000000);
 
             int iteration = 1;
-            if (_iterationhelper.ContainsKey(id))
-                iteration = _iterationhelper[id];
+            if (_nextiteration.ContainsKey(id))
+                iteration = _nextiteration[id];
 
             prng.Seed((Convert.ToInt32(seed % 10000) + iteration) % 10000);
-            _iterationhelper[id] = iteration + 1;
+            _nextiteration[id] = iteration + 1;
 
             var result = new double[_optioncount];
             var availabilities = new List<double>();
@@ -259,11 +259,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             ulong seed = System.Text.Encoding.UTF8.GetBytes(id).Aggregate((ulong)1, (acc, val) => (acc * 10 + val) % 1000000);
 
             int iteration = 1;
-            if (_iterationhelper.ContainsKey(id))
-                iteration = _iterationhelper[id];
+            if (_nextiteration.ContainsKey(id))
+                iteration = _nextiteration[id];
 
             prng.Seed((Convert.ToInt32(seed % 10000) + iteration) % 10000);
-            _iterationhelper[id] = iteration + 1;
+            _nextiteration[id] = iteration + 1;
 
             var result = new double[_optioncount];
             var availabilities = new List<double>();
@@ -304,14 +304,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         private static int NextBucket(IRandomNumberGenerator rand, float[] hitprobabilities)
         {
             var normalized = hitprobabilities.Select(w => (double)w).ToArray().Normalize().ToArray();
-            var counters = new double[normalized.Length];
-            counters[0] = normalized[0];
+            var cumulativesums = new double[normalized.Length];
+            cumulativesums[0] = normalized[0];
             for (var i = 1; i < normalized.Length; i++)
-                counters[i] = counters[i - 1] + normalized[i];
+                cumulativesums[i] = cumulativesums[i - 1] + normalized[i];
             var choice = rand.NextDouble(1);
-            for (int i = 0; i < counters.Length; i++)
+            for (int i = 0; i < cumulativesums.Length; i++)
             {
-                if (choice < counters[i])
+                if (choice < cumulativesums[i])
                     return i;
             }
             Trace.WriteLine(string.Format("NextBucket: {0} did not find bucket", choice));
