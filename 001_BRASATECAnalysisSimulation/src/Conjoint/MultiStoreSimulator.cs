@@ -134,7 +134,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                 // Unavailable options get a utility of -2^31, so their exp underflows to zero
                 // share rather than being removed, and the indices stay aligned.
-                var util = optionutilities.Select((s, i) => storeavailability[i] ? s : -2147483648).ToArray();
+                var util = optionutilities.Select((s, i) => storeavailability[i] ? s : MultiStoreSimulatorSettings.UnavailableUtility).ToArray();
                 var shares = util.Exp().Normalize();
                 for (int i = 0; i < _optioncount; i++)
                     result[i] += shares[i];
@@ -186,7 +186,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         storeavailability[i] &= productawareness[i];
                 }
 
-                var util = optionutilities.Select((s, i) => storeavailability[i] ? s : -2147483648).ToArray();
+                var util = optionutilities.Select((s, i) => storeavailability[i] ? s : MultiStoreSimulatorSettings.UnavailableUtility).ToArray();
                 double max = util.Max();
                 // Unavailable options all share -2^31, so if nothing is available they tie and
                 // split the trip equally.
@@ -241,7 +241,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
 
-                var util = optionutilities.Select((s, i) => prodinstore[i] ? s : -2147483648).ToArray();
+                var util = optionutilities.Select((s, i) => prodinstore[i] ? s : MultiStoreSimulatorSettings.UnavailableUtility).ToArray();
                 var shares = util.Exp().Normalize();
                 for (int i = 0; i < _optioncount; i++)
                     result[i] += shares[i];
@@ -287,7 +287,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
 
 
-                var util = optionutilities.Select((s, i) => prodinstore[i] ? s : -2147483648).ToArray();
+                var util = optionutilities.Select((s, i) => prodinstore[i] ? s : MultiStoreSimulatorSettings.UnavailableUtility).ToArray();
                 double max = util.Max();
                 int numberofmax = util.Count(s => s == max);
                 var shares = util.Select(s => s == max ? 1.0 / numberofmax : 0.0).ToArray();
