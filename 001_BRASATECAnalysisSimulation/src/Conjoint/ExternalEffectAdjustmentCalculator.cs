@@ -145,7 +145,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 						// Each target/share ratio is bounded to [0.1, 5] so one badly missed
 						// product cannot cause a huge jump. For example, targets 0.5/0.5 against
 						// shares 0.25/0.75 give ratios 2 and 0.667.
-						var ratios = targets.Select((t, x) => SaveDivide(t, shares[x])).Select(x => x.Bound(0.1, 5)).ToArray();
+						var ratios = targets.Select((t, x) => SafeDivide(t, shares[x])).Select(x => x.Bound(0.1, 5)).ToArray();
 						// Centering the ratios keeps the adjustments summing to zero. In the
 						// example above, the mean 1.333 gives steps of +0.667 and -0.667.
 						var zcratios = ratios.Select(r => r - ratios.Average()).ToArray();	// zero center
@@ -166,7 +166,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 		}
 
 		// To avoid dividing by zero.
-		private static double SaveDivide(double x, double y)
+		private static double SafeDivide(double x, double y)
 		{
 			// A zero share yields a ratio of 0 instead of a division by zero; in the utility
 			// adjustment the bound then raises it to 0.1.
@@ -219,7 +219,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			var vals = scenario.Options.Select(s => s.ToOptionValues(exercise, locale).ToArray()).ToArray();
 
 			// This copy will replace ranges with static values.
-			var options = ((ConjointScenario)scenario).Clone();
+			var fixedscenario = ((ConjointScenario)scenario).Clone();
 			for(int i = 0; i < vals.Length; i++)
 			{
 				for(int j = 0; j < vals[i].Length; j++)
@@ -227,18 +227,18 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 					if(vals[i][j].IsRange)
 					{
 						// Pick the default value.
-						options.Options[i].Variables[j] = vals[i][j].Default.Value.ToString(locale);
+						fixedscenario.Options[i].Variables[j] = vals[i][j].Default.Value.ToString(locale);
 					}
 				}
 			}
 			
 			// Existing share adjustments are turned off so the multipliers are measured against
 			// unadjusted shares.
-			options.Settings.ExternalEffectsSettings.UseShareAdjustment		= false;
-			options.Settings.ExternalEffectsSettings.UseMultistore			= usemultistore;
+			fixedscenario.Settings.ExternalEffectsSettings.UseShareAdjustment		= false;
+			fixedscenario.Settings.ExternalEffectsSettings.UseMultistore			= usemultistore;
 
 			// A single simulation is run here; there is no iteration, unlike the utility method.
-			SimulationResult results =  ScenarioAnalysis.Run(options, utilities, exponent, exercise, null, weighting, locale, null, null);
+			SimulationResult results =  ScenarioAnalysis.Run(fixedscenario, utilities, exponent, exercise, null, weighting, locale, null, null);
 			
 			if(!results.Success)
 			{
@@ -248,8 +248,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			// Shares will be normalized.
 			double[] shares = results.GetSimulationObjectivesBySegment("Total@INTERNAL", ObjectiveFunction.Share);
 
-			// Multiplier is inverse share; a zero share gets 0, as SaveDivide gives.
-			return targets.Select((t, x) => SaveDivide(t, shares[x])).ToArray();
+			// Multiplier is inverse share; a zero share gets 0, as SafeDivide gives.
+			return targets.Select((t, x) => SafeDivide(t, shares[x])).ToArray();
 		}
 
 	}
