@@ -145,7 +145,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			double ubound = +4;
 			// This starts above any distance Sim can return, because Sim clamps to Int32.MaxValue.
 			// A failed simulation returns exactly that value, so it can never be picked as best.
-			double eDistances = Int32.MaxValue;
+			double bestdistance = Int32.MaxValue;
 			double exponent = 0;
 
 			// Each pass scans with a step ten times finer: 0.1, 0.01, 0.001, 0.0001. For example,
@@ -153,7 +153,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			// 0.01.
 			for(double step = 0.1; step >= 0.0001; step /= 10.0)
 			{
-				double prevBest = eDistances;
+				double prevBest = bestdistance;
 				bool found = false;
 
 				// Half a step lets the loop reach ubound itself despite rounding as q accumulates
@@ -163,16 +163,16 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 					double exp = Math.Pow(10, q);
 					double d = Sim(exp);
 
-					if(d < eDistances)
+					if(d < bestdistance)
 					{
 						// The next, finer pass restarts one step below the current best, so it
 						// also searches between the neighbouring grid points.
 						lbound = q - step;
-						eDistances = d;
+						bestdistance = d;
 						exponent = exp;
 						found = true;
 					}
-					else if(d > eDistances && found)
+					else if(d > bestdistance && found)
 					{
 						ubound = q;
 						break;
@@ -180,7 +180,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 				}
 
 				// Refining stops when a pass improves the mean distance by less than 1e-5.
-				if(prevBest - eDistances < 1e-5)
+				if(prevBest - bestdistance < 1e-5)
 				{
 					break;
 				}
@@ -210,11 +210,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 				{
 					if(_utilities.UtilityType == UtilityType.Aggregate)
 					{
-						res = _simulator.Simulate(_options[s], _utilities as IAggregateUtilities, (IAttributeInfo)_model, _includenone[s], exponent, sim);
+						res = _simulator.Simulate(_options[s], _utilities as IAggregateUtilities, _model, _includenone[s], exponent, sim);
 					}
 					else
 					{
-						res = _simulator.Simulate(_options[s], _utilities as IIndividualUtilities, (IAttributeInfo)_model, _includenone[s], exponent, sim);
+						res = _simulator.Simulate(_options[s], _utilities as IIndividualUtilities, _model, _includenone[s], exponent, sim);
 					}
 
 					if(res.Success)
