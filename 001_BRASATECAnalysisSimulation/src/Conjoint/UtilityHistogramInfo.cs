@@ -161,8 +161,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             Histogram.BinCreationMethod binmethod, double? binwidth = null, int? bincount = null)
         {
             var ret = new Dictionary<string, SegmentHistogramSet>();
-            foreach (var segset in _segmentlabels)
-                ret[segset] = new SegmentHistogramSet() { Segment = segset };
+            foreach (var segmentlabel in _segmentlabels)
+                ret[segmentlabel] = new SegmentHistogramSet() { Segment = segmentlabel };
 
             // Rows are utilities and columns are respondents, so GetRow returns one utility across
             // all respondents, which is the sequence each histogram is built from.
@@ -175,9 +175,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // Rescale's result is read with the same index as rescaled rows, so it is
                     // expected to hold UtilityCount values in the order the attribute loop
                     // consumes them.
-                    double[] rs2 = UtilityConvert.Rescale(rescalemethod, _model, _none, rec.Utilities);
+                    double[] rescaledutilities = UtilityConvert.Rescale(rescalemethod, _model, _none, rec.Utilities);
                     for (int j = 0; j < _utilities.UtilityCount; j++)
-                        rescaled[j, i] = rs2[j];
+                        rescaled[j, i] = rescaledutilities[j];
                 }
 
                 // Now, create the histograms
@@ -343,8 +343,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             Histogram.BinCreationMethod binmethod, double? binwidth = null, int? bincount = null)
         {
             var ret = new Dictionary<string, SegmentHistogramSet>();
-            foreach (var segset in _segmentlabels)
-                ret[segset] = new SegmentHistogramSet() { Segment = segset };
+            foreach (var segmentlabel in _segmentlabels)
+                ret[segmentlabel] = new SegmentHistogramSet() { Segment = segmentlabel };
 
             using (var rescaled = MemoryMappedMatrix<double>.Create(_utilities.UtilityCount, _utilities.RespondentCount))
             {
@@ -352,9 +352,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 for (int i = 0; i < _utilities.RespondentCount; i++)
                 {
                     UtilityRecord rec = _utilities.GetRespondent(i);
-                    double[] rs2 = UtilityConvert.Rescale(rescalemethod, _model, _none, rec.Utilities);
+                    double[] rescaledutilities = UtilityConvert.Rescale(rescalemethod, _model, _none, rec.Utilities);
                     for (int j = 0; j < _utilities.UtilityCount; j++)
-                        rescaled[j, i] = rs2[j];
+                        rescaled[j, i] = rescaledutilities[j];
                 }
 
                 // Now, create the histograms
@@ -552,7 +552,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         public class SegmentHistogramSet
         {
-            List<AttributeHistogram> _attributes = new List<AttributeHistogram>();
+            List<AttributeHistogram> _histograms = new List<AttributeHistogram>();
 
             /// <summary>
             /// Get or set the segment label
@@ -562,13 +562,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// <summary>
             /// Get the histograms for the segment
             /// </summary>
-            public IEnumerable<AttributeHistogram> AttributeHistograms { get { return _attributes; } }
+            public IEnumerable<AttributeHistogram> AttributeHistograms { get { return _histograms; } }
 
             /// <summary>
             /// Add a histogram
             /// </summary>
-            /// <param name="set">Pack up an attribute histogram pair</param>
-            public void Add(AttributeHistogram set) { _attributes.Add(set); }
+            /// <param name="histogram">Pack up an attribute histogram pair</param>
+            public void Add(AttributeHistogram histogram) { _histograms.Add(histogram); }
         }
     }
 }
