@@ -43,10 +43,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 
 					// Each flag marks membership in the segment at the same position in
 					// SegmentLabels; a respondent may belong to several segments or none.
-					var m = segments.GetRespSegments(respRecord.ID);
+					var membership = segments.GetRespSegments(respRecord.ID);
 
-					for (int j = 0; j < m.Length; j++) {
-						segmentindicator[j, i] = (byte)(m[j] ? 1 : 0);
+					for (int j = 0; j < membership.Length; j++) {
+						segmentindicator[j, i] = (byte)(membership[j] ? 1 : 0);
 					}
 				}
 
@@ -55,20 +55,20 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 				int utilityIndex = 0;
 
 				for (int attIndex = 0; attIndex < attmodel.AttributeCount; attIndex++) {
-					string attlevel = attmodel.GetAttributeLabel(attIndex);
+					string attlabel = attmodel.GetAttributeLabel(attIndex);
 					AttributeCodingMethod codingmethod = attmodel.GetAttributeCodingMethod(attIndex);
 
 					switch (codingmethod) {
 						case AttributeCodingMethod.Single:
 						case AttributeCodingMethod.FullProfile:
 							for (int levIndex = 0; levIndex < attmodel.GetAttributeLevelCount(attIndex); levIndex++) {
-								string attributeLevel = attmodel.GetAttributeLevelLabel(attIndex, levIndex);
-								double[] utilities2 = utilitytable.GetRow(utilityIndex);
+								string levellabel = attmodel.GetAttributeLevelLabel(attIndex, levIndex);
+								double[] utilityvalues = utilitytable.GetRow(utilityIndex);
 
 								for (int segmentIndex = 0; segmentIndex < segmentlabels.Length; segmentIndex++) {
 									bool[] includes = segmentindicator.GetRow(segmentIndex).Select(b => b == 1).ToArray();
 
-									result[segmentlabels[segmentIndex], attlevel, attributeLevel] = BoxPlotInfo.Create(utilities2.Where((v, i) => includes[i]));
+									result[segmentlabels[segmentIndex], attlabel, levellabel] = BoxPlotInfo.Create(utilityvalues.Where((v, i) => includes[i]));
 								}
 								utilityIndex++;
 							}
@@ -77,12 +77,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 						case AttributeCodingMethod.LevelsLessThanZero:
 						case AttributeCodingMethod.LevelsLessThanExpZero:
 							{
-								double[] utilities2 = utilitytable.GetRow(utilityIndex);
+								double[] utilityvalues = utilitytable.GetRow(utilityIndex);
 
 								for (int segmentIndex = 0; segmentIndex < segmentlabels.Length; segmentIndex++) {
 									bool[] includes = segmentindicator.GetRow(segmentIndex).Select(b => b == 1).ToArray();
 
-									result[segmentlabels[segmentIndex], attlevel, string.Empty] = BoxPlotInfo.Create(utilities2.Where((v, i) => includes[i]));
+									result[segmentlabels[segmentIndex], attlabel, string.Empty] = BoxPlotInfo.Create(utilityvalues.Where((v, i) => includes[i]));
 								}
 								utilityIndex++;
 								break;
@@ -97,12 +97,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 
 				if (noneParm) {
 					// None-Parameter hat einen einzelnen Wert
-					double[] utilities2 = utilitytable.GetRow(utilityIndex);
+					double[] utilityvalues = utilitytable.GetRow(utilityIndex);
 
 					for (int segmentIndex = 0; segmentIndex < segmentlabels.Length; segmentIndex++) {
 						bool[] includes = segmentindicator.GetRow(segmentIndex).Select(b => b == 1).ToArray();
 
-						result[segmentlabels[segmentIndex], string.Empty, string.Empty] = BoxPlotInfo.Create(utilities2.Where((v, i) => includes[i]));
+						result[segmentlabels[segmentIndex], string.Empty, string.Empty] = BoxPlotInfo.Create(utilityvalues.Where((v, i) => includes[i]));
 					}
 				}
 			}
