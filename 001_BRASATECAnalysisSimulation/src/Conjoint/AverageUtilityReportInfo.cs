@@ -31,7 +31,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             segments = segments ?? new DefaultSegmentProvider();
             weighting = weighting ?? new DefaultRespondentWeightingProvider();
 
-            AverageUtilityReportInfo util = new AverageUtilityReportInfo();
+            AverageUtilityReportInfo report = new AverageUtilityReportInfo();
             IAttributeModel attmodel = null;
             if (parentattinfo == null)
                 attmodel = utilities.GetAttributeModel();
@@ -42,7 +42,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             foreach (var s in segmentlabels) 
             {
                 // A segment label that appears twice keeps only its last UtilityConvert.
-                util._segments[s] = UtilityConvert.Create(attmodel, utilities.ContainsNoneParameter);
+                report._segments[s] = UtilityConvert.Create(attmodel, utilities.ContainsNoneParameter);
             }
 
             for (int resp = 0; resp < utilities.RespondentCount; resp++)
@@ -73,11 +73,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // segs is read by position, so it must line up with the order of
                     // SegmentLabels.
                     if (segs[s])
-                        util._segments[segmentlabels[s]].AddRecord(rec.Utilities, respwt);
+                        report._segments[segmentlabels[s]].AddRecord(rec.Utilities, respwt);
                 }
             }
 
-            return util;
+            return report;
         }
     }
 }
