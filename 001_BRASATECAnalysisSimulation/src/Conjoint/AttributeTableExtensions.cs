@@ -13,14 +13,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
     {
         public static IDictionary<string, double> GetAttributeLevelLabelValueMapping(this IAttributeInfo attinfo, int att)
         {
-            var d = new Dictionary<string, double>();
+            var mapping = new Dictionary<string, double>();
             for (int lvl = 0; lvl < attinfo.GetAttributeLevelCount(att); lvl++)
             {
                 // Duplicate labels within one attribute collapse to one key, and the last level's
                 // value wins.
-                d[attinfo.GetAttributeLevelLabel(att, lvl)] = attinfo.GetAttributeLevelValue(att, lvl, false);
+                mapping[attinfo.GetAttributeLevelLabel(att, lvl)] = attinfo.GetAttributeLevelValue(att, lvl, false);
             }
-            return d;
+            return mapping;
         }
 
         /// <summary>
@@ -29,17 +29,17 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         /// </summary>
         public static IEnumerable<IDictionary<string, double>> GetAttributeLevelLabelValueMappings(this IAttributeInfo attinfo)
         {
-            var d = new List<IDictionary<string, double>>();
+            var mappings = new List<IDictionary<string, double>>();
             for (int att = 0; att < attinfo.AttributeCount; att++)
             {
-                var d2 = new Dictionary<string, double>();
+                var mapping = new Dictionary<string, double>();
                 for (int lvl = 0; lvl < attinfo.GetAttributeLevelCount(att); lvl++)
                 {
-                    d2[attinfo.GetAttributeLevelLabel(att, lvl)] = attinfo.GetAttributeLevelValue(att, lvl, false);
+                    mapping[attinfo.GetAttributeLevelLabel(att, lvl)] = attinfo.GetAttributeLevelValue(att, lvl, false);
                 }
-                d.Add(d2);
+                mappings.Add(mapping);
             }
-            return d;
+            return mappings;
         }
 
         //the contributions from mergemodel override those of basemodel where required (same attributes but different coding method -- main or interaction effects). 
@@ -86,8 +86,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 // read them then.
                 return false;
             }
-            var labelmatches = new List<int>();
-            var valuematches = new List<int>();
+            var labeldifferences = new List<int>();
+            var valuedifferences = new List<int>();
             for (int a = 0; a < baseinfo.AttributeCount; a++)
             {
                 if (baseinfo.GetAttributeLevelCount(a) != newinfo.GetAttributeLevelCount(a))
@@ -99,19 +99,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     if (string.Compare(
                             baseinfo.GetAttributeLevelLabel(a, l),
                             newinfo.GetAttributeLevelLabel(a, l)) != 0)
-                        labelmatches.Add(a);
+                        labeldifferences.Add(a);
                     // Values are compared with exact equality, so tiny floating-point differences
                     // count as a mismatch.
                     if (baseinfo.GetAttributeLevelValue(a, l, false) !=
                         newinfo.GetAttributeLevelValue(a, l, false))
-                        valuematches.Add(a);
+                        valuedifferences.Add(a);
                 }
             }
 
             // An attribute is added once per differing level, so duplicates are removed and
             // indices sorted ascending.
-            labelmismatches = labelmatches.Distinct().OrderBy(x => x).ToArray();
-            valuemismatches = valuematches.Distinct().OrderBy(x => x).ToArray();
+            labelmismatches = labeldifferences.Distinct().OrderBy(x => x).ToArray();
+            valuemismatches = valuedifferences.Distinct().OrderBy(x => x).ToArray();
             return true;
         }
     }
