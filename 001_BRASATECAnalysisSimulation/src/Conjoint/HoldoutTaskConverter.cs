@@ -53,11 +53,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 // the levels of the participating attributes, taken in attribute order.
                 for (int cpt = 0; cpt < exercise.ReadOnlyConditionalPriceInfo.Count(); cpt++)
                 {
-                    var levelattribute = exercise.ReadOnlyConditionalPriceInfo[cpt].PriceAttribute;
+                    var priceattribute = exercise.ReadOnlyConditionalPriceInfo[cpt].PriceAttribute;
                     var participants = exercise.ReadOnlyConditionalPriceInfo[cpt].ParticipatingAttributes;
                     var conditions = task[c].Where((x, i) => participants.Contains(i)).ToArray();
 
-                    variables[levelattribute] = exercise.ReadOnlyConditionalPriceInfo[cpt][conditions].Item1;
+                    variables[priceattribute] = exercise.ReadOnlyConditionalPriceInfo[cpt][conditions].Item1;
                 }
 
                 options.Add(new ScenarioOption() { Label = string.Format("Concept{0}", c + 1), Variables = variables.ToArray() });
