@@ -219,8 +219,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 					if(res.Success)
 					{
-						var prefs = res.SharesBySegment["Total@INTERNAL"].Shares;
-						distances.Add(Extensions.EuclideanDistance(_targets[s], prefs));
+						distances.Add(Extensions.EuclideanDistance(_targets[s], res.SharesBySegment["Total@INTERNAL"].Shares));
 					}
 					else
 					{

@@ -17,8 +17,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             var scenarios = new List<ConjointScenario>();
             for (int i = 0; i < exercise.ReadOnlyHoldoutTaskInfo.Count(); i++)
             {
-                var options = exercise.ReadOnlyHoldoutTaskInfo[i].Concepts;
-                var scenario = ConvertTask(exercise, options, exercise.NoneParameter);
+                var scenario = ConvertTask(exercise, exercise.ReadOnlyHoldoutTaskInfo[i].Concepts, exercise.NoneParameter);
                 scenario.Label = exercise.ReadOnlyHoldoutTaskInfo[i].Label;
                 scenarios.Add(scenario);
             }
