@@ -107,7 +107,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
     /// <summary>
     /// POCO class of all the data needed to define a Conjoint Scenario:
     /// - Scenario Options
-    /// - IncludneNoneOption flag
+    /// - IncludeNoneOption flag
     /// - ConjointScenarioSettings object
     /// </summary>
     public class ConjointScenario : IConjointScenario
