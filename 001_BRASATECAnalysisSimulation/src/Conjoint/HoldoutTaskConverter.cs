@@ -17,8 +17,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             var scenarios = new List<ConjointScenario>();
             for (int i = 0; i < exercise.ReadOnlyHoldoutTaskInfo.Count(); i++)
             {
-                var options = exercise.ReadOnlyHoldoutTaskInfo[i].Concepts;
-                var scenario = ConvertTask(exercise, options, exercise.NoneParameter);
+                var scenario = ConvertTask(exercise, exercise.ReadOnlyHoldoutTaskInfo[i].Concepts, exercise.NoneParameter);
                 scenario.Label = exercise.ReadOnlyHoldoutTaskInfo[i].Label;
                 scenarios.Add(scenario);
             }
@@ -53,11 +52,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 // the levels of the participating attributes, taken in attribute order.
                 for (int cpt = 0; cpt < exercise.ReadOnlyConditionalPriceInfo.Count(); cpt++)
                 {
-                    var levelattribute = exercise.ReadOnlyConditionalPriceInfo[cpt].PriceAttribute;
+                    var priceattribute = exercise.ReadOnlyConditionalPriceInfo[cpt].PriceAttribute;
                     var participants = exercise.ReadOnlyConditionalPriceInfo[cpt].ParticipatingAttributes;
                     var conditions = task[c].Where((x, i) => participants.Contains(i)).ToArray();
 
-                    variables[levelattribute] = exercise.ReadOnlyConditionalPriceInfo[cpt][conditions].Item1;
+                    variables[priceattribute] = exercise.ReadOnlyConditionalPriceInfo[cpt][conditions].Item1;
                 }
 
                 options.Add(new ScenarioOption() { Label = string.Format("Concept{0}", c + 1), Variables = variables.ToArray() });
