@@ -30,9 +30,9 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                     // Each label is first swapped for a unique GUID token and only later for its
                     // number. This keeps a number that has just been written in from being matched
                     // again by another label.
-                    var r = Guid.NewGuid().ToString();
-                    tempreplacements[key] = r;
-                    resultreplacements[r] = valuemappings[key];
+                    var token = Guid.NewGuid().ToString();
+                    tempreplacements[key] = token;
+                    resultreplacements[token] = valuemappings[key];
                 }
                 // Longest labels go first, so a label that contains a shorter label is replaced
                 // whole before the shorter one can match inside it.
@@ -76,11 +76,9 @@ namespace BRASATEC.Analysis.Simulation.Expressions
         {
             try
             {
-                var sortedspec = spec.Copy();
-                var tree = Parse(sortedspec, valuemappings, locale);
+                var tree = Parse(spec.Copy(), valuemappings, locale);
                 var visitor = new ScenarioSpecEvalVisitor(locale, valuemappings);
-                var typecheck = visitor.Visit(tree);
-                return ScenarioSpecExpressionResult.Create(typecheck);
+                return ScenarioSpecExpressionResult.Create(visitor.Visit(tree));
             }
             catch(Exception ex)
             {
@@ -137,9 +135,9 @@ namespace BRASATEC.Analysis.Simulation.Expressions
             ScenarioSpecLexer lexer = new ScenarioSpecLexer(inputStream,locale);
             var tokenStream = new CommonTokenStream(lexer);
             tokenStream.Fill();
-            var finalargumentslist = new List<string>();
+            var tokentexts = new List<string>();
             for(int i = 0; i < tokenStream.Size; i++)
-                finalargumentslist.Add(tokenStream.Get(i).Text.ToLower());
+                tokentexts.Add(tokenStream.Get(i).Text.ToLower());
 
             // When the culture uses ',' for both lists and decimals, ';' separates arguments
             // instead, so "1,5" stays one number. The visitor uses the same rule.
@@ -148,13 +146,13 @@ namespace BRASATEC.Analysis.Simulation.Expressions
             if(listseparator == "," && decimalseparator == ",")
                 listseparator = ";";
 
-            int errorpos = -1;
+            int argumentindex = -1;
             var current = "notinfunction";
             try
             {
-                for(int i = 0; i < finalargumentslist.Count(); i++)
+                for(int i = 0; i < tokentexts.Count(); i++)
                 {
-                    var t = finalargumentslist[i].Trim();
+                    var t = tokentexts[i].Trim();
                     if(String.IsNullOrWhiteSpace(t)) continue;
                     if(current == "notinfunction" && t == "=")
                         current = "functionstart";
@@ -165,14 +163,14 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                         current = "rangefunctionstartparen";
                         // The opening paren moves the argument index from -1 to 0, and each
                         // separator adds one.
-                        errorpos++;
+                        argumentindex++;
                     }
                     else if(current == "rangefunctionstartparen" && t.IsNumber(locale,false))
                         current = "rangefunctionargument";
                     else if(current == "rangefunctionargument" && t == listseparator)
                     {
                         current = "rangefunctionargumentseparator";
-                        errorpos++;
+                        argumentindex++;
                     }
                     else if(current == "rangefunctionargumentseparator" && t.IsNumber(locale,false))
                         current = "rangefunctionargument";
@@ -180,7 +178,7 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                     {
                         current = "rangefunctionend";
                         // A closed call has no open argument to highlight.
-                        errorpos = -1;
+                        argumentindex = -1;
                     }
                     else if(current == "rangefunctionend")
                         current = "notinfunction";
@@ -190,14 +188,14 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                     else if(current == "defaultvaluefunctionstart" && t == "(")
                     {
                         current = "defaultvaluefunctionstartparen";
-                        errorpos++;
+                        argumentindex++;
                     }
                     else if(current == "defaultvaluefunctionstartparen" && t.IsNumber(locale,false))
                         current = "defaultvaluefunctionargument";
                     else if(current == "defaultvaluefunctionargument" && t == ")")
                     {
                         current = "defaultvaluefunctionend";
-                        errorpos = -1;
+                        argumentindex = -1;
                     }
                     else if(current == "defaultvaluefunctionend")
                         current = "notinfunction";
@@ -211,10 +209,10 @@ namespace BRASATEC.Analysis.Simulation.Expressions
             catch(Exception ex)
             {
                 Trace.WriteLine(ex.Message);
-                errorpos = -1;
+                argumentindex = -1;
             }
 
-            return errorpos;
+            return argumentindex;
         }
 
     }
@@ -351,11 +349,11 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                 case "percentrange":
                     if(argumentcount != 2)
                         throw new ScenarioSpecException("The PercentRange function requires exactly 2 arguments.", context);
-                    var val = argumentresult.Values[0][0];
+                    var centre = argumentresult.Values[0][0];
                     // The spread is a percent of the centre value. For example, (200, 10) gives
                     // 180, 200, 220. A negative percent reverses the order.
-                    var perc = val * (argumentresult.Values[1][0] / 100.0);
-                    var r = new List<double>{val - perc, val, val + perc};
+                    var spread = centre * (argumentresult.Values[1][0] / 100.0);
+                    var r = new List<double>{centre - spread, centre, centre + spread};
                     return new ScenarioSpecVisitorResult(){Values = new double[][]{r.ToArray()}};
                 case "solveforshare":
                     if(argumentcount != 1)
