@@ -81,21 +81,21 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			// IsEmptyElement must be read before ReadStartElement, because afterwards the reader
 			// has moved past the element. A self-closing element leaves ParticipatingAttributes
 			// null and the table empty.
-			var emptiness = reader.IsEmptyElement;
+			var isempty = reader.IsEmptyElement;
 			reader.ReadStartElement();
-			if( emptiness )
+			if( isempty )
 			{
 				return;
 			}
 
 			reader.ReadStartElement(nameof(ParticipatingAttributes));
-			var x1 = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
-			ParticipatingAttributes = (int[])x1.Deserialize(reader);
+			var attributeserializer = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
+			ParticipatingAttributes = (int[])attributeserializer.Deserialize(reader);
 			reader.ReadEndElement();
 			reader.MoveToContent();
 
-			var x2a = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
-			var x2b = new System.Xml.Serialization.XmlSerializer(typeof(( string, double )));
+			var keyserializer = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
+			var valueserializer = new System.Xml.Serialization.XmlSerializer(typeof(( string, double )));
 			// Reads KeyValuePair elements until the table's own end tag; MoveToContent skips
 			// whitespace before and between pairs, and without it the loop would see a whitespace
 			// node instead of the end element.
@@ -103,11 +103,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			{
 				reader.ReadStartElement("KeyValuePair");
 				reader.ReadStartElement("Key");
-				var k = (int[])x2a.Deserialize(reader);
+				var k = (int[])keyserializer.Deserialize(reader);
 				reader.ReadEndElement();
 
 				reader.ReadStartElement("Value");
-				var v = (( string, double ))x2b.Deserialize(reader);
+				var v = (( string, double ))valueserializer.Deserialize(reader);
 				reader.ReadEndElement();
 
 				// Add throws on a repeated key, so a file with the same tuple twice fails to load,
@@ -132,22 +132,22 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			writer.WriteAttributeString(nameof(PriceAttribute), PriceAttribute.ToString());
 
 			writer.WriteStartElement(nameof(ParticipatingAttributes));
-			var x1 = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
-			x1.Serialize(writer, ParticipatingAttributes);
+			var attributeserializer = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
+			attributeserializer.Serialize(writer, ParticipatingAttributes);
 			writer.WriteEndElement();
 
-			var x2a = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
-			var x2b = new System.Xml.Serialization.XmlSerializer(typeof(( string PriceLevelLabel, double ActualValue )));
+			var keyserializer = new System.Xml.Serialization.XmlSerializer(typeof(int[]));
+			var valueserializer = new System.Xml.Serialization.XmlSerializer(typeof(( string PriceLevelLabel, double ActualValue )));
 			foreach( var k in Keys )
 			{
 				writer.WriteStartElement("KeyValuePair");
 
 				writer.WriteStartElement("Key");
-				x2a.Serialize(writer, k);
+				keyserializer.Serialize(writer, k);
 				writer.WriteEndElement();
 
 				writer.WriteStartElement("Value");
-				x2b.Serialize(writer, this[k]);
+				valueserializer.Serialize(writer, this[k]);
 				writer.WriteEndElement();
 
 				writer.WriteEndElement();
@@ -183,7 +183,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 		public static Dictionary<int[], ( string, double )> GetTupleMatches( this ConditionalPriceTable table, IConjointExerciseInfo exercise, int[] partialtuple )
 		{
 			var matches = new Dictionary<int[], ( string, double )>();
-			var depfordesign = CPDesignConstraintsManager.Create(exercise, table.ParticipatingAttributes);
+			var designconstraints = CPDesignConstraintsManager.Create(exercise, table.ParticipatingAttributes);
 
 			// partialtuple is compared by position, so it must be in ParticipatingAttributes
 			// order.
@@ -192,7 +192,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			foreach( int[] tuple in table.Keys )
 			{
 				//if hidden due to design constraints, skip it
-				if( depfordesign.HideRow(tuple) )
+				if( designconstraints.HideRow(tuple) )
 				{
 					continue;
 				}
@@ -239,31 +239,31 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			if( newattributeorder == null )
 			{
 				var priceatt = table.PriceAttribute;
-				var lst = new List<int>();
-				lst.AddRange(table.ParticipatingAttributes.Except(new[] { priceatt }).OrderBy( x => x ));
-				lst.Add(priceatt);
-				newattributeorder = lst.ToArray();
+				var defaultorder = new List<int>();
+				defaultorder.AddRange(table.ParticipatingAttributes.Except(new[] { priceatt }).OrderBy( x => x ));
+				defaultorder.Add(priceatt);
+				newattributeorder = defaultorder.ToArray();
 			}
 
 			var reordereddefs = new List<KeyValuePair<int[], ( string PriceLevelLabel, double ActualValue )>>();
-			foreach( var vklim in table )
+			foreach( var row in table )
 			{
 				// Maps each attribute id to its level in this tuple through oldattributeorder,
 				// which must list the same attributes in the old key order. Every id in
 				// newattributeorder must be present, or the lookup throws.
-				var dicp = new Dictionary<int, int>();
-				for( var i = 0; i < vklim.Key.Length; i++ )
+				var levelbyattribute = new Dictionary<int, int>();
+				for( var i = 0; i < row.Key.Length; i++ )
 				{
-					dicp[oldattributeorder[i]] = vklim.Key[i];
+					levelbyattribute[oldattributeorder[i]] = row.Key[i];
 				}
 
-				var val = new List<int>();
-				foreach( var numorder in newattributeorder)
+				var newkey = new List<int>();
+				foreach( var attribute in newattributeorder)
 				{
-					val.Add(dicp[numorder]);
+					newkey.Add(levelbyattribute[attribute]);
 				}
 				
-				reordereddefs.Add(new KeyValuePair<int[], ( string PriceLevelLabel, double ActualValue )>(val.ToArray(), vklim.Value));
+				reordereddefs.Add(new KeyValuePair<int[], ( string PriceLevelLabel, double ActualValue )>(newkey.ToArray(), row.Value));
 			}
 
 			var ptable = new ConditionalPriceTable
@@ -368,13 +368,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 		public IEnumerable<int> PriceAttributes {
 			get
 			{
-				var dic = new Dictionary<int, int[]>();
+				var participatingbyprice = new Dictionary<int, int[]>();
 				foreach( var x in _priceAttributes )
 				{
-					dic[x] = GetParticipatingAttributes(x);
+					participatingbyprice[x] = GetParticipatingAttributes(x);
 				}
 
-				var lstUnordered = dic.Keys.ToList();
+				var lstUnordered = participatingbyprice.Keys.ToList();
 				var lstordered = new List<int>();
 				var lstToAdd = new List<int>();
 				while( lstUnordered.Count > 0 )
@@ -382,7 +382,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 					lstToAdd.Clear();
 					foreach( var x in lstUnordered )
 					{
-						var intersect = dic[x].Any(y => y != x && lstUnordered.Contains(y) );
+						var intersect = participatingbyprice[x].Any(y => y != x && lstUnordered.Contains(y) );
 						if( !intersect )
 						{
 							lstToAdd.Add(x);
