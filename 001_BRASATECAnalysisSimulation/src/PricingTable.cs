@@ -70,7 +70,7 @@ namespace BRASATEC.Analysis.Simulation
                            {
                                if(tuple[k]==0)
                                {
-                                   newtuple[k] = -1;
+                                   newtuple[k] = PricingInfo.NAValue;
                                }
                                else
                                {
@@ -128,8 +128,8 @@ namespace BRASATEC.Analysis.Simulation
                 throw new IndexOutOfRangeException();
             }
             // Copies all keys on every call, so index lookups cost linear time each.
-            var arr = _tuples.Keys.ToArray();
-            return arr[idx];
+            var keys = _tuples.Keys.ToArray();
+            return keys[idx];
         }
 
         public int GetTupleIndex(params int[] levels)
@@ -172,13 +172,13 @@ namespace BRASATEC.Analysis.Simulation
             if (isempty) { return; }
             // Element order must match WriteXml: ParticipatingAttributes, then Tuples.
             reader.ReadStartElement("ParticipatingAttributes");
-            var xml1 = new XmlSerializer(typeof(Int32[]));
-            ParticipatingAttributes = (int[])xml1.Deserialize(reader);
+            var attributeserializer = new XmlSerializer(typeof(Int32[]));
+            ParticipatingAttributes = (int[])attributeserializer.Deserialize(reader);
             reader.ReadEndElement();
 
             reader.ReadStartElement("Tuples");
-            var xml3 = new XmlSerializer(typeof(TupleTable<int, int, string>));
-            _tuples = (TupleTable<int, int, string>)xml3.Deserialize(reader);
+            var tupleserializer = new XmlSerializer(typeof(TupleTable<int, int, string>));
+            _tuples = (TupleTable<int, int, string>)tupleserializer.Deserialize(reader);
             reader.ReadEndElement();
 
             reader.ReadEndElement();
@@ -195,13 +195,13 @@ namespace BRASATEC.Analysis.Simulation
             writer.WriteAttributeString("Type", Type.ToString());
             writer.WriteAttributeString("PriceAttribute", PriceAttribute.ToString());
             writer.WriteStartElement("ParticipatingAttributes");
-            var xml1 = new XmlSerializer(typeof(Int32[]));
-            xml1.Serialize(writer, ParticipatingAttributes);
+            var attributeserializer = new XmlSerializer(typeof(Int32[]));
+            attributeserializer.Serialize(writer, ParticipatingAttributes);
             writer.WriteEndElement();
 
             writer.WriteStartElement("Tuples");
-            var xml3 = new XmlSerializer(typeof(TupleTable<int, int, string>));
-            xml3.Serialize(writer, _tuples);
+            var tupleserializer = new XmlSerializer(typeof(TupleTable<int, int, string>));
+            tupleserializer.Serialize(writer, _tuples);
             writer.WriteEndElement();
         }
 
