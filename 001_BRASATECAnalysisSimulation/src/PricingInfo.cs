@@ -511,7 +511,7 @@ namespace BRASATEC.Analysis.Simulation
         {
             value = 0.0;
 
-            double[] fractulevarcode = new double[table.AttributeCount];
+            double[] fractionalparts = new double[table.AttributeCount];
             for (int i = 0; i < table.AttributeCount; i++)
             {
                 double varcode = variablecodes[table.ParticipatingAttributes[i]];
@@ -519,11 +519,11 @@ namespace BRASATEC.Analysis.Simulation
                 {
                     return;
                 }
-                fractulevarcode[i] = varcode - Math.Floor(varcode);
+                fractionalparts[i] = varcode - Math.Floor(varcode);
             }
 
             // All codes are integers, so a single cell lookup is enough.
-            if (fractulevarcode.All(p => p == 0.0))
+            if (fractionalparts.All(p => p == 0.0))
             {
                 CalculateValueHelper(variablecodes, table, exercise, referencevalues, locale, ref value);
             }
@@ -532,22 +532,22 @@ namespace BRASATEC.Analysis.Simulation
                 var combos = CombinationEnumerator<int>.Create(Enumerable.Repeat(2, table.AttributeCount).ToArray()).GetCombinations();
                 foreach (var c in combos)
                 {
-                    double tempvalue = 0.0;
-                    CalculateValueHelper(variablecodes, table, exercise, referencevalues, c, locale, ref tempvalue);
+                    double cornervalue = 0.0;
+                    CalculateValueHelper(variablecodes, table, exercise, referencevalues, c, locale, ref cornervalue);
 
-                    for (int i = 0; i < fractulevarcode.Count(); i++)
+                    for (int i = 0; i < fractionalparts.Count(); i++)
                     {
                         if (c[i] == 0)
                         {
-                            tempvalue *= 1.0 - fractulevarcode[i];
+                            cornervalue *= 1.0 - fractionalparts[i];
                         }
                         else
                         {
-                            tempvalue *= fractulevarcode[i];
+                            cornervalue *= fractionalparts[i];
                         }
                     }
 
-                    value += tempvalue;
+                    value += cornervalue;
                 }
             }
         }
@@ -659,10 +659,10 @@ namespace BRASATEC.Analysis.Simulation
 
             reader.ReadStartElement("Tables");
             XmlSerializer tableserializer = new XmlSerializer(typeof(PricingTable[]));
-            var tblobj = (PricingTable[])tableserializer.Deserialize(reader);
-            if (tblobj != null)
+            var tables = (PricingTable[])tableserializer.Deserialize(reader);
+            if (tables != null)
             {
-                _tables = tblobj.ToList();
+                _tables = tables.ToList();
             }
             reader.ReadEndElement();
 
