@@ -329,15 +329,15 @@ namespace BRASATEC.Analysis.Simulation.Expressions
 
         private double Log(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a)).ToList();
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a)).ToList();
 
-            if (outcome.Count() != 2)
+            if (values.Count() != 2)
             {
                 throw new ExcelScriptException($"The Log() function requires two parameters.", null);
             }
 
             // The first argument is the value and the second the base, so Log(8, 2) gives 3.
-            return Math.Log(outcome[0], outcome[1]);
+            return Math.Log(values[0], values[1]);
         }
 
         private double Ln(object arguments)
@@ -347,51 +347,51 @@ namespace BRASATEC.Analysis.Simulation.Expressions
 
         private double Max(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a));
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a));
 
             // Count and Max each enumerate the projection, so every argument is converted twice.
-            if (outcome.Count() < 2)
+            if (values.Count() < 2)
             {
                 throw new ExcelScriptException($"The Max() function requires at least two parameters.", null);
             }
 
-            return outcome.Max();
+            return values.Max();
         }
 
         private double Min(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a));
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a));
 
-            if (outcome.Count() < 2)
+            if (values.Count() < 2)
             {
                 throw new ExcelScriptException($"The Min() function requires at least two parameters.", null);
             }
 
-            return outcome.Min();
+            return values.Min();
         }
 
         private double Product(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a));
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a));
 
-            if (outcome.Count() < 2)
+            if (values.Count() < 2)
             {
                 throw new ExcelScriptException($"The Product() function requires at least two parameters.", null);
             }
 
-            return outcome.Aggregate((acc, val) => acc * val);
+            return values.Aggregate((acc, val) => acc * val);
         }
 
         private double Sum(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a));
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a));
 
-            if (outcome.Count() < 2)
+            if (values.Count() < 2)
             {
                 throw new ExcelScriptException($"The Sum() function requires at least two parameters.", null);
             }
 
-            return outcome.Sum();
+            return values.Sum();
         }
 
         private double Sqrt(object arguments)
@@ -401,26 +401,26 @@ namespace BRASATEC.Analysis.Simulation.Expressions
 
         private double And(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a));
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a));
 
-            if (outcome.Count() < 2)
+            if (values.Count() < 2)
             {
                 throw new ExcelScriptException($"The And() function requires at least two parameters.", null);
             }
 
-            return outcome.All(b => b != 0) ? 1.0 : 0.0;
+            return values.All(b => b != 0) ? 1.0 : 0.0;
         }
 
         private double Or(object arguments)
         {
-            var outcome = ObjectToList(arguments).Select(a => ObjectToDouble(a));
+            var values = ObjectToList(arguments).Select(a => ObjectToDouble(a));
 
-            if (outcome.Count() < 2)
+            if (values.Count() < 2)
             {
                 throw new ExcelScriptException($"The Or() function requires at least two parameters.", null);
             }
 
-            return outcome.Any(b => b != 0) ? 1.0 : 0.0;
+            return values.Any(b => b != 0) ? 1.0 : 0.0;
         }
 
         private double Not(object arguments)
@@ -430,16 +430,16 @@ namespace BRASATEC.Analysis.Simulation.Expressions
 
         private double If(object arguments)
         {
-            var outcome = ObjectToList(arguments).ToList();
+            var values = ObjectToList(arguments).ToList();
 
-            if (outcome.Count() != 3)
+            if (values.Count() != 3)
             {
                 throw new ExcelScriptException($"The If() function requires three parameters.", null);
             }
 
-            double condition = ObjectToDouble(outcome[0]);
-            double ifTrue = ObjectToDouble(outcome[1]);
-            double ifFalse = ObjectToDouble(outcome[2]);
+            double condition = ObjectToDouble(values[0]);
+            double ifTrue = ObjectToDouble(values[1]);
+            double ifFalse = ObjectToDouble(values[2]);
 
             // All three arguments are evaluated before the choice, so an error in the unused
             // branch still fails the whole call.
@@ -449,28 +449,28 @@ namespace BRASATEC.Analysis.Simulation.Expressions
         /// <summary>
         /// A single-element list is unwrapped, which lets a one-argument call like Abs(-2) yield 2.
         /// </summary>
-        private double ObjectToDouble(object obj)
+        private double ObjectToDouble(object value)
         {
-            if (obj is double)
+            if (value is double)
             {
-                return (double)obj;
+                return (double)value;
             }
-            else if (obj is List<object> d && d.Count() == 1 && d[0] is double)
+            else if (value is List<object> list && list.Count() == 1 && list[0] is double)
             {
-                return (double)(d[0]);
+                return (double)(list[0]);
             }
 
-            throw new ExcelScriptException($"{obj ?? "()"} is not a number.", null);
+            throw new ExcelScriptException($"{value ?? "()"} is not a number.", null);
         }
 
-        private List<object> ObjectToList(object obj)
+        private List<object> ObjectToList(object value)
         {
-            if (!(obj is List<object>))
+            if (!(value is List<object>))
             {
-                throw new ExcelScriptException($"{obj ?? "()"} is not a list.", null);
+                throw new ExcelScriptException($"{value ?? "()"} is not a list.", null);
             }
 
-            return (List<object>)obj;
+            return (List<object>)value;
         }
 
         //These functions here are used as a pass through to reference these variables from the user
