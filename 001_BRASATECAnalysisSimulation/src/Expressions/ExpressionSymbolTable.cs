@@ -59,19 +59,19 @@ namespace BRASATEC.Analysis.Simulation.Expressions
         private static void AddFunctionSymbol(Dictionary<string, ISet<ExcelScriptFunctionSymbol>> functions, 
             string name, ExcelScriptValueType returntype, params ExcelScriptValueType[] argumenttypes)
         {
-            ISet<ExcelScriptFunctionSymbol> s = null;
+            ISet<ExcelScriptFunctionSymbol> symbols = null;
 
             if (functions.ContainsKey(name))
             {
-                s = functions[name];
+                symbols = functions[name];
             }
             else
             {
-                s = new HashSet<ExcelScriptFunctionSymbol>();
-                functions[name] = s;
+                symbols = new HashSet<ExcelScriptFunctionSymbol>();
+                functions[name] = symbols;
             }
 
-            s.Add(new ExcelScriptFunctionSymbol(name, returntype, argumenttypes));
+            symbols.Add(new ExcelScriptFunctionSymbol(name, returntype, argumenttypes));
         }
     }
 
