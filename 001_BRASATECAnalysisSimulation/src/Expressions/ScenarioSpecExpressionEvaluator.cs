@@ -353,8 +353,8 @@ namespace BRASATEC.Analysis.Simulation.Expressions
                     // The spread is a percent of the centre value. For example, (200, 10) gives
                     // 180, 200, 220. A negative percent reverses the order.
                     var spread = centre * (argumentresult.Values[1][0] / 100.0);
-                    var r = new List<double>{centre - spread, centre, centre + spread};
-                    return new ScenarioSpecVisitorResult(){Values = new double[][]{r.ToArray()}};
+                    var levels = new List<double>{centre - spread, centre, centre + spread};
+                    return new ScenarioSpecVisitorResult(){Values = new double[][]{levels.ToArray()}};
                 case "solveforshare":
                     if(argumentcount != 1)
                         throw new ScenarioSpecException("The SolveForShare function requires exactly 1 argument.", context);
