@@ -85,13 +85,13 @@ namespace BRASATEC.Analysis.Simulation
             {
                 throw new Exception("The vectors are not the same length");
             }
-            double temp = 0;
+            double sum = 0;
             for (int i = 0; i < pointa.Length; i++)
             {
                 var sub = pointa[i] - pointb[i];
-                temp += sub * sub;
+                sum += sub * sub;
             }
-            return Math.Sqrt(temp);
+            return Math.Sqrt(sum);
         }
         // Euclidean Distance = Minkowski Distance with exponent of 2
 
@@ -108,7 +108,7 @@ namespace BRASATEC.Analysis.Simulation
         /// Minkowski-style norm of a single vector with no absolute value taken, so with an odd
         /// power negative components subtract. Example: {3, 4} with power 2 gives 5.
         /// </summary>
-        public static double EuclideanDistance(this double[] pointa, int power)
+        public static double MinkowskiNorm(this double[] pointa, int power)
         {
             if (pointa == null )
             {
@@ -145,13 +145,13 @@ namespace BRASATEC.Analysis.Simulation
             {
                 throw new Exception("The vectors are not the same length");
             }
-            double temp = 0;
+            double sum = 0;
             for (int i = 0; i < pointa.Length; i++)
             {
                 var sub = pointa[i] - pointb[i];
-                temp += sub * sub;
+                sum += sub * sub;
             }
-            return temp;
+            return sum;
         }
     }
 
