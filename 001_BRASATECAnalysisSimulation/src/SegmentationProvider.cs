@@ -184,12 +184,12 @@ namespace BRASATEC.Analysis.Simulation
 
             public SingleCategoricalBucketEvaluator(IDemographicProvider demographics, Dictionary<string, string[]> selecteddemographics, System.Globalization.CultureInfo locale)
             {
-                var d = demographics.DemographicVariables.Single(v => v.Label == selecteddemographics.Single().Key);
+                var variable = demographics.DemographicVariables.Single(v => v.Label == selecteddemographics.Single().Key);
                 var includedcategories = selecteddemographics.Single().Value;
 
-                _variablelabel = d.Label;
+                _variablelabel = variable.Label;
                 // Kept in the selection's order, which is the order of the labels.
-                _categoryvalues = d.Categories
+                _categoryvalues = variable.Categories
                     .Where(c => includedcategories.Contains(c.Label))
                     .OrderBy(c => Array.IndexOf(includedcategories, c.Label))
                     .Select(c => c.Value)
@@ -304,18 +304,18 @@ namespace BRASATEC.Analysis.Simulation
 
             public bool[] Evaluate(Dictionary<string, string> demographics)
             {
-                var tmp = new List<bool[]>();
+                var variablematches = new List<bool[]>();
 
                 // Variables are iterated in the dictionary's key order, which is the order
                 // combinations were built for the labels. Categorical variables are matched on
                 // value and Logic variables by script.
                 foreach (var label in _variables.Keys)
                 {
-                    DemographicVariable var = _variables[label];
+                    DemographicVariable variable = _variables[label];
                     var vallogic = _includedcategorylogic[label];
                     var evals = new bool[vallogic.Count()];
 
-                    if (var.VariableType == VariableDataType.Categorical)
+                    if (variable.VariableType == VariableDataType.Categorical)
                     {
                         int index = vallogic.IndexOf(l => l == demographics[label]);
                         if (index >= 0)
@@ -323,7 +323,7 @@ namespace BRASATEC.Analysis.Simulation
                             evals[index] = true;
                         }
                     }
-                    else if (var.VariableType == VariableDataType.Logic)
+                    else if (variable.VariableType == VariableDataType.Logic)
                     {
                         for (int j = 0; j < vallogic.Count(); j++)
                         {
@@ -335,13 +335,13 @@ namespace BRASATEC.Analysis.Simulation
                         throw new Exception("Invalid demographic type for this operation.");
                     }
 
-                    tmp.Add(evals);
+                    variablematches.Add(evals);
                 }
 
                 // A combination bucket is true only when the respondent matches every variable's
                 // category in it. Its position comes from the same combination enumeration as the
                 // labels.
-                return CombinationEnumerator<bool>.Create(tmp.ToArray()).GetCombinations().ToArray().Select(a => a.All(b => b)).ToArray();
+                return CombinationEnumerator<bool>.Create(variablematches.ToArray()).GetCombinations().ToArray().Select(a => a.All(b => b)).ToArray();
             }
         }
     }
