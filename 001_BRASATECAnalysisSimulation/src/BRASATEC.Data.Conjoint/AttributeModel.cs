@@ -38,10 +38,10 @@ namespace BRASATEC.Data.Conjoint
             };
             for (int i = 0; i < (sourcemodel?.InteractionCount ?? 0); i++)
             {
-                int a1 = 0;
-                int a2 = 0;
-                sourcemodel.GetInteraction(i, ref a1, ref a2);
-                model.AddInteraction(a1, a2);
+                int attribute1 = 0;
+                int attribute2 = 0;
+                sourcemodel.GetInteraction(i, ref attribute1, ref attribute2);
+                model.AddInteraction(attribute1, attribute2);
             }
             return model;
         }
