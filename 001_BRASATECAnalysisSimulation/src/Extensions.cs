@@ -15,7 +15,7 @@ namespace BRASATEC.Analysis.Simulation
         /// <summary>
         /// The range two values span, whichever is larger.
         /// </summary>
-        public static double RangeDbl(double a, double b)
+        public static double AbsoluteDifference(double a, double b)
         {
             return Math.Abs(a - b);
         }

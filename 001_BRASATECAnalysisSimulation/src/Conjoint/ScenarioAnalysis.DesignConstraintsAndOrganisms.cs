@@ -196,7 +196,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // equality comparer, so each combination is checked once per call.
                     mgr._prohibitions = mgr._prohibitions.Distinct(new ProhibitedCombination()).ToList();
                     mgr.IsProhibited = mgr.IsProhibitedImpl;
-                    mgr.AnyProhibited = mgr.AnyProhibitedImpl;
+                    mgr.FindProhibitedRows = mgr.FindProhibitedRowsImpl;
                 }
 
                 return mgr;
@@ -558,7 +558,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 return ViolationResult.NotProhibited();
             }
 
-            private IEnumerable<int> AnyProhibitedImpl(double[][] options)
+            private IEnumerable<int> FindProhibitedRowsImpl(double[][] options)
             {
                 double[][] optioncodes = ToOptionCodes(options);
                 List<int> hitrows = new List<int>();

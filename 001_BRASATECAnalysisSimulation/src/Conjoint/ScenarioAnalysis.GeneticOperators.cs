@@ -34,7 +34,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 			public FindViolatorsHandler FindAltSpecViolators = (options => new int[] { });
 
-			public FindViolatorsHandler AnyProhibited = (options => new int[] { });
+			public FindViolatorsHandler FindProhibitedRows = (options => new int[] { });
 
 			private ConditionalPriceHandler AdjustForConditionalPrice = ((ref double[] variablevalues) => { });
 

@@ -537,7 +537,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                             {
                                                                 if (members[mbi] != cidx && members[mbi] != -1)
                                                                 {
-                                                                    if (Extensions.RangeDbl(targetvoptionlist[clustertoproduct[targetvclusterid]][attconsider], rsputils[members[mbi]][attconsider]) > Extensions.GRANULARITY)
+                                                                    if (Extensions.AbsoluteDifference(targetvoptionlist[clustertoproduct[targetvclusterid]][attconsider], rsputils[members[mbi]][attconsider]) > Extensions.GRANULARITY)
                                                                     {
                                                                         cidx = members[mbi];
                                                                         break;

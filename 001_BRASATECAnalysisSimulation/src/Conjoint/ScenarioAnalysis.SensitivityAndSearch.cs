@@ -98,7 +98,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                             List<int> lsViolatedProductNumbers = new List<int>();
 
-                            lsViolatedProductNumbers.AddRange(designconstraints.AnyProhibited(candidate));
+                            lsViolatedProductNumbers.AddRange(designconstraints.FindProhibitedRows(candidate));
                             lsViolatedProductNumbers.AddRange(designconstraints.FindAltSpecViolators(candidate));
 
                             // When prohibitions are excluded, a violating candidate is skipped and
@@ -215,7 +215,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             }
 
                             List<int> lsViolatedProductNumbers = new List<int>();
-                            lsViolatedProductNumbers.AddRange(designconstraints.AnyProhibited(candidate));
+                            lsViolatedProductNumbers.AddRange(designconstraints.FindProhibitedRows(candidate));
                             lsViolatedProductNumbers.AddRange(designconstraints.FindAltSpecViolators(candidate));
 
                             if (lsViolatedProductNumbers.Count() > 0) {
@@ -321,7 +321,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                             List<int> lsViolatedProductNumbers = new List<int>();
 
-                            lsViolatedProductNumbers.AddRange(designconstraints.AnyProhibited(candidate));
+                            lsViolatedProductNumbers.AddRange(designconstraints.FindProhibitedRows(candidate));
                             lsViolatedProductNumbers.AddRange(designconstraints.FindAltSpecViolators(candidate));
 
                             if (lsViolatedProductNumbers.Count() > 0) {
@@ -414,7 +414,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             double[] values = combination.Where((g, i) => optionstovary.Contains(i)).ToArray();
 
                             List<int> lsViolatedProductNumbers = new List<int>();
-                            lsViolatedProductNumbers.AddRange(designconstraints.AnyProhibited(candidate));
+                            lsViolatedProductNumbers.AddRange(designconstraints.FindProhibitedRows(candidate));
                             lsViolatedProductNumbers.AddRange(designconstraints.FindAltSpecViolators(candidate));
 
                             if (lsViolatedProductNumbers.Count() > 0) {

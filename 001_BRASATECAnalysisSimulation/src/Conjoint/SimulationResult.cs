@@ -49,7 +49,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 private object _lockobj = new object();
                 private int _expectedsearchresultcount = -1;
 
-                public IObjectiveResultProvider Results { get; private set; } = new DefaultObjectResultProvider();
+                public IObjectiveResultProvider Results { get; private set; } = new DefaultObjectiveResultProvider();
                 private Dictionary<string, Dictionary<string, int>> _dominationranksbysegment = new Dictionary<string, Dictionary<string, int>>();
 
                 private SimulationResult()
@@ -1380,9 +1380,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         // Only one provider kind is saved: plain results for simulation and
                         // sensitivity, or the search list for searches; loading rebuilds whichever
                         // one is present.
-                        if (Results is DefaultObjectResultProvider)
+                        if (Results is DefaultObjectiveResultProvider)
                         {
-                                var p = Results as DefaultObjectResultProvider;
+                                var p = Results as DefaultObjectiveResultProvider;
                                 sr.StandardResults = p.ToDictionary(k => k.Key, v => v.Value);
                         }
                         else if (Results is SearchResultListResultProvider)
@@ -1457,7 +1457,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         simulationresult._sensitivityIDLookup = serializedresult.SensitivityIDLookup;
                         simulationresult._expectedsearchresultcount = serializedresult.ExpectedSearchResultCount;
                         if (serializedresult.StandardResults != null)
-                                simulationresult.Results = new DefaultObjectResultProvider(serializedresult.StandardResults);
+                                simulationresult.Results = new DefaultObjectiveResultProvider(serializedresult.StandardResults);
                         else if (serializedresult.SearchResults != null)
                         {
                                 // The search list is rebuilt with the saved limit and expected

@@ -7,11 +7,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
     /// Keys are string arrays, so every constructor passes a StringArrayComparer; without it
     /// lookups would compare array references and equal setups would never match.
     /// </summary>
-    internal class DefaultObjectResultProvider : ConcurrentDictionary<string[], ObjectivesResultItem>, IObjectiveResultProvider
+    internal class DefaultObjectiveResultProvider : ConcurrentDictionary<string[], ObjectivesResultItem>, IObjectiveResultProvider
     {
-        public DefaultObjectResultProvider() : base(new StringArrayComparer()) { }
-        public DefaultObjectResultProvider(int capacity) : base(System.Environment.ProcessorCount, capacity, new StringArrayComparer()) { }
-        internal DefaultObjectResultProvider(IDictionary<string[], ObjectivesResultItem> dic)
+        public DefaultObjectiveResultProvider() : base(new StringArrayComparer()) { }
+        public DefaultObjectiveResultProvider(int capacity) : base(System.Environment.ProcessorCount, capacity, new StringArrayComparer()) { }
+        internal DefaultObjectiveResultProvider(IDictionary<string[], ObjectivesResultItem> dic)
             : base(dic, new StringArrayComparer())
         { }
 
