@@ -567,8 +567,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// <summary>
             /// Add a histogram
             /// </summary>
-            /// <param name="histogram">Pack up an attribute histogram pair</param>
-            public void Add(AttributeHistogram histogram) { _histograms.Add(histogram); }
+            /// <param name="set">Pack up an attribute histogram pair</param>
+            public void Add(AttributeHistogram set) { _histograms.Add(set); }
         }
     }
 }
