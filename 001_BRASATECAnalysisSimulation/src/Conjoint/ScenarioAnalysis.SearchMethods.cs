@@ -601,7 +601,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 
                         // For Cost, getscoreMethod returns the minimum, so a falling score is
                         // the improvement; for every other objective a rising one is.
-                        if (_settings.SearchSettings.Objectives.Single() == ObjectiveFunction.Cost ? newpopulationscore < bestpopulationscore : newpopulationscore > bestpopulationscore) {
+                        if (Better<SingleObjectiveOrganism>(newpopulationscore, bestpopulationscore, _settings.SearchSettings.Objectives.Single())) {
                             // improvement found - reset the counter
                             convergenceCount = 0;
                             bestpopulationscore = newpopulationscore;
