@@ -83,9 +83,13 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 else
                     weighting.GetWeight(rec.ID, ref weight);
                 // A negative weight stops creation of the whole object rather than being clamped;
-                // zero is allowed and gives that respondent no effect on the bin counts.
+                // zero is allowed and gives that respondent no effect on the bin counts. The
+                // membership matrix is released at once, since the caller never gets the object.
                 if (weight < 0)
+                {
+                    ret.Dispose();
                     throw new Exception(string.Format("Respondent '{0}' has a weight less than zero ({1}).  Negative weights are not allowed.", rec.ID, weight));
+                }
                 ret._weights[i] = weight;
             }
 
