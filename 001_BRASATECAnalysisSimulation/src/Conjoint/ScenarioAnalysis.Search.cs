@@ -193,28 +193,28 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                                         if (pseudoschema.Length > 0)
                                         {
-                                            for (int optionindex = 0; optionindex < rspoptionutils.Length; optionindex++)
+                                            for (int attidx = 0; attidx < rspoptionutils.Length; attidx++)
                                             {
-                                                var productoptions = rspoptionutils[optionindex];
-                                                for (int attributeindex = 0; attributeindex < productoptions.Length; attributeindex++)
+                                                var levelutils = rspoptionutils[attidx];
+                                                for (int levelidx = 0; levelidx < levelutils.Length; levelidx++)
                                                 {
-                                                    var pseudo = pseudoschema[optionindex];
+                                                    var pseudo = pseudoschema[attidx];
                                                     if (pseudo.IsEnabled)
                                                     {
-                                                        var utility = productoptions[attributeindex];
+                                                        var utility = levelutils[levelidx];
 
-                                                        double noNoiseLevelCode = LevelValues.ToLevelCode(utility, _model.GetAttributeLevelValues(optionindex, withprice: false));
+                                                        double noNoiseLevelCode = LevelValues.ToLevelCode(utility, _model.GetAttributeLevelValues(attidx, withprice: false));
 
                                                         int levelIndex_LowerLevelCode = (int)Math.Floor(noNoiseLevelCode);
 
                                                         if (levelIndex_LowerLevelCode >= pseudo.MinThreshold 
                                                             && levelIndex_LowerLevelCode < pseudo.MaxThreshold)
                                                         {
-                                                            double levelwidth = LevelValues.ConvertToCodeWidth(lrand.NextDouble() * pseudo.NoiseScale, _model.GetAttributeLevelValues(optionindex, withprice: false));
+                                                            double levelwidth = LevelValues.ConvertToCodeWidth(lrand.NextDouble() * pseudo.NoiseScale, _model.GetAttributeLevelValues(attidx, withprice: false));
                                                             double levelcode = noNoiseLevelCode + (levelwidth * (lrand.NextBoolean() ? 1 : -1));
 
-                                                            double levelcodenormalized = LevelValues.ToLevelValue(levelcode, _model.GetAttributeLevelValues(optionindex, withprice: false));
-                                                            pseudoserializedutilities[optionindex][attributeindex] = levelcodenormalized;
+                                                            double levelcodenormalized = LevelValues.ToLevelValue(levelcode, _model.GetAttributeLevelValues(attidx, withprice: false));
+                                                            pseudoserializedutilities[attidx][levelidx] = levelcodenormalized;
                                                         }
                                                     }
                                                 }
@@ -326,16 +326,16 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                     foreach (int prodidx in pairedproducts)
                                     {
                                         double[] productvector = _baseoptions[prodidx];
-                                        var netkeys = _dynamicfields.Keys.Where(k => k[0] == prodidx); //{product,attribute}
+                                        var productkeys = _dynamicfields.Keys.Where(k => k[0] == prodidx); //{product,attribute}
                                         double util = 0;
                                         for (int attidx = 0; attidx < _model.AttributeCount; attidx++)
                                         {
                                             // Dynamic attributes score the best utility among all
                                             // allowed values. Fixed attributes use the product's
                                             // current value.
-                                            if (netkeys.Any(k => k[1] == attidx))
+                                            if (productkeys.Any(k => k[1] == attidx))
                                             {
-                                                var key = netkeys.First(k => k[1] == attidx);
+                                                var key = productkeys.First(k => k[1] == attidx);
                                                 var dynamicfield = _dynamicfields[key];
                                                 var fieldvalues = dynamicfield.Values;
 
@@ -497,7 +497,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             //Select from a distribution of similar respondent information:
                                             //We select a cluster of respondents by likelihood, then an individual within the cluster by its closeness to the centerpoint of the cluster
                                             int cidx = -1;
-                                            for (int agt = 0; agt < 2; agt++)
+                                            for (int draw = 0; draw < 2; draw++)
                                             {
                                                 double teta = lrand.NextDouble();
                                                 // With probability 1 - e^-10, a member is drawn by
@@ -580,10 +580,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                         {
                                             //Experiment
                                             int rspcntfortarget = 1;
-                                            int pertvsrc = rspcntfortarget * (int)(rsputils[0].Length * ArrayPopulation.FullShare);
-                                            // This gives about 8 / pertvsrc mutations per step,
+                                            int targetparametercount = rspcntfortarget * (int)(rsputils[0].Length * ArrayPopulation.FullShare);
+                                            // This gives about 8 / targetparametercount mutations per step,
                                             // but never fewer than 1.
-                                            int cntperchromosome = (int)Math.Max(1, Math.Round(8d / (double)pertvsrc, MidpointRounding.AwayFromZero));
+                                            int cntperchromosome = (int)Math.Max(1, Math.Round(8d / (double)targetparametercount, MidpointRounding.AwayFromZero));
 
                                             //Simulated Annealing
                                             for (int i = 0; i < 10; i++)
@@ -633,7 +633,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         thisresult.Utility = curgrade = newgrade;
                                                         thisresult.OptionSet1 = thisresult.OptionSet2 = option_set1.Copy();
 
-                                                        if (thisresult.Utility <= 0.0001d)
+                                                        if (thisresult.Utility <= Extensions.GRANULARITY)
                                                         {
                                                             break;
                                                         }
