@@ -619,14 +619,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// </summary>
             private void HandleConditionalPrice(ref double[] variablevalues)
             {
-                foreach (int price in _condPriceCoder.PriceAttributes)
+                foreach (int priceattribute in _condPriceCoder.PriceAttributes)
                 {
-                    int[] participatingatts = _condPriceCoder.GetParticipatingAttributes(price);
+                    int[] participatingatts = _condPriceCoder.GetParticipatingAttributes(priceattribute);
                     // Picks the participating attributes in the order of variablevalues, not in
                     // the order returned by GetParticipatingAttributes.
                     double[] subvalues = variablevalues.Where(
                         (double v, int i) => participatingatts.Contains(i)).ToArray();
-                    variablevalues[price] = _condPriceCoder.GetPriceValue(price, subvalues);
+                    variablevalues[priceattribute] = _condPriceCoder.GetPriceValue(priceattribute, subvalues);
                 }
             }
 
@@ -829,7 +829,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
         internal partial class HyperVolumeCalculator
         {
             private double[] _mins;
-            private double[] _maxes;
+            private double[] _ranges;
             private readonly int _costidx = -1;
 
             public HyperVolumeCalculator(IEnumerable<ObjectiveFunction> objectives)

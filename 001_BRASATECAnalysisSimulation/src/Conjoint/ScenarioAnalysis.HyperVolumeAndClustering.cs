@@ -43,21 +43,21 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 if (_mins == null)
                 {
                     _mins = frontiermatrix.Select(a => a.Min()).ToArray();
-                    _maxes = frontiermatrix.Select((a, i) => a.Max() - _mins[i]).ToArray();
-                    for (var i = 0; i < _maxes.Count(); i++)
+                    _ranges = frontiermatrix.Select((a, i) => a.Max() - _mins[i]).ToArray();
+                    for (var i = 0; i < _ranges.Count(); i++)
                     {
                         // An objective whose values are all equal would divide by zero; a range of
                         // 1 maps every value of it to 0 instead.
-                        if (_maxes[i] == 0)
+                        if (_ranges[i] == 0)
                         {
-                            _maxes[i] = 1.0;
+                            _ranges[i] = 1.0;
                         }
                     }
                 }
 
                 // Scales each objective by its stored min and range, e.g. min 2, range 8, value 6
                 // gives (6 - 2) / 8 = 0.5.
-                var normalized = frontiermatrix.Select((a, i) => a.Select(v => (v - _mins[i]) / _maxes[i]).ToArray()).ToArray();
+                var normalized = frontiermatrix.Select((a, i) => a.Select(v => (v - _mins[i]) / _ranges[i]).ToArray()).ToArray();
 
                 return HSOAlgorithm.Compute(normalized.Transpose());
             }
