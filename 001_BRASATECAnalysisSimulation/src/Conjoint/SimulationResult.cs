@@ -150,11 +150,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
                         // upon initialization, the main report labels still think there's no none option
                         // re-order if not with none; put it at the end
-                        var atts = utilprovider as IUtilityAttributeModelProvider;
+                        var modelprovider = utilprovider as IUtilityAttributeModelProvider;
                         // Both conditions are required: the utility model must carry a None
                         // parameter and the scenario must ask for it. The cast is not checked, so
                         // a provider that is not an attribute model fails here.
-                        HasNoneOption = atts.ContainsNoneParameter && scenario.IncludeNoneOption;
+                        HasNoneOption = modelprovider.ContainsNoneParameter && scenario.IncludeNoneOption;
                         var mainlbl = OptionLabels.ToList();
                         if (HasNoneOption)
                                 mainlbl.Add(NoneLabel);
@@ -968,14 +968,14 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 }
 
                                                 var opt = optionlabels[i];
-                                                var s1 = mainres[s, opt][ObjectiveFunction.Share];
-                                                if (s1.Value == double.Epsilon)
+                                                var sr = mainres[s, opt][ObjectiveFunction.Share];
+                                                if (sr.Value == double.Epsilon)
                                                         continue;	// irrelevant
 
                                                 if (!SimulationMethodFactory.AllowsPricing(_simmethod))
-                                                        s1 = new ValueErrorPair() { Value = 1, Error = 1 };
+                                                        sr = new ValueErrorPair() { Value = 1, Error = 1 };
 
-                                                double shareval = s1.Value;
+                                                double shareval = sr.Value;
 
                                                 // inject some reserved variables (e.g. reference the share variable called 'p_option_share')
                                                 if (NettedShareLabels.Count() > 0)
@@ -987,7 +987,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                 }
                                                 var res = new Dictionary<string, double>()
                                                 {
-                                                        {"Reserved_Share_Value", s1.Value},
+                                                        {"Reserved_Share_Value", sr.Value},
                                                         {"Reserved_Netted_Share_Value", shareval},
                                                         {"Reserved_Respcount_Value", RespondentCount}
                                                 };
@@ -1005,19 +1005,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                                         {
                                                                 case ObjectiveFunction.Cost:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * cost * s1.Value, s1.Error != double.Epsilon ? MarketSize * cost * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * cost * sr.Value, sr.Error != double.Epsilon ? MarketSize * cost * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Revenue:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * price * s1.Value, s1.Error != double.Epsilon ? MarketSize * price * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * price * sr.Value, sr.Error != double.Epsilon ? MarketSize * price * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Profit:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * (price - cost) * s1.Value, s1.Error != double.Epsilon ? MarketSize * (price - cost) * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * (price - cost) * sr.Value, sr.Error != double.Epsilon ? MarketSize * (price - cost) * sr.Error : double.Epsilon);
                                                                         break;
                                                                 case ObjectiveFunction.Volume:
                                                                         // this data is available in two parts, uses the marketsize
-                                                                        mainres[s, opt].Add(f, MarketSize * s1.Value, s1.Error != double.Epsilon ? MarketSize * s1.Error : double.Epsilon);
+                                                                        mainres[s, opt].Add(f, MarketSize * sr.Value, sr.Error != double.Epsilon ? MarketSize * sr.Error : double.Epsilon);
                                                                         break;
                                                         }
                                                 }
