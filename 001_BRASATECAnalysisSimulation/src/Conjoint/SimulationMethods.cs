@@ -100,12 +100,12 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         return Enumerable.Repeat(double.Epsilon, _optioncount).ToArray();
                     }
 
-                    var sumsum = new double[_optioncount];
-                    var sumsumsq = new double[_optioncount];
+                    var weightedsums = new double[_optioncount];
+                    var weightedsquaresums = new double[_optioncount];
                     for (var i = 0; i < _optioncount; i++)
                     {
-                        sumsum[i] = _individuals.Select(x => x.Share[i] * x.Weight).OrderBy(x => x).Sum();
-                        sumsumsq[i] = _individuals.Select(x => x.Share[i] * x.Share[i] * x.Weight).OrderBy(x => x).Sum();
+                        weightedsums[i] = _individuals.Select(x => x.Share[i] * x.Weight).OrderBy(x => x).Sum();
+                        weightedsquaresums[i] = _individuals.Select(x => x.Share[i] * x.Share[i] * x.Weight).OrderBy(x => x).Sum();
                     }
 
                     var meanweight = _individuals.Select(x => x.Weight).OrderBy(x => x).Average();
@@ -113,10 +113,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     for (var i = 0; i < _optioncount; i++)
                     {
                         // use central limit theorem
-                        var swr = (sumsum[i] * sumsum[i]) / SumWeights;
+                        var swr = (weightedsums[i] * weightedsums[i]) / SumWeights;
                         // Weighted variance with the mean weight as the bias correction. For unit
                         // weights this reduces to (Σx² − (Σx)²/n) / (n − 1).
-                        stds[i] = (sumsumsq[i] - swr) / (SumWeights - meanweight);
+                        stds[i] = (weightedsquaresums[i] - swr) / (SumWeights - meanweight);
                         if (stds[i] > 0)
                         {
                             stds[i] = Math.Sqrt(stds[i]);
