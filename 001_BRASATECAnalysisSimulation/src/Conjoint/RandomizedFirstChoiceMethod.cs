@@ -428,28 +428,28 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             this._attributeErrorMultipliers = new double[_optionCount];
             for (int i = 0; i < _optionCount; i++)
             {
-                double aam = (0.348168 * Math.Log(activeproducts) + 0.93487) / Math.Sqrt(activeattributes[i]);
+                double errormultiplier = (0.348168 * Math.Log(activeproducts) + 0.93487) / Math.Sqrt(activeattributes[i]);
                 if (activeproducts == 2.0)
                 {
-                    aam *= 0.9759;
+                    errormultiplier *= 0.9759;
                 }
                 else if (activeproducts == 3.0)
                 {
-                    aam *= 0.9619;
+                    errormultiplier *= 0.9619;
                 }
                 else if (activeproducts == 4.0)
                 {
-                    aam *= 0.9844;
+                    errormultiplier *= 0.9844;
                 }
                 else if (activeproducts == 5.0)
                 {
-                    aam *= 0.9780;
+                    errormultiplier *= 0.9780;
                 }
                 else if (activeproducts == 6.0)
                 {
-                    aam *= 0.9915;
+                    errormultiplier *= 0.9915;
                 }
-                _attributeErrorMultipliers[i] = aam;
+                _attributeErrorMultipliers[i] = errormultiplier;
             }
         }
 
