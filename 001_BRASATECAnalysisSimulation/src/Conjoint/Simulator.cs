@@ -171,8 +171,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 case AttributeCodingMethod.CategoricalWithLevelNumbers:
                                     if (adProduct[a1] != double.Epsilon)
                                     {
-                                        double thisval = LevelValues.ToLevelCode(adProduct[a1], model.GetAttributeLevelValues(a1));
-                                        a1p.AddRange(VariableCoder.DummyFull(model.GetAttributeLevelCount(a1), thisval));
+                                        double levcode = LevelValues.ToLevelCode(adProduct[a1], model.GetAttributeLevelValues(a1));
+                                        a1p.AddRange(VariableCoder.DummyFull(model.GetAttributeLevelCount(a1), levcode));
                                     }
                                     else
                                     {
@@ -224,8 +224,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                 case AttributeCodingMethod.CategoricalWithLevelNumbers:
                                     if (adProduct[a2] != double.Epsilon)
                                     {
-                                        double thisval = LevelValues.ToLevelCode(adProduct[a2], model.GetAttributeLevelValues(a2));
-                                        a2p.AddRange(VariableCoder.DummyFull(model.GetAttributeLevelCount(a2), thisval));
+                                        double levcode = LevelValues.ToLevelCode(adProduct[a2], model.GetAttributeLevelValues(a2));
+                                        a2p.AddRange(VariableCoder.DummyFull(model.GetAttributeLevelCount(a2), levcode));
                                     }
                                     else
                                     {
