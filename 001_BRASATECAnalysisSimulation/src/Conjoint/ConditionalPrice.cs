@@ -168,8 +168,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			// Only enabled tables are searched; if no enabled table has this price attribute, the
 			// index is not a valid position and the indexer fails.
 			var index = this.IndexOf(t => t.Enabled && t.PriceAttribute == priceattribute);
-			var table = this[index];
-			return table.ParticipatingAttributes;
+			return this[index].ParticipatingAttributes;
 		}
 	}
 
@@ -415,9 +414,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 			var table = _tables[priceattribute];
 			var priceattindex = table.Sources.IndexOf(i => i == priceattribute);
 
-			var tablevalue = adValues[priceattindex];
+			var pricevalue = adValues[priceattindex];
 			// double.Epsilon means there is no price, so it passes through unchanged.
-			if( tablevalue== double.Epsilon)
+			if( pricevalue== double.Epsilon)
 			{
 				return double.Epsilon;
 			}
@@ -464,19 +463,19 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 				}
 			}
 
-			var dprimaryvalue = 0.0;
-			// Interpolation needs at least two prices; with one or none, the table value is used
+			var pricecode = 0.0;
+			// Interpolation needs at least two prices; with one or none, the price value is used
 			// directly as the level code.
 			if( priceactualvalues.Count() > 1 )
 			{
-				dprimaryvalue = BRASATEC.Data.LevelValues.ToLevelCode(tablevalue, priceactualvalues);
+				pricecode = BRASATEC.Data.LevelValues.ToLevelCode(pricevalue, priceactualvalues);
 			}
 			else
 			{
 				// this means the "price list" is only 1 long
-				dprimaryvalue = tablevalue;
+				pricecode = pricevalue;
 			}
-			return BRASATEC.Data.LevelValues.ToLevelValue(dprimaryvalue, _attributeInfo.GetAttributeLevelValues(priceattribute));
+			return BRASATEC.Data.LevelValues.ToLevelValue(pricecode, _attributeInfo.GetAttributeLevelValues(priceattribute));
 
 		}
 
