@@ -595,22 +595,22 @@ namespace BRASATEC.Analysis.Simulation
         /// Moves each participating code to its lower level (0) or upper level (1) corner, then
         /// does the integer lookup.
         /// </summary>
-        private void CalculateValueHelper(double[] variables, IPricingTable table, IConjointExerciseInfo exercise, Dictionary<string, double> referencevalues, int[] roundingvector, CultureInfo locale, ref double value)
+        private void CalculateValueHelper(double[] variablecodes, IPricingTable table, IConjointExerciseInfo exercise, Dictionary<string, double> referencevalues, int[] roundingvector, CultureInfo locale, ref double value)
         {
-            double[] newvariables = variables.Copy();
+            double[] cornercodes = variablecodes.Copy();
             for (int i = 0; i < table.AttributeCount; i++)
             {
                 if (roundingvector[i] == 0)
                 {
-                    newvariables[table.ParticipatingAttributes[i]] = Math.Floor(newvariables[table.ParticipatingAttributes[i]]);
+                    cornercodes[table.ParticipatingAttributes[i]] = Math.Floor(cornercodes[table.ParticipatingAttributes[i]]);
                 }
                 else
                 {
-                    newvariables[table.ParticipatingAttributes[i]] = Math.Ceiling(newvariables[table.ParticipatingAttributes[i]]);
+                    cornercodes[table.ParticipatingAttributes[i]] = Math.Ceiling(cornercodes[table.ParticipatingAttributes[i]]);
                 }
             }
 
-            CalculateValueHelper(newvariables, table, exercise, referencevalues, locale, ref value);
+            CalculateValueHelper(cornercodes, table, exercise, referencevalues, locale, ref value);
         }
 
         internal string DumpPricingTable()
