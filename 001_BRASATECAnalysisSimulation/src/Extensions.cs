@@ -70,8 +70,7 @@ namespace BRASATEC.Analysis.Simulation
         /// </summary>
         public static int FirstChoice(this double[] ad)
         {
-            var list = new List<double>(ad);
-           return list.IndexOf(ad.Max());
+            return new List<double>(ad).IndexOf(ad.Max());
         }
 
         // Euclidean Distance = Minkowski Distance with exponent of 2
