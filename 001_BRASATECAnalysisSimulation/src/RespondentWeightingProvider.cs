@@ -79,14 +79,14 @@ namespace BRASATEC.Analysis.Simulation
         private bool GetWeightContinuous(string id, ref double weight)
         {
             weight = 1;
-            var d = _demographics.GetRespondent(id);
+            var respondent = _demographics.GetRespondent(id);
 
-            if (d == null || !d.ContainsKey(_weightvariable))
+            if (respondent == null || !respondent.ContainsKey(_weightvariable))
             {
                 return false;
             }
             
-            var rawweight = d[_weightvariable];
+            var rawweight = respondent[_weightvariable];
 
             if (string.IsNullOrWhiteSpace(rawweight))
             {
@@ -112,16 +112,16 @@ namespace BRASATEC.Analysis.Simulation
         private bool GetWeightContinuousLogic(string id, ref double weight)
         {
             weight = 1;
-            var d = _demographics.GetRespondent(id);
+            var respondent = _demographics.GetRespondent(id);
 
-            if (d == null)
+            if (respondent == null)
             {
                 return false;
             }
 
             foreach (var c in _variable.Categories)
             {
-                if (ScriptLogicEvaluator.IsMatch(d, c.Value, _locale))
+                if (ScriptLogicEvaluator.IsMatch(respondent, c.Value, _locale))
                 {
                     // The category label is the weight itself and must parse as a number under the
                     // locale.

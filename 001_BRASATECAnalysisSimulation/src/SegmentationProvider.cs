@@ -148,13 +148,13 @@ namespace BRASATEC.Analysis.Simulation
                 {
                     segments[0] = true;
 
-                    var d = _demographicprovider.GetRespondent(id);
+                    var respondent = _demographicprovider.GetRespondent(id);
 
                     // An unknown respondent matches no combination and so ends up in Total and
                     // Other only.
-                    if (d != null)
+                    if (respondent != null)
                     {
-                        _evaluator.Evaluate(d).CopyTo(segments, 1);
+                        _evaluator.Evaluate(respondent).CopyTo(segments, 1);
                     }
 
                     // Other is set only when no combination segment matched. Index 0 is skipped
@@ -244,12 +244,12 @@ namespace BRASATEC.Analysis.Simulation
             {
                 bool[] evals = new bool[_bucketcount];
 
-                string[] combo = demographics.GetValuesAsOrderedArray(_variablelabels, true);
+                string[] respondentvalues = demographics.GetValuesAsOrderedArray(_variablelabels, true);
                 for (int c = 0; c < _combos.Count(); c++)
                 {
                    // A bucket is true when the respondent's ordered values match that combination,
                    // as judged by CompareTo.
-                   evals[c] = combo.CompareTo(_combos[c]);
+                   evals[c] = respondentvalues.CompareTo(_combos[c]);
                 }
 
                 return evals;
