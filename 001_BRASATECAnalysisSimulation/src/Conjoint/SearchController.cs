@@ -58,12 +58,11 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     var randomseed = _settings.SearchSettings.RandomSeed;
                     if (randomseed == 0)//0 = no seed selected, use the clock to make a random one
                     {
-                        var now = DateTime.Now;
                         // Ticks modulo 10000 gives 0 to 9999, and adding 1 gives a seed from 1 to
                         // 10000. It never returns 0, which would mean "no seed". For example,
                         // ticks ending in 0000 give seed 1. The seed is stored in the summary so a
                         // run can be repeated.
-                        randomseed = (Convert.ToInt32(now.Ticks % 10000)) + 1; //cant be 0
+                        randomseed = (Convert.ToInt32(DateTime.Now.Ticks % 10000)) + 1; //cant be 0
                     }
                     result.SummaryInfo["Random Seed"] = randomseed;
                     var rand = new Random(randomseed);
@@ -717,8 +716,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             else
                             {
                                 var range = group.Max() - group.Min();
-                                var rval = rn * range + group.Min();
-                                optionset[pfl][attr] = rval;
+                                optionset[pfl][attr] = rn * range + group.Min();
                             }
                         }
                     }
@@ -839,9 +837,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
             /// </summary>
             private void SelectMutateChange(Random rand, ref double[][] optionset, ref ArrayPopulation.ChangedParameterIndex changed)
             {
-                var field = rand.Next(_dynamicfields.Count);
-                var key = _dynamicfields.Keys.ElementAt(field);
-                optionset[key[0]][key[1]] = GetRandomOrganism<SingleObjectiveOrganism>(rand).Chromosomes[field];
+                var fieldindex = rand.Next(_dynamicfields.Count);
+                var key = _dynamicfields.Keys.ElementAt(fieldindex);
+                optionset[key[0]][key[1]] = GetRandomOrganism<SingleObjectiveOrganism>(rand).Chromosomes[fieldindex];
                 changed = new ArrayPopulation.ChangedParameterIndex(key[0], key[1]);
             }
 
