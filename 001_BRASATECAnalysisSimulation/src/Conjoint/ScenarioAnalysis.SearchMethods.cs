@@ -217,8 +217,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
 
                         var combination = combinations[c];
                         // create the option set from the product list
-                        var dynamics = new MultikeyDictionary<int, double>();
-                        var optionset = ToOptionSet(combination, ref dynamics);
+                        var pricevalues = new MultikeyDictionary<int, double>();
+                        var optionset = ToOptionSet(combination, ref pricevalues);
 
                         // check validation 
                         if (!_validationPreSimCheck(optionset)) {
@@ -234,9 +234,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                         var sim = Evaluate(optionset);
 
                         // do any post processing sim checks (such as min/max price, extrapolation checks at grid level)
-                        var postsucceed = _validationPostSimCheck(optionset, sim);
-
-                        if (postsucceed) {
+                        if (_validationPostSimCheck(optionset, sim)) {
 
                             // create output for the simulation
                             var targetdata = _toScore(optionset, sim);
@@ -465,8 +463,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                     // numbering, and that order is not tied to replication order.
                     foreach (var uniqueid in solutions.Keys.Distinct(new Int32ArrayComparer())) {
                         // create the option set from the product list
-                        var dynamics = new MultikeyDictionary<int, double>();
-                        var optionset = ToOptionSet(uniqueid, ref dynamics);
+                        var pricevalues = new MultikeyDictionary<int, double>();
+                        var optionset = ToOptionSet(uniqueid, ref pricevalues);
 
                         // prevent alt specific options where the assigned level is not 1.0
                         _alternativeSpecificModifier(ref optionset);
@@ -653,8 +651,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint {
                     foreach (var item in population) {
 
                         // create the option set from the product list
-                        var dynamics = new MultikeyDictionary<int, double>();
-                        var optionset = OrganismToOptionSet(item, ref dynamics);
+                        var pricevalues = new MultikeyDictionary<int, double>();
+                        var optionset = OrganismToOptionSet(item, ref pricevalues);
                         // Members that fail a check are still added, with null simulation and
                         // data, so every member appears in the output.
                         Dictionary<string, double[]> data = null;
