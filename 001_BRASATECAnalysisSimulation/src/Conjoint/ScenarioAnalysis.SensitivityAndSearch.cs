@@ -173,8 +173,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 else if (scenario.Settings.SearchSettings.SensitivityMethod == SensitivityMethod.Parallel) {
                     for (int co = 0; co < staticvalues.ColumnCount(); co++) {
                         //first identify attribute - these are dynamic fields that are in this column
-                        int[] dynamicfields = dicDynamicFields.Keys.Where(k => k[1] == co).Select(k => k[0]).OrderBy(k => k).ToArray();
-                        if (dynamicfields.Count() == 0) {
+                        int[] optionstovary = dicDynamicFields.Keys.Where(k => k[1] == co).Select(k => k[0]).OrderBy(k => k).ToArray();
+                        if (optionstovary.Count() == 0) {
                             continue;
                         }
 
@@ -189,9 +189,9 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                         }
 
                         //create a set of tuples within this vector, one for each index in the vector
-                        double[][] tuplevalues = CollectionExtensions.AllocateMatrix<double>(tuplecount, dynamicfields.Count());
-                        for (int ro = 0; ro < dynamicfields.Count(); ro++) {
-                            ScenarioOptionValue rangevalue = vector[dynamicfields[ro]];
+                        double[][] tuplevalues = CollectionExtensions.AllocateMatrix<double>(tuplecount, optionstovary.Count());
+                        for (int ro = 0; ro < optionstovary.Count(); ro++) {
+                            ScenarioOptionValue rangevalue = vector[optionstovary[ro]];
                             for (int u = 0; u < tuplecount; u++) {
                                 if (u < rangevalue.Values.Length) {
                                     tuplevalues[u][ro] = rangevalue.Values[u];
@@ -210,8 +210,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             // A fresh copy is taken for every step, so a column never carries
                             // values from another step or another column.
                             double[][] candidate = CollectionExtensions.Copy(staticvalues);
-                            for (int r = 0; r < dynamicfields.Count(); r++) {
-                                candidate[dynamicfields[r]][co] = tuplevalues[u][r];
+                            for (int r = 0; r < optionstovary.Count(); r++) {
+                                candidate[optionstovary[r]][co] = tuplevalues[u][r];
                             }
 
                             List<int> lsViolatedProductNumbers = new List<int>();
@@ -249,10 +249,10 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             throw new System.Exception(output.ErrorMessage);
                                         }
                                         OptionVariableValueTupleList tuplelist = new OptionVariableValueTupleList();
-                                        for (int i = 0; i < dynamicfields.Count(); i++) {
+                                        for (int i = 0; i < optionstovary.Count(); i++) {
                                             // The values are read back from the candidate, so the
                                             // recorded tuple matches exactly what was simulated.
-                                            tuplelist.AddOrReplace(dynamicfields[i], co, candidate[dynamicfields[i]][co]);
+                                            tuplelist.AddOrReplace(optionstovary[i], co, candidate[optionstovary[i]][co]);
                                         }
                                         results.AddSensitivityResult(output, exercise, tuplelist, lsViolatedProductNumbers, locale, pricingeval);
                                     }
@@ -263,8 +263,8 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                                             throw new System.Exception(output.ErrorMessage);
                                         }
                                         OptionVariableValueTupleList tuplelist = new OptionVariableValueTupleList();
-                                        for (int i = 0; i < dynamicfields.Count(); i++) {
-                                            tuplelist.AddOrReplace(dynamicfields[i], co, candidate[dynamicfields[i]][co]);
+                                        for (int i = 0; i < optionstovary.Count(); i++) {
+                                            tuplelist.AddOrReplace(optionstovary[i], co, candidate[optionstovary[i]][co]);
                                         }
                                         results.AddSensitivityResult(output, exercise, tuplelist, lsViolatedProductNumbers, locale, pricingeval);
                                     }
