@@ -142,8 +142,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 									var range = values.Max() - values.Min();
 									// Example: a group of {2, 5, 8} gives range 6, so the value
 									// lies in [2, 8).
-									var value = rand.NextDouble() * range + values.Min();
-									offspring[i].Chromosomes[j] = value;
+									offspring[i].Chromosomes[j] = rand.NextDouble() * range + values.Min();
 								}
 							}
 							else
