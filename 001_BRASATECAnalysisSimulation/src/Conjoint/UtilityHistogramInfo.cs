@@ -19,7 +19,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
     public class UtilityHistogramInfo : IDisposable
     {
         IAttributeModel _model;
-        bool _none;
+        bool _hasnone;
 
         string[] _segmentlabels;
         IIndividualUtilities _utilities;
@@ -59,7 +59,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 ret._model = utilities.GetAttributeModel();
             else
                 ret._model = parentattinfo.MergeModels(utilities.GetAttributeModel());
-            ret._none = utilities.ContainsNoneParameter;
+            ret._hasnone = utilities.ContainsNoneParameter;
 
             ret._segmentlabels = segments.SegmentLabels.ToArray();
 
@@ -179,7 +179,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                     // Rescale's result is read with the same index as rescaled rows, so it is
                     // expected to hold UtilityCount values in the order the attribute loop
                     // consumes them.
-                    double[] rescaledutilities = UtilityConvert.Rescale(rescalemethod, _model, _none, rec.Utilities);
+                    double[] rescaledutilities = UtilityConvert.Rescale(rescalemethod, _model, _hasnone, rec.Utilities);
                     for (int j = 0; j < _utilities.UtilityCount; j++)
                         rescaled[j, i] = rescaledutilities[j];
                 }
@@ -192,8 +192,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 // attribute and the None row would read the wrong utilities.
                 for (int i = 0; i < _model.AttributeCount; i++)
                 {
-                    AttributeCodingMethod meth = _model.GetAttributeCodingMethod(i);
-                    switch (meth)
+                    switch (_model.GetAttributeCodingMethod(i))
                     {
                         case AttributeCodingMethod.Effects:
                         case AttributeCodingMethod.Dummy:
@@ -293,7 +292,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 }
                 // The None parameter, when present, takes the row after all attribute rows, so
                 // this must run after the attribute loop has advanced subidx past them.
-                if (_none)
+                if (_hasnone)
                 {
                     // For None, bin just one value
                     var rsrow = rescaled.GetRow(subidx);
@@ -356,7 +355,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 for (int i = 0; i < _utilities.RespondentCount; i++)
                 {
                     UtilityRecord rec = _utilities.GetRespondent(i);
-                    double[] rescaledutilities = UtilityConvert.Rescale(rescalemethod, _model, _none, rec.Utilities);
+                    double[] rescaledutilities = UtilityConvert.Rescale(rescalemethod, _model, _hasnone, rec.Utilities);
                     for (int j = 0; j < _utilities.UtilityCount; j++)
                         rescaled[j, i] = rescaledutilities[j];
                 }
@@ -365,8 +364,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                 int subidx = 0;
                 for (int i = 0; i < _model.AttributeCount; i++)
                 {
-                    AttributeCodingMethod meth = _model.GetAttributeCodingMethod(i);
-                    switch (meth)
+                    switch (_model.GetAttributeCodingMethod(i))
                     {
                         case AttributeCodingMethod.Effects:
                         case AttributeCodingMethod.Dummy:
@@ -474,7 +472,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
                             continue;
                     }
                 }
-                if (_none)
+                if (_hasnone)
                 {
                     // For None, bin just one value
                     var rsrow = rescaled.GetRow(subidx);
