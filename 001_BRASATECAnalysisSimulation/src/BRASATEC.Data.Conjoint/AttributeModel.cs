@@ -59,7 +59,7 @@ namespace BRASATEC.Data.Conjoint
         /// </summary>
         public void AddInteraction(int attribute1, int attribute2)
         {
-            if (!_interactions.Any(i => (i[0] == attribute1 && i[1] == attribute2) || (i[0] == attribute2 && i[1] == attribute1)))
+            if (!_interactions.Any(interaction => (interaction[0] == attribute1 && interaction[1] == attribute2) || (interaction[0] == attribute2 && interaction[1] == attribute1)))
             {
                 _interactions.Add(new[] { attribute1, attribute2 });
             }
@@ -153,11 +153,11 @@ namespace BRASATEC.Data.Conjoint
         public int GetCodedParameterCount(VariableCodingMethod method, bool include_final_non_reference, bool includenone)
         {
             int count = Enumerable.Range(0, AttributeCount).Sum(a => ParameterCount(a, method, include_final_non_reference));
-            foreach (var i in _interactions)
+            foreach (var interaction in _interactions)
             {
-                if (_codingmethods[i[0]] != AttributeCodingMethod.Calculated_Attribute && _codingmethods[i[1]] != AttributeCodingMethod.Calculated_Attribute)
+                if (_codingmethods[interaction[0]] != AttributeCodingMethod.Calculated_Attribute && _codingmethods[interaction[1]] != AttributeCodingMethod.Calculated_Attribute)
                 {
-                    count += ParameterCount(i[0], method, include_final_non_reference) * ParameterCount(i[1], method, include_final_non_reference);
+                    count += ParameterCount(interaction[0], method, include_final_non_reference) * ParameterCount(interaction[1], method, include_final_non_reference);
                 }
             }
             return count + (includenone ? 1 : 0);
