@@ -92,7 +92,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 
 				// The loop runs at most 100 iterations. If the tolerance is not reached, converged
 				// stays false and the latest adjustments are still returned.
-				for(int s = 0; s < 100; s++)
+				for(int iteration = 0; iteration < 100; iteration++)
 				{
 					// Show Progress
 					if(progress != null)
@@ -101,7 +101,7 @@ namespace BRASATEC.Analysis.Simulation.Conjoint
 						{
 							break;
 						}
-						progress.SetPosition(s, String.Format("Iteration {0}", s+1));
+						progress.SetPosition(iteration, String.Format("Iteration {0}", iteration+1));
 					}
 
 					// The simulation method is rebuilt every iteration so that it picks up the
